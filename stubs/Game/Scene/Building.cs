@@ -1,0 +1,516 @@
+// Stand-in for the game: built and static things (Piece, WearNTear, MineRock5, StaticPhysics, Bed,
+// TeleportWorld, Ship). Pieces and rocks need support: a collider on a rigidbody is a moving object
+// and holds nothing up; one without, or the world's ground, does. Unsupported parts wear away and
+// break. Static objects settle onto the ground. Portals link by tag and send a player to their pair.
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+public partial class Piece : MonoBehaviour
+{
+    public string m_name = "";
+    public bool m_waterPiece;
+
+    private ZNetView m_nview;
+    private long m_creator;
+
+    private void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        if (m_nview != null && m_nview.GetZDO() != null)
+        {
+            m_creator = m_nview.GetZDO().GetLong("creator", 0L);
+        }
+    }
+
+    public void SetCreator(long uid)
+    {
+        m_creator = uid;
+        if (m_nview != null && m_nview.GetZDO() != null)
+        {
+            m_nview.GetZDO().Set("creator", uid);
+        }
+    }
+
+    public long GetCreator() => m_creator;
+}
+
+// A piece that must be held up: by the world's ground, by static colliders, or by other pieces
+// that are held up themselves (each step loses some support).
+public partial class WearNTear : MonoBehaviour
+{
+    public float m_health = 100f;
+    public float m_supportLoss = 15f;
+    public float m_minSupport = 10f;
+
+    private ZNetView m_nview;
+    private Collider[] m_colliders;
+    private float m_support = 100f;
+    private float m_timer;
+    private float m_age;
+
+    private const float Interval = 0.5f;
+    private const float Grace = 5f;
+
+    public float GetSupport() => m_support;
+
+    private void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        if (m_nview != null && m_nview.GetZDO() != null)
+        {
+            m_health = m_nview.GetZDO().GetFloat("health", m_health);
+        }
+    }
+
+    private void Update()
+    {
+        m_age += Time.deltaTime;
+        m_timer += Time.deltaTime;
+        if (!ZNetScene.InInnerArea(transform.position))
+        {
+            m_age = 0f;
+            return;
+        }
+        if (m_timer < Interval || m_nview == null || !m_nview.IsOwner())
+        {
+            return;
+        }
+        m_timer = 0f;
+        UpdateSupport();
+        if (m_age > Grace && m_support < m_minSupport)
+        {
+            m_health -= 20f * Interval;
+            m_nview.GetZDO().Set("health", m_health);
+            if (m_health <= 0f)
+            {
+                Debug.Log($"{Utils.GetPrefabName(gameObject)} at {transform.position} broke: nothing held it up");
+                ZNetScene.instance.Destroy(gameObject);
+            }
+        }
+    }
+
+    // This piece's own solid shape: its colliders that are not part of a moving body.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void SetupColliders()
+    {
+        List<Collider> mine = new List<Collider>();
+        foreach (Collider c in GetComponentsInChildren<Collider>())
+        {
+            if (c.isTrigger)
+            {
+                continue;
+            }
+            if (c.attachedRigidbody != null)
+            {
+                continue;
+            }
+            mine.Add(c);
+        }
+        m_colliders = mine.ToArray();
+    }
+
+    // Support from what touches this piece's shape.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void UpdateSupport()
+    {
+        if (m_colliders == null)
+        {
+            SetupColliders();
+        }
+        if (m_colliders.Length == 0)
+        {
+            m_support = 0f;
+            return;
+        }
+        float best = 0f;
+        foreach (Collider own in m_colliders)
+        {
+            if (own == null)
+            {
+                continue;
+            }
+            Bounds b = own.bounds;
+            if (StandsOnStaticGround(b))
+            {
+                best = 100f;
+                break;
+            }
+            Bounds touch = b;
+            touch.Expand(0.1f);
+            foreach (Collider other in Physics.OverlapSphere(b.center, b.extents.magnitude + 0.1f))
+            {
+                if (other == null || other.isTrigger || other.transform.IsChildOf(transform) || !touch.Intersects(other.bounds))
+                {
+                    continue;
+                }
+                if (other.attachedRigidbody != null)
+                {
+                    continue; // a moving object holds nothing up
+                }
+                WearNTear wnt = other.GetComponentInParent<WearNTear>();
+                float s = wnt == null ? 100f : wnt.m_support - m_supportLoss;
+                // only what lies lower or level can hold this piece up
+                if (other.bounds.min.y > b.min.y + 0.05f && wnt != null)
+                {
+                    continue;
+                }
+                best = Mathf.Max(best, s);
+            }
+        }
+        m_support = best;
+    }
+
+    // The world's ground (or a heightmap without a collider) reaching this box's bottom.
+    private static bool StandsOnStaticGround(Bounds b)
+    {
+        Vector3 c = b.center;
+        float ground = WorldGenerator.instance != null ? WorldGenerator.instance.GetHeight(c.x, c.z) : 0f;
+        Heightmap hm = Heightmap.FindHeightmap(c);
+        if (hm != null && hm.GetComponent<Collider>() == null && hm.GetHeight(c, out float h))
+        {
+            ground = Mathf.Max(ground, h);
+        }
+        return b.min.y <= ground + 0.3f;
+    }
+}
+
+// A rock of several parts; each part must touch static ground or another static part.
+public partial class MineRock5 : MonoBehaviour
+{
+    public float m_health = 100f;
+
+    private class HitArea
+    {
+        public Collider m_collider;
+        public Bounds m_bound;
+        public float m_health;
+    }
+
+    private ZNetView m_nview;
+    private readonly List<HitArea> m_hitAreas = new List<HitArea>();
+    private bool m_haveSetupBounds;
+    private float m_timer;
+    private float m_age;
+
+    private const float Interval = 1f;
+    private const float Grace = 10f;
+
+    private void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        ZDO zdo = m_nview != null ? m_nview.GetZDO() : null;
+        foreach (Collider c in GetComponentsInChildren<Collider>())
+        {
+            int i = m_hitAreas.Count;
+            m_hitAreas.Add(new HitArea { m_collider = c, m_health = zdo != null ? zdo.GetFloat("health" + i, m_health) : m_health });
+        }
+        UpdateMesh();
+    }
+
+    private void Update()
+    {
+        m_age += Time.deltaTime;
+        m_timer += Time.deltaTime;
+        if (!ZNetScene.InInnerArea(transform.position))
+        {
+            m_age = 0f;
+            return;
+        }
+        if (m_timer < Interval || m_nview == null || !m_nview.IsOwner())
+        {
+            return;
+        }
+        m_timer = 0f;
+        UpdateSupport();
+    }
+
+    public int RemainingParts()
+    {
+        int n = 0;
+        foreach (HitArea a in m_hitAreas)
+        {
+            if (a.m_health > 0f)
+            {
+                n++;
+            }
+        }
+        return n;
+    }
+
+    private void SetupBounds()
+    {
+        foreach (HitArea a in m_hitAreas)
+        {
+            a.m_bound = a.m_collider.bounds;
+        }
+        m_haveSetupBounds = true;
+    }
+
+    // Parts resting on nothing static wear away; a rock with no part left is gone. A part is held
+    // by the world's ground, a heightmap without a collider, a static collider touching it, or a
+    // whole part touching it that is held itself; a collider on a rigidbody holds nothing.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void UpdateSupport()
+    {
+        if (!m_haveSetupBounds)
+        {
+            SetupBounds();
+        }
+        int n = m_hitAreas.Count;
+        bool[] held = new bool[n];
+        List<int>[] touching = new List<int>[n];
+        for (int i = 0; i < n; i++)
+        {
+            touching[i] = new List<int>();
+            HitArea area = m_hitAreas[i];
+            if (area.m_health <= 0f)
+            {
+                continue;
+            }
+            Bounds b = area.m_bound;
+            Vector3 c = b.center;
+            float ground = WorldGenerator.instance != null ? WorldGenerator.instance.GetHeight(c.x, c.z) : 0f;
+            Heightmap hm = Heightmap.FindHeightmap(c);
+            if (hm != null && hm.GetComponent<Collider>() == null && hm.GetHeight(c, out float h))
+            {
+                ground = Mathf.Max(ground, h);
+            }
+            held[i] = b.min.y <= ground + 0.3f;
+            Bounds touch = b;
+            touch.Expand(0.2f);
+            foreach (Collider other in Physics.OverlapSphere(c, b.extents.magnitude + 0.2f))
+            {
+                if (other == null || other == area.m_collider || other.isTrigger || !touch.Intersects(other.bounds))
+                {
+                    continue;
+                }
+                if (other.attachedRigidbody != null)
+                {
+                    continue;
+                }
+                int sibling = m_hitAreas.FindIndex(a => a.m_collider == other);
+                if (sibling < 0)
+                {
+                    held[i] = true;
+                }
+                else if (m_hitAreas[sibling].m_health > 0f)
+                {
+                    touching[i].Add(sibling);
+                }
+            }
+        }
+        // support passes from held parts to the whole parts they touch
+        for (bool spread = true; spread;)
+        {
+            spread = false;
+            for (int i = 0; i < n; i++)
+            {
+                if (!held[i] && touching[i].Exists(j => held[j]))
+                {
+                    held[i] = spread = true;
+                }
+            }
+        }
+        bool changed = false;
+        for (int i = 0; i < n; i++)
+        {
+            HitArea area = m_hitAreas[i];
+            if (area.m_health <= 0f || held[i] || m_age <= Grace)
+            {
+                continue;
+            }
+            area.m_health = Mathf.Max(0f, area.m_health - 25f);
+            m_nview.GetZDO().Set("health" + i, area.m_health);
+            changed = true;
+        }
+        if (!changed)
+        {
+            return;
+        }
+        UpdateMesh();
+        if (RemainingParts() == 0)
+        {
+            Debug.Log($"{Utils.GetPrefabName(gameObject)} at {transform.position} crumbled: nothing held it up");
+            ZNetScene.instance.Destroy(gameObject);
+        }
+    }
+
+    // Shows the parts that are left.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void UpdateMesh()
+    {
+        foreach (HitArea a in m_hitAreas)
+        {
+            GameObject part = a.m_collider.gameObject;
+            if (part != gameObject)
+            {
+                part.SetActive(a.m_health > 0f);
+            }
+        }
+    }
+}
+
+// Something lying loose: it falls onto what is under it and is pushed up out of the ground.
+public partial class StaticPhysics : MonoBehaviour
+{
+    public bool m_fall = true;
+    public bool m_pushUp = true;
+
+    private ZNetView m_nview;
+    private float m_timer;
+
+    private void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+    }
+
+    private void Update()
+    {
+        m_timer += Time.deltaTime;
+        if (m_timer < 1f || m_nview == null || !m_nview.IsOwner() || !ZNetScene.InInnerArea(transform.position))
+        {
+            return;
+        }
+        m_timer = 0f;
+        if (m_fall)
+        {
+            CheckFall();
+        }
+        if (m_pushUp)
+        {
+            PushUp();
+        }
+    }
+
+    // Drops onto the highest surface under it.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void CheckFall()
+    {
+        Vector3 p = transform.position;
+        float ground = GroundProbe.Surface(p, p.y + 0.05f, transform, false, out _);
+        if (p.y > ground + 0.05f)
+        {
+            SetY(ground);
+        }
+    }
+
+    // Rises out of the ground or a heightmap above it.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void PushUp()
+    {
+        Vector3 p = transform.position;
+        float ground = WorldGenerator.instance != null ? WorldGenerator.instance.GetHeight(p.x, p.z) : 0f;
+        Heightmap hm = Heightmap.FindHeightmap(p);
+        if (hm != null && hm.GetHeight(p, out float h) && h > ground)
+        {
+            ground = h;
+        }
+        if (p.y < ground - 0.05f)
+        {
+            SetY(ground);
+        }
+    }
+
+    private void SetY(float y)
+    {
+        Vector3 p = transform.position;
+        p.y = y;
+        transform.position = p;
+        if (m_nview.GetZDO() != null)
+        {
+            m_nview.GetZDO().SetPosition(p);
+        }
+    }
+}
+
+public partial class Bed : MonoBehaviour
+{
+    public Transform m_spawnPoint;
+
+    public Vector3 GetSpawnPoint() => m_spawnPoint != null ? m_spawnPoint.position : transform.position + Vector3.up * 0.5f;
+}
+
+// A portal: named by its tag, linked to the other portal with that tag (see Game), sending a
+// player stepping in to the spot in front of its pair.
+public partial class TeleportWorld : MonoBehaviour
+{
+    public float m_exitDistance = 1f;
+
+    private ZNetView m_nview;
+
+    private void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+    }
+
+    public string GetText() => m_nview != null && m_nview.GetZDO() != null ? m_nview.GetZDO().GetString("tag", "") : "";
+
+    public void SetText(string tag)
+    {
+        if (m_nview != null && m_nview.GetZDO() != null)
+        {
+            m_nview.GetZDO().Set("tag", tag ?? "");
+        }
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Teleport(Player player)
+    {
+        ZDO target = m_nview != null && m_nview.GetZDO() != null
+            ? ZDOMan.instance.GetZDO(m_nview.GetZDO().GetConnectionZDOID(ZDOExtraData.ConnectionType.Portal))
+            : null;
+        if (target == null)
+        {
+            player.Message(MessageHud.MessageType.Center, "This portal leads nowhere");
+            return;
+        }
+        Quaternion rot = target.GetRotation();
+        Vector3 pos = target.GetPosition() + rot * Vector3.forward * m_exitDistance + Vector3.up;
+        player.TeleportTo(pos, rot, true);
+    }
+}
+
+// A boat: it floats on the water and drifts with what speed it has.
+public partial class Ship : MonoBehaviour
+{
+    public float m_floatHeight = 0.3f;
+
+    private ZNetView m_nview;
+    private Rigidbody m_body;
+
+    private void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        m_body = GetComponent<Rigidbody>();
+    }
+
+    private void FixedUpdate()
+    {
+        if (m_nview == null || !m_nview.IsOwner() || m_body == null)
+        {
+            return;
+        }
+        float dt = Time.deltaTime;
+        Vector3 p = m_body.position + m_body.linearVelocity * dt;
+        float water = ZoneSystem.instance != null ? ZoneSystem.instance.m_waterLevel : 30f;
+        float ground = WorldGenerator.instance != null ? WorldGenerator.instance.GetHeight(p.x, p.z) : 0f;
+        p.y = Mathf.Max(water, ground) + m_floatHeight;
+        m_body.position = p;
+        m_body.linearVelocity *= Mathf.Clamp01(1f - 0.2f * dt);
+    }
+
+    // Whether a player stands on this boat.
+    public bool HasPlayerOnboard()
+    {
+        foreach (Player p in Player.GetAllPlayers())
+        {
+            Transform on = p != null ? p.GetStandingOn() : null;
+            if (on != null && on.IsChildOf(transform))
+            {
+                return true;
+            }
+        }
+        return false;
+    }
+}

@@ -1,0 +1,323 @@
+// Stand-in for the game: the player (Player). The local player stands on the highest surface
+// under him and rides what carries him, teleports (waiting at the target until the area there has
+// loaded), looks at what is in front of him and places pieces as the hammer does: a ray test finds
+// the spot, the ghost takes the chosen turn, and the piece is made there.
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+public partial class Player : Character
+{
+    public static Player m_localPlayer;
+
+    private static readonly List<Player> s_players = new List<Player>();
+
+    public Dictionary<string, string> m_customData = new Dictionary<string, string>();
+    public string m_playerName = "";
+    public long m_playerID;
+
+    // building: the chosen turn in steps, how far ahead pieces go
+    public int m_placeRotation;
+    public float m_placeRotationDegrees = 22.5f;
+    public float m_placeDistance = 2.5f;
+    public float m_maxPlaceDistance = 8f;
+
+    private bool m_teleporting;
+    private bool m_distantTeleport;
+    private float m_teleportTimer;
+    private Vector3 m_teleportTargetPos;
+    private Quaternion m_teleportTargetRot = Quaternion.identity;
+
+    private Piece m_buildPiece;
+    private GameObject m_placementGhost;
+    private bool m_placementValid;
+    private string m_placementStatus = "";
+
+    private GameObject m_hovering;
+    private Character m_hoveringCreature;
+
+    public static List<Player> GetAllPlayers() => s_players;
+
+    public override bool IsPlayer() => true;
+
+    public long GetPlayerID() => m_playerID;
+
+    public string GetPlayerName() => m_playerName;
+
+    public bool IsTeleporting() => m_teleporting;
+
+    public GameObject GetHoverObject() => m_hovering;
+
+    public Character GetHoverCreature() => m_hoveringCreature;
+
+    protected override void Awake()
+    {
+        base.Awake();
+        m_faction = Faction.Players;
+        s_players.Add(this);
+    }
+
+    protected override void OnDestroy()
+    {
+        base.OnDestroy();
+        s_players.Remove(this);
+        if (m_placementGhost != null)
+        {
+            Destroy(m_placementGhost);
+        }
+        if (m_localPlayer == this)
+        {
+            m_localPlayer = null;
+        }
+    }
+
+    private void Update()
+    {
+        if (this != m_localPlayer)
+        {
+            return;
+        }
+        UpdateTeleport(Time.deltaTime);
+        FindHoverObject(out m_hovering, out m_hoveringCreature);
+        if (m_buildPiece != null)
+        {
+            UpdatePlacementGhost(false);
+        }
+    }
+
+    protected override void LateUpdate()
+    {
+        if (this != m_localPlayer || m_teleporting)
+        {
+            return;
+        }
+        StandOnGround();
+    }
+
+    public void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
+    {
+        if (this == m_localPlayer && MessageHud.instance != null)
+        {
+            MessageHud.instance.ShowMessage(type, msg, amount, icon);
+        }
+    }
+
+    public static bool IsPlayerInRange(Vector3 point, float range)
+    {
+        foreach (Player p in s_players)
+        {
+            if (p != null && Vector3.Distance(p.transform.position, point) < range)
+            {
+                return true;
+            }
+        }
+        return false;
+    }
+
+    // ---- teleporting -------------------------------------------------------------------------
+
+    // Starts a teleport to pos; refused while one is under way.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool TeleportTo(Vector3 pos, Quaternion rot, bool distantTeleport)
+    {
+        if (m_teleporting)
+        {
+            return false;
+        }
+        m_teleporting = true;
+        m_distantTeleport = distantTeleport;
+        m_teleportTimer = 0f;
+        m_teleportTargetPos = pos;
+        m_teleportTargetRot = rot;
+        return true;
+    }
+
+    // The player waits at the target while the area there loads, then stands on the ground there.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void UpdateTeleport(float dt)
+    {
+        if (!m_teleporting)
+        {
+            return;
+        }
+        m_teleportTimer += dt;
+        transform.position = m_teleportTargetPos;
+        transform.rotation = m_teleportTargetRot;
+        m_standingOn = null;
+        bool loaded = !m_distantTeleport || ZNetScene.instance == null || ZNetScene.instance.IsAreaReady(m_teleportTargetPos);
+        if (m_teleportTimer >= 0.25f && (loaded || m_teleportTimer > 10f))
+        {
+            m_teleporting = false;
+            StandOnGround();
+        }
+    }
+
+    // ---- looking and building -----------------------------------------------------------------
+
+    private Vector3 EyePoint() => transform.position + Vector3.up * 1.6f;
+
+    // Where the player looks: the first thing ahead. A collider on a rigidbody is that moving
+    // object as a whole; one without is the static thing itself.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void FindHoverObject(out GameObject hover, out Character hoverCreature)
+    {
+        hover = null;
+        hoverCreature = null;
+        Vector3 dir = transform.forward;
+        dir.y -= 0.3f;
+        float bestDist = float.MaxValue;
+        foreach (RaycastHit hit in Physics.RaycastAll(EyePoint(), dir.normalized, 5f))
+        {
+            Collider c = hit.collider;
+            if (c == null || c.isTrigger || c.transform.IsChildOf(transform) || hit.distance >= bestDist)
+            {
+                continue;
+            }
+            bestDist = hit.distance;
+            Rigidbody rb = c.attachedRigidbody;
+            hover = rb != null ? rb.gameObject : c.gameObject;
+        }
+        if (hover != null)
+        {
+            hoverCreature = hover.GetComponentInParent<Character>();
+        }
+    }
+
+    // The building ray: down onto the spot ahead of the player. The highest surface there wins:
+    // the world's ground, the water (when asked), a heightmap, or a collider - one on a rigidbody
+    // is a moving object, which can't be built on; one without is static ground.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private bool PieceRayTest(out Vector3 point, out Vector3 normal, out Piece piece, out Heightmap heightmap, out Collider waterSurface, bool water)
+    {
+        piece = null;
+        heightmap = null;
+        waterSurface = null;
+        normal = Vector3.up;
+        Vector3 ahead = transform.forward;
+        ahead.y = 0f;
+        ahead = ahead.sqrMagnitude > 0.0001f ? ahead.normalized : Vector3.forward;
+        Vector3 spot = transform.position + ahead * m_placeDistance;
+        float top = EyePoint().y;
+        float best = WorldGenerator.instance != null ? WorldGenerator.instance.GetHeight(spot.x, spot.z) : 0f;
+        float waterLevel = ZoneSystem.instance != null ? ZoneSystem.instance.m_waterLevel : 30f;
+        if (water && waterLevel > best)
+        {
+            best = waterLevel;
+        }
+        Heightmap hm = Heightmap.FindHeightmap(spot);
+        if (hm != null && hm.GetHeight(spot, out float h) && h <= top && h > best)
+        {
+            best = h;
+            heightmap = hm;
+        }
+        bool moving = false;
+        foreach (RaycastHit hit in Physics.RaycastAll(new Vector3(spot.x, top, spot.z), Vector3.down, top - best + 0.01f))
+        {
+            Collider c = hit.collider;
+            if (c == null || c.isTrigger || c.transform.IsChildOf(transform) ||
+                (m_placementGhost != null && c.transform.IsChildOf(m_placementGhost.transform)))
+            {
+                continue;
+            }
+            float y = hit.point.y;
+            Heightmap onHm = c.GetComponent<Heightmap>();
+            if (onHm != null && onHm.GetHeight(spot, out float hy))
+            {
+                y = hy;
+            }
+            if (y > top || y <= best)
+            {
+                continue;
+            }
+            best = y;
+            Rigidbody rb = c.attachedRigidbody;
+            moving = rb != null;
+            heightmap = onHm;
+            piece = c.GetComponentInParent<Piece>();
+            normal = hit.normal;
+        }
+        point = new Vector3(spot.x, best, spot.z);
+        if (moving)
+        {
+            m_placementStatus = "that moves";
+            return false;
+        }
+        if (!water && waterLevel > best + 0.5f)
+        {
+            m_placementStatus = "under water";
+            return false;
+        }
+        if (top - best > m_maxPlaceDistance)
+        {
+            m_placementStatus = "too far down";
+            return false;
+        }
+        m_placementStatus = "";
+        return true;
+    }
+
+    // Puts the ghost where the ray test lands, turned by the chosen turn.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void UpdatePlacementGhost(bool flashGuardStone)
+    {
+        if (m_buildPiece == null)
+        {
+            if (m_placementGhost != null)
+            {
+                Destroy(m_placementGhost);
+                m_placementGhost = null;
+            }
+            return;
+        }
+        if (m_placementGhost == null)
+        {
+            m_placementGhost = new GameObject("PlacementGhost");
+        }
+        m_placementValid = PieceRayTest(out Vector3 point, out Vector3 normal, out Piece onPiece, out Heightmap hm,
+            out Collider waterSurface, m_buildPiece.m_waterPiece);
+        m_placementGhost.transform.position = point;
+        m_placementGhost.transform.rotation = Quaternion.Euler(0f, m_placeRotationDegrees * m_placeRotation, 0f);
+    }
+
+    // Makes the selected piece at the ghost's pose.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private GameObject PlacePiece(Piece piece)
+    {
+        Transform ghost = m_placementGhost.transform;
+        GameObject go = Instantiate(piece.gameObject, ghost.position, ghost.rotation);
+        Piece made = go.GetComponent<Piece>();
+        if (made != null)
+        {
+            made.SetCreator(m_playerID);
+        }
+        return go;
+    }
+
+    // Builds prefab ahead of the player, as the hammer does; null (with the reason) when refused.
+    public GameObject Build(GameObject prefab, out string refused)
+    {
+        refused = null;
+        Piece piece = prefab != null ? prefab.GetComponent<Piece>() : null;
+        if (piece == null)
+        {
+            refused = "that is not a piece you can build";
+            return null;
+        }
+        m_buildPiece = piece;
+        try
+        {
+            UpdatePlacementGhost(false);
+            if (!m_placementValid)
+            {
+                refused = "can't build there (" + m_placementStatus + ")";
+                return null;
+            }
+            return PlacePiece(piece);
+        }
+        finally
+        {
+            m_buildPiece = null;
+            UpdatePlacementGhost(false);
+        }
+    }
+}

@@ -1,0 +1,408 @@
+// Stand-in for the game: the networked scene (ZNetScene, ZNetView, ZSyncTransform). ZNetScene holds
+// the prefab tables and the scene object of each loaded ZDO; each frame the session calls
+// UpdateScene, which makes objects for the ZDOs in the local player's active area and unloads the
+// rest. ZNetView binds a new ZDO, or the loaded one the scene hands it, when it wakes.
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+public partial class ZNetScene : MonoBehaviour
+{
+    public static ZNetScene instance;
+
+    public List<GameObject> m_prefabs = new List<GameObject>();
+    public Dictionary<int, GameObject> m_namedPrefabs = new Dictionary<int, GameObject>();
+    private Dictionary<ZDO, ZNetView> m_instances = new Dictionary<ZDO, ZNetView>();
+
+    // Objects made per frame, so a big area loads over several frames.
+    public int m_createPerFrame = 150;
+
+    // Where to load while there is no local player (the spawn point being waited for).
+    internal static Vector3? s_refPos;
+
+    private readonly List<ZDO> m_tempNear = new List<ZDO>();
+    private readonly List<ZDO> m_tempRemove = new List<ZDO>();
+    private readonly HashSet<int> m_missingPrefabs = new HashSet<int>();
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Awake()
+    {
+        instance = this;
+        PrefabCatalogue.Build(this);
+        foreach (GameObject prefab in m_prefabs)
+        {
+            m_namedPrefabs[prefab.name.GetStableHashCode()] = prefab;
+        }
+    }
+
+    private void OnDestroy()
+    {
+        if (instance == this)
+        {
+            instance = null;
+        }
+    }
+
+    public GameObject GetPrefab(string name) => GetPrefab(name.GetStableHashCode());
+
+    public GameObject GetPrefab(int hash) => m_namedPrefabs.TryGetValue(hash, out GameObject prefab) ? prefab : null;
+
+    public ZNetView FindInstance(ZDO zdo)
+    {
+        if (zdo == null || !m_instances.TryGetValue(zdo, out ZNetView view) || view == null)
+        {
+            return null;
+        }
+        return view;
+    }
+
+    internal void AddInstance(ZDO zdo, ZNetView view) => m_instances[zdo] = view;
+
+    internal void RemoveInstance(ZDO zdo, ZNetView view)
+    {
+        if (zdo != null && m_instances.TryGetValue(zdo, out ZNetView held) && ReferenceEquals(held, view))
+        {
+            m_instances.Remove(zdo);
+            zdo.Created = false;
+        }
+    }
+
+    // Destroys the object and, when this session owns it, its ZDO.
+    public void Destroy(GameObject go)
+    {
+        if (go == null)
+        {
+            return;
+        }
+        ZNetView view = go.GetComponent<ZNetView>();
+        ZDO zdo = view != null ? view.GetZDO() : null;
+        if (zdo != null)
+        {
+            view.ResetZDO();
+            m_instances.Remove(zdo);
+            zdo.Created = false;
+            if (zdo.IsOwner() && ZDOMan.instance != null)
+            {
+                ZDOMan.instance.DestroyZDO(zdo);
+            }
+        }
+        Object.Destroy(go);
+    }
+
+    // Whether point lies within the active area (in zones) around refPos.
+    public static bool InActiveArea(Vector3 point, Vector3 refPos)
+    {
+        int area = ZoneSystem.instance != null ? ZoneSystem.instance.m_activeArea : 2;
+        Vector2i a = ZoneSystem.GetZone(point);
+        Vector2i b = ZoneSystem.GetZone(refPos);
+        return Mathf.Abs(a.x - b.x) <= area && Mathf.Abs(a.y - b.y) <= area;
+    }
+
+    // Whether point lies inside the loaded area with a zone to spare: the outermost ring may hold
+    // objects whose neighbours haven't loaded yet, so support and settling wait there.
+    public static bool InInnerArea(Vector3 point)
+    {
+        int area = ZoneSystem.instance != null ? ZoneSystem.instance.m_activeArea : 2;
+        Vector2i a = ZoneSystem.GetZone(point);
+        Vector2i b = ZoneSystem.GetZone(ReferencePosition());
+        return Mathf.Abs(a.x - b.x) < area && Mathf.Abs(a.y - b.y) < area;
+    }
+
+    // The point the scene loads around: the local player, else the spawn point waited for.
+    public static Vector3 ReferencePosition()
+    {
+        if (Player.m_localPlayer != null)
+        {
+            return Player.m_localPlayer.transform.position;
+        }
+        return s_refPos ?? Vector3.zero;
+    }
+
+    // Whether every object of the zones around point has been made.
+    public bool IsAreaReady(Vector3 point)
+    {
+        if (ZDOMan.instance == null || !InActiveArea(point, ReferencePosition()))
+        {
+            return false;
+        }
+        m_tempNear.Clear();
+        ZDOMan.instance.FindSectorObjects(ZoneSystem.GetZone(point), 1, m_tempNear);
+        foreach (ZDO zdo in m_tempNear)
+        {
+            if (FindInstance(zdo) == null && GetPrefab(zdo.GetPrefab()) != null)
+            {
+                m_tempNear.Clear();
+                return false;
+            }
+        }
+        m_tempNear.Clear();
+        return true;
+    }
+
+    // One frame of loading: objects for ZDOs in the active area, unloading those outside it and
+    // dropping objects whose ZDO is gone.
+    public void UpdateScene()
+    {
+        if (ZDOMan.instance == null || ZoneSystem.instance == null)
+        {
+            return;
+        }
+        Vector3 refPos = ReferencePosition();
+        RemoveObjects(refPos);
+        CreateObjects(refPos);
+    }
+
+    private void CreateObjects(Vector3 refPos)
+    {
+        m_tempNear.Clear();
+        ZDOMan.instance.FindSectorObjects(ZoneSystem.GetZone(refPos), ZoneSystem.instance.m_activeArea, m_tempNear);
+        int made = 0;
+        foreach (ZDO zdo in m_tempNear)
+        {
+            if (made >= m_createPerFrame)
+            {
+                break;
+            }
+            if (m_instances.ContainsKey(zdo) || !InActiveArea(zdo.GetPosition(), refPos))
+            {
+                continue;
+            }
+            if (CreateObject(zdo) != null)
+            {
+                made++;
+            }
+        }
+        m_tempNear.Clear();
+    }
+
+    public GameObject CreateObject(ZDO zdo)
+    {
+        GameObject prefab = GetPrefab(zdo.GetPrefab());
+        if (prefab == null)
+        {
+            if (m_missingPrefabs.Add(zdo.GetPrefab()))
+            {
+                Debug.LogWarning($"No prefab for ZDO {zdo.m_uid} (hash {zdo.GetPrefab()})");
+            }
+            return null;
+        }
+        ZNetView.s_loadingZDO = zdo;
+        GameObject go;
+        try
+        {
+            go = Object.Instantiate(prefab, zdo.GetPosition(), zdo.GetRotation());
+        }
+        finally
+        {
+            ZNetView.s_loadingZDO = null;
+        }
+        if (go != null && !m_instances.ContainsKey(zdo) && ZDOMan.instance.GetZDO(zdo.m_uid) == zdo)
+        {
+            // woke without binding it (no ZNetView on the prefab): nothing can own it here
+            Object.Destroy(go);
+            return null;
+        }
+        return go;
+    }
+
+    private void RemoveObjects(Vector3 refPos)
+    {
+        m_tempRemove.Clear();
+        foreach (KeyValuePair<ZDO, ZNetView> e in m_instances)
+        {
+            ZDO zdo = e.Key;
+            ZNetView view = e.Value;
+            if (view == null || ZDOMan.instance.GetZDO(zdo.m_uid) != zdo || !InActiveArea(zdo.GetPosition(), refPos))
+            {
+                m_tempRemove.Add(zdo);
+            }
+        }
+        foreach (ZDO zdo in m_tempRemove)
+        {
+            // unloading a parent may already have taken its children along
+            m_instances.TryGetValue(zdo, out ZNetView view);
+            m_instances.Remove(zdo);
+            zdo.Created = false;
+            if (view != null)
+            {
+                view.ResetZDO();
+                Object.Destroy(view.gameObject);
+            }
+            // an unloaded temporary object of ours is gone for good
+            if (!zdo.Persistent && zdo.IsOwner() && ZDOMan.instance.GetZDO(zdo.m_uid) == zdo)
+            {
+                ZDOMan.instance.DestroyZDO(zdo);
+            }
+        }
+        m_tempRemove.Clear();
+    }
+
+    // The loaded objects (a copy, safe to change the scene while walking it).
+    public List<ZNetView> LoadedObjects()
+    {
+        List<ZNetView> views = new List<ZNetView>();
+        foreach (ZNetView v in m_instances.Values)
+        {
+            if (v != null)
+            {
+                views.Add(v);
+            }
+        }
+        return views;
+    }
+}
+
+public partial class ZNetView : MonoBehaviour
+{
+    public bool m_persistent;
+
+    private ZDO m_zdo;
+
+    // The loaded ZDO that ZNetScene is making this object for; null for a new object.
+    internal static ZDO s_loadingZDO;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Awake()
+    {
+        if (ZNetScene.instance == null || ZDOMan.instance == null)
+        {
+            return;
+        }
+        if (s_loadingZDO != null)
+        {
+            m_zdo = s_loadingZDO;
+            s_loadingZDO = null;
+        }
+        else
+        {
+            m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, Utils.GetPrefabName(gameObject).GetStableHashCode());
+            m_zdo.Persistent = m_persistent;
+            m_zdo.SetRotation(transform.rotation);
+        }
+        m_zdo.Created = true;
+        ZNetScene.instance.AddInstance(m_zdo, this);
+    }
+
+    private void OnDestroy()
+    {
+        if (m_zdo != null && ZNetScene.instance != null)
+        {
+            ZNetScene.instance.RemoveInstance(m_zdo, this);
+        }
+    }
+
+    public ZDO GetZDO() => m_zdo;
+
+    public bool IsValid() => m_zdo != null && ZDOMan.instance != null && ZDOMan.instance.GetZDO(m_zdo.m_uid) == m_zdo;
+
+    public bool IsOwner() => IsValid() && m_zdo.IsOwner();
+
+    internal void ResetZDO() => m_zdo = null;
+
+    // Destroys the object and its ZDO.
+    public void Destroy()
+    {
+        if (ZNetScene.instance != null)
+        {
+            ZNetScene.instance.Destroy(gameObject);
+        }
+        else
+        {
+            Object.Destroy(gameObject);
+        }
+    }
+}
+
+// Keeps a moving object's ZDO at its pose (owner), or the object at its ZDO's pose (others).
+public partial class ZSyncTransform : MonoBehaviour
+{
+    private ZNetView m_nview;
+
+    private void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+    }
+
+    private void LateUpdate()
+    {
+        if (m_nview == null || !m_nview.IsValid())
+        {
+            return;
+        }
+        ZDO zdo = m_nview.GetZDO();
+        if (zdo.IsOwner())
+        {
+            if ((zdo.GetPosition() - transform.position).sqrMagnitude > 0.0001f)
+            {
+                zdo.SetPosition(transform.position);
+            }
+            if (Quaternion.Angle(zdo.GetRotation(), transform.rotation) > 0.1f)
+            {
+                zdo.SetRotation(transform.rotation);
+            }
+        }
+        else
+        {
+            transform.position = zdo.GetPosition();
+            transform.rotation = zdo.GetRotation();
+        }
+    }
+}
+
+// Finds what stands under a point: the world's ground, the water, a heightmap or a collider.
+internal static class GroundProbe
+{
+    // The highest surface at or below top under p. carrier is what a body standing there moves
+    // with: the heightmap's transform, or the rigidbody a collider belongs to; null for static ground.
+    internal static float Surface(Vector3 p, float top, Transform self, bool water, out Transform carrier) =>
+        Surface(p, top, self, water, out carrier, out _);
+
+    // As above; what names the surface: "ground", "water", or the heightmap's or collider's object.
+    internal static float Surface(Vector3 p, float top, Transform self, bool water, out Transform carrier, out string what)
+    {
+        carrier = null;
+        what = "ground";
+        float best = WorldGenerator.instance != null ? WorldGenerator.instance.GetHeight(p.x, p.z) : 0f;
+        if (water && ZoneSystem.instance != null && ZoneSystem.instance.m_waterLevel > best)
+        {
+            best = ZoneSystem.instance.m_waterLevel;
+            what = "water";
+        }
+        Heightmap hm = Heightmap.FindHeightmap(p);
+        if (hm != null && hm.GetHeight(p, out float h) && h <= top && h > best)
+        {
+            best = h;
+            carrier = hm.transform;
+            what = hm.name;
+        }
+        Vector3 origin = new Vector3(p.x, top, p.z);
+        float reach = top - best + 0.01f;
+        if (reach <= 0f)
+        {
+            return best;
+        }
+        foreach (RaycastHit hit in Physics.RaycastAll(origin, Vector3.down, reach))
+        {
+            Collider c = hit.collider;
+            if (c == null || c.isTrigger || (self != null && c.transform.IsChildOf(self)))
+            {
+                continue;
+            }
+            float y = hit.point.y;
+            Heightmap onHm = c.GetComponent<Heightmap>();
+            if (onHm != null && onHm.GetHeight(p, out float hy))
+            {
+                y = hy;
+            }
+            if (y > top || y <= best)
+            {
+                continue;
+            }
+            best = y;
+            what = c.name;
+            Rigidbody rb = c.attachedRigidbody;
+            carrier = rb != null ? rb.transform : onHm != null ? onHm.transform : null;
+        }
+        return best;
+    }
+}

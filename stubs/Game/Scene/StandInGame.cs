@@ -1,0 +1,201 @@
+// Stand-in for the game: the session that boots the stand-in game and runs a world (stand-in only,
+// no such class in the game). Boot resets the engine and sets the game's folder; the host then
+// loads its plugins; StartWorld hosts a world on this machine (server, scene, local player, map,
+// console) and waits until the player has spawned. Each frame runs the engine's frame loop, the
+// scene's loading around the local player and the network's deliveries.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using UnityEngine;
+
+public static class StandInGame
+{
+    public const float FrameTime = 0.05f;
+
+    private static readonly Dictionary<string, ZNet> s_guests = new Dictionary<string, ZNet>(StringComparer.OrdinalIgnoreCase);
+    private static int s_readIndex;
+
+    public static string GameDir { get; private set; }
+    public static string WorldName { get; private set; }
+    public static string PlayerName { get; private set; }
+    public static bool Running { get; private set; }
+
+    // Empties the engine and points the loader at the game's folder.
+    public static void Boot(string gameDir)
+    {
+        GameDir = Path.GetFullPath(gameDir);
+        Directory.CreateDirectory(GameDir);
+        Engine.Reset();
+        BepInEx.Paths.SetGameRoot(GameDir);
+        Terminal.SetCheats(false);
+        s_guests.Clear();
+        ZNetScene.s_refPos = null;
+        Player.m_localPlayer = null;
+        Running = false;
+        s_readIndex = Terminal.LineCount;
+    }
+
+    // Hosts the world (loading its save if there is one) and spawns the local player.
+    public static void StartWorld(string worldName, int seed, string playerName = "Player")
+    {
+        if (GameDir == null)
+        {
+            throw new InvalidOperationException("Boot the stand-in game first");
+        }
+        WorldName = worldName;
+        PlayerName = playerName;
+        ZNet.StartServer(GameDir, worldName, seed, playerName);
+        new GameObject("_ZoneSystem").AddComponent<ZoneSystem>();
+        new GameObject("_EnvMan").AddComponent<EnvMan>();
+        new GameObject("_NetScene").AddComponent<ZNetScene>();
+        Game game = new GameObject("_Game").AddComponent<Game>();
+        game.m_playerPrefab = ZNetScene.instance.GetPrefab(PrefabCatalogue.PlayerName);
+        game.SetPlayerProfile(PlayerProfile.Load(GameDir, playerName));
+        new GameObject("_Minimap").AddComponent<Minimap>();
+        new GameObject("_MessageHud").AddComponent<MessageHud>();
+        new GameObject("_Console").AddComponent<Terminal>();
+        Terminal.InitTerminal();
+        if (ZoneSystem.instance.m_zoneCtrlPrefab != null)
+        {
+            GameObject spawner = UnityEngine.Object.Instantiate(ZoneSystem.instance.m_zoneCtrlPrefab);
+            spawner.SetActive(true);
+        }
+        Running = true;
+        Terminal.Print($"World '{worldName}' (seed {WorldGenerator.instance.GetSeed()}) hosted here; waiting for {playerName} to spawn...");
+        game.RequestSpawn(false);
+        StepUntil(() => Player.m_localPlayer != null, 60f);
+        if (Player.m_localPlayer == null)
+        {
+            Terminal.Print("No spawn point could be used yet; the game keeps trying.");
+        }
+    }
+
+    // Lets seconds of game time pass, a frame every FrameTime.
+    public static void Step(float seconds)
+    {
+        int frames = Mathf.RoundToInt(seconds / FrameTime);
+        for (int i = 0; i < frames && Running; i++)
+        {
+            Frame();
+        }
+    }
+
+    // Runs frames until done holds or maxSeconds have passed; true when done.
+    public static bool StepUntil(Func<bool> done, float maxSeconds)
+    {
+        for (float t = 0f; t < maxSeconds && Running; t += FrameTime)
+        {
+            if (done())
+            {
+                return true;
+            }
+            Frame();
+        }
+        return done();
+    }
+
+    private static void Frame()
+    {
+        ZNet server = ZNet.GetServer();
+        ZNet before = ZNet.instance;
+        ZNet.instance = server;
+        try
+        {
+            server?.SetReferencePosition(ZNetScene.ReferencePosition());
+            Engine.RunFrame(FrameTime);
+            if (ZNetScene.instance != null)
+            {
+                ZNetScene.instance.UpdateScene();
+            }
+            ZNet.DeliverAll();
+        }
+        finally
+        {
+            ZNet.instance = before ?? server;
+        }
+    }
+
+    // One console line, then a second of play; returns what the console printed meanwhile
+    // (and anything printed since the last call).
+    public static List<string> Run(string line)
+    {
+        if (!Running)
+        {
+            Terminal.Print("The game is not running.");
+            return TakeOutput();
+        }
+        Terminal.instance.TryRunCommand(line);
+        Step(1f);
+        return TakeOutput();
+    }
+
+    // The console lines not handed out yet.
+    public static List<string> TakeOutput()
+    {
+        List<string> lines = Terminal.LinesFrom(Math.Min(s_readIndex, Terminal.LineCount));
+        s_readIndex = Terminal.LineCount;
+        return lines;
+    }
+
+    // Saves the world and the character.
+    public static void Save()
+    {
+        Game.instance?.GetPlayerProfile()?.Save();
+        ZNet.GetServer()?.SaveWorld();
+    }
+
+    // Sets the logout point where the player stands, saves and ends.
+    public static void Quit()
+    {
+        if (!Running)
+        {
+            return;
+        }
+        PlayerProfile profile = Game.instance?.GetPlayerProfile();
+        if (profile != null && Player.m_localPlayer != null)
+        {
+            profile.SetLogoutPoint(Player.m_localPlayer.transform.position);
+        }
+        Save();
+        Running = false;
+    }
+
+    // A second player joins this world at pos.
+    public static string Connect(string name, Vector3 pos, bool admin)
+    {
+        ZNet server = ZNet.GetServer();
+        if (server == null)
+        {
+            return "No world is hosted.";
+        }
+        if (s_guests.ContainsKey(name))
+        {
+            return $"{name} is already connected.";
+        }
+        pos.y = Mathf.Max(WorldGenerator.instance.GetHeight(pos.x, pos.z), ZoneSystem.instance.m_waterLevel);
+        s_guests[name] = server.Connect(name, pos, admin);
+        return $"{name} joined at ({pos.x:F0}, {pos.z:F0}){(admin ? " as a server admin" : "")}.";
+    }
+
+    public static ZNet GetGuest(string name) => s_guests.TryGetValue(name, out ZNet net) ? net : null;
+
+    // Runs a console line with that player's side as ZNet.instance; false if no such player.
+    public static bool RunAs(string name, string line)
+    {
+        if (!s_guests.TryGetValue(name, out ZNet net))
+        {
+            return false;
+        }
+        ZNet before = ZNet.instance;
+        ZNet.instance = net;
+        try
+        {
+            Terminal.instance.TryRunCommand(line);
+        }
+        finally
+        {
+            ZNet.instance = before;
+        }
+        return true;
+    }
+}

@@ -1,0 +1,381 @@
+// Stand-in for the game: networking in one process. A server ZNet and any number of client ZNets
+// (ZNet.Connect), each side holding a ZNetPeer for the other; remote calls (ZRpc) are queued and
+// delivered by ZNet.DeliverAll with ZNet.instance set to the receiving side. All sides share the
+// one ZDOMan.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+public partial interface ISocket
+{
+    string GetHostName();
+}
+
+// The in-process socket: knows the host name of the far end.
+public partial class InProcessSocket : ISocket
+{
+    private readonly string m_hostName;
+
+    public InProcessSocket(string hostName)
+    {
+        m_hostName = hostName;
+    }
+
+    public string GetHostName() => m_hostName;
+}
+
+public partial class ZRpc
+{
+    private readonly ZNet m_net;
+    private readonly ISocket m_socket;
+    internal ZRpc m_remote;
+    private bool m_closed;
+    private readonly Dictionary<string, Action<ZRpc, object[]>> m_handlers = new Dictionary<string, Action<ZRpc, object[]>>();
+
+    // (receiving end, method, parameters) in send order.
+    private static readonly List<(ZRpc to, string method, object[] args)> s_queue = new List<(ZRpc, string, object[])>();
+
+    public ZRpc(ZNet net, ISocket socket)
+    {
+        m_net = net;
+        m_socket = socket;
+    }
+
+    public ISocket GetSocket() => m_socket;
+    internal ZNet GetNet() => m_net;
+    private bool IsConnected() => !m_closed && m_remote != null && !m_remote.m_closed;
+
+    public void Register(string method, Action<ZRpc> handler) =>
+        m_handlers[method] = (rpc, args) => handler(rpc);
+
+    public void Register<T>(string method, Action<ZRpc, T> handler) =>
+        m_handlers[method] = (rpc, args) => handler(rpc, (T)args[0]);
+
+    // Queues the call for the other end; it runs there on a later delivery.
+    public void Invoke(string method, params object[] parameters)
+    {
+        if (!IsConnected()) return;
+        s_queue.Add((m_remote, method, parameters ?? Array.Empty<object>()));
+    }
+
+    internal void Close()
+    {
+        m_closed = true;
+        s_queue.RemoveAll(q => q.to == this);
+    }
+
+    // Delivers queued calls, including calls made while delivering, until none are left (at most
+    // 16 rounds). Returns how many ran.
+    internal static int Deliver()
+    {
+        int delivered = 0;
+        for (int round = 0; round < 16 && s_queue.Count > 0; round++)
+        {
+            var batch = s_queue.ToArray();
+            s_queue.Clear();
+            foreach (var (to, method, args) in batch)
+            {
+                if (to.m_closed || to.m_net == null || !to.m_handlers.TryGetValue(method, out Action<ZRpc, object[]> handler)) continue;
+                ZNet before = ZNet.instance;
+                ZNet.instance = to.m_net;
+                try
+                {
+                    handler(to, args);
+                    delivered++;
+                }
+                catch (Exception e)
+                {
+                    Console.WriteLine($"[Error  : ZRpc] {method} failed: {e}");
+                }
+                finally
+                {
+                    ZNet.instance = before;
+                }
+            }
+        }
+        return delivered;
+    }
+}
+
+public partial class ZNetPeer
+{
+    public long m_uid;
+    public string m_playerName = "";
+    public ZRpc m_rpc;
+    public Vector3 m_refPos;
+    // This peer is the server (a client's peer for its server).
+    public bool m_server;
+    internal bool m_ready;
+
+    public bool IsReady() => m_ready;
+    public Vector3 GetRefPos() => m_refPos;
+    public override string ToString() => $"peer {m_playerName} ({m_uid})";
+}
+
+public partial class ZNet : MonoBehaviour
+{
+    public static ZNet instance;
+    private static ZNet s_server;
+
+    private const string HandshakeRpc = "PeerInfo";
+
+    private bool m_isServer;
+    private long m_uid;
+    private string m_playerName = "";
+    private string m_worldName = "";
+    private string m_gameDir = "";
+    private long m_worldUID;
+    // Net time = m_timeBase + (Time.time - m_timeStart).
+    private double m_timeBase;
+    private float m_timeStart;
+    private Vector3 m_referencePosition;
+    private readonly List<ZNetPeer> m_peers = new List<ZNetPeer>();
+    // Client: its server. Server: the peer standing for the host's own player.
+    private ZNet m_server;
+    private ZNetPeer m_selfPeer;
+    // Host names made admins by Connect(..., admin: true).
+    private readonly HashSet<string> m_addedAdmins = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+
+    // Starts a world server: a fresh ZDOMan and WorldGenerator, this ZNet as ZNet.instance, and
+    // the world save <gameDir>/worlds/<worldName>.* loaded if there is one (its seed, uid, time,
+    // keys and objects win over the given seed).
+    public static ZNet StartServer(string gameDir, string worldName, int seed, string playerName = "Player")
+    {
+        long uid = NewUID();
+        ZDOMan.instance = new ZDOMan(uid);
+        ZoneSystem.ClearPendingKeys();
+        WorldGenerator.Initialize(seed);
+        ZNet net = new GameObject("_ZNet").AddComponent<ZNet>();
+        net.m_isServer = true;
+        net.m_uid = uid;
+        net.m_playerName = playerName;
+        net.m_gameDir = gameDir;
+        net.m_worldName = worldName;
+        net.m_timeStart = Time.time;
+        net.m_selfPeer = new ZNetPeer { m_uid = uid, m_playerName = playerName, m_server = true, m_ready = true };
+        instance = net;
+        s_server = net;
+        if (!WorldSave.Load(gameDir, worldName)) net.m_worldUID = NewUID();
+        return net;
+    }
+
+    private static long NewUID()
+    {
+        long v;
+        do v = Math.Abs(BitConverter.ToInt64(Guid.NewGuid().ToByteArray(), 0) >> 16); while (v == 0L);
+        return v;
+    }
+
+    private void Update()
+    {
+        if (m_isServer && s_server == this)
+        {
+            m_selfPeer.m_refPos = m_referencePosition;
+            ZDOMan.instance?.Update(Time.deltaTime);
+        }
+    }
+
+    private void OnDestroy()
+    {
+        if (m_isServer)
+        {
+            foreach (ZNetPeer p in m_peers.ToArray())
+            {
+                ZNet client = p.m_rpc.m_remote?.GetNet();
+                if (client != null && client != this) client.Disconnect();
+            }
+            if (s_server == this)
+            {
+                s_server = null;
+                ZDOMan.instance = null;
+            }
+        }
+        else Disconnect();
+        if (instance == this) instance = null;
+    }
+
+    // ---- connections -------------------------------------------------------------------------
+
+    // Joins a new client (a player named playerName at refPos) to this server. Both sides get a
+    // peer, OnNewConnection runs on each side, and the peers become ready when their handshakes
+    // are delivered.
+    public ZNet Connect(string playerName, Vector3 refPos, bool admin = false)
+    {
+        if (!m_isServer) throw new InvalidOperationException("Connect is called on the server's ZNet");
+        ZNet client = new GameObject("_ZNet client " + playerName).AddComponent<ZNet>();
+        client.m_uid = NewUID();
+        client.m_playerName = playerName;
+        client.m_server = this;
+        client.m_gameDir = m_gameDir;
+        client.m_worldName = m_worldName;
+        client.m_referencePosition = refPos;
+
+        ZRpc atServer = new ZRpc(this, new InProcessSocket(playerName));
+        ZRpc atClient = new ZRpc(client, new InProcessSocket(m_playerName));
+        atServer.m_remote = atClient;
+        atClient.m_remote = atServer;
+        ZNetPeer clientPeer = new ZNetPeer { m_uid = client.m_uid, m_playerName = playerName, m_rpc = atServer, m_refPos = refPos };
+        ZNetPeer serverPeer = new ZNetPeer { m_uid = m_uid, m_playerName = m_playerName, m_rpc = atClient, m_refPos = m_referencePosition, m_server = true };
+        m_peers.Add(clientPeer);
+        client.m_peers.Add(serverPeer);
+        if (admin) m_addedAdmins.Add(playerName);
+
+        ZNet before = instance;
+        try
+        {
+            instance = this;
+            OnNewConnection(clientPeer);
+            instance = client;
+            client.OnNewConnection(serverPeer);
+        }
+        finally
+        {
+            instance = before;
+        }
+        atServer.Invoke(HandshakeRpc, m_playerName);
+        atClient.Invoke(HandshakeRpc, playerName);
+        return client;
+    }
+
+    // Called on each side for every peer that connects: registers the handshake.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void OnNewConnection(ZNetPeer peer)
+    {
+        peer.m_rpc.Register<string>(HandshakeRpc, RPC_PeerInfo);
+    }
+
+    private void RPC_PeerInfo(ZRpc rpc, string otherName)
+    {
+        ZNetPeer peer = m_peers.Find(p => p.m_rpc == rpc);
+        if (peer == null) return;
+        if (!string.IsNullOrEmpty(otherName)) peer.m_playerName = otherName;
+        peer.m_ready = true;
+    }
+
+    // A client leaves: both peers go, pending calls to either end are dropped.
+    public void Disconnect()
+    {
+        if (m_isServer) return;
+        foreach (ZNetPeer p in m_peers.ToArray())
+        {
+            ZRpc remote = p.m_rpc.m_remote;
+            ZNet server = remote?.GetNet();
+            if (server != null) server.m_peers.RemoveAll(sp => sp.m_rpc == remote);
+            remote?.Close();
+            p.m_rpc.Close();
+            p.m_ready = false;
+        }
+        m_peers.Clear();
+        if (instance == this) instance = m_server;
+    }
+
+    // Runs every queued remote call (see ZRpc); returns how many ran.
+    public static int DeliverAll() => ZRpc.Deliver();
+
+    // ---- queries -------------------------------------------------------------------------------
+
+    public static ZNet GetServer() => s_server;
+
+    public bool IsServer() => m_isServer;
+    public long GetUID() => m_uid;
+
+    public List<ZNetPeer> GetPeers() => m_peers;
+
+    public ZNetPeer GetPeer(long uid) => m_peers.Find(p => p.m_uid == uid);
+
+    public ZNetPeer GetServerPeer() => m_isServer ? null : m_peers.Find(p => p.m_server);
+
+    // The server's peer for the host's own player (not in GetPeers).
+    public ZNetPeer GetSelfPeer() => m_selfPeer;
+
+    public double GetTimeSeconds() =>
+        m_server != null ? m_server.GetTimeSeconds() : m_timeBase + (Time.time - m_timeStart);
+
+    public long GetWorldUID() => m_server != null ? m_server.GetWorldUID() : m_worldUID;
+
+    // Players in the world: the local one plus every ready peer on the server.
+    public int GetNrOfPlayers()
+    {
+        if (m_server != null) return m_server.GetNrOfPlayers();
+        int n = 1;
+        foreach (ZNetPeer p in m_peers) if (p.IsReady()) n++;
+        return n;
+    }
+
+    // Whether a host name is a server admin: listed in <gameDir>/adminlist.txt (one per line) or
+    // made admin by Connect.
+    public bool IsAdmin(string hostName)
+    {
+        if (m_server != null) return m_server.IsAdmin(hostName);
+        if (string.IsNullOrWhiteSpace(hostName)) return false;
+        hostName = hostName.Trim();
+        if (m_addedAdmins.Contains(hostName)) return true;
+        string path = Path.Combine(m_gameDir ?? "", "adminlist.txt");
+        if (!File.Exists(path)) return false;
+        foreach (string line in File.ReadAllLines(path))
+        {
+            string name = line.Trim();
+            if (name.Length == 0 || name.StartsWith("//")) continue;
+            if (string.Equals(name, hostName, StringComparison.OrdinalIgnoreCase)) return true;
+        }
+        return false;
+    }
+
+    // The local player's position: decides what this side keeps loaded and owns.
+    public void SetReferencePosition(Vector3 pos)
+    {
+        m_referencePosition = pos;
+        if (m_isServer)
+        {
+            if (m_selfPeer != null) m_selfPeer.m_refPos = pos;
+            foreach (ZNetPeer p in m_peers)
+            {
+                ZNetPeer mirror = p.m_rpc.m_remote?.GetNet()?.GetServerPeer();
+                if (mirror != null) mirror.m_refPos = pos;
+            }
+        }
+        else
+        {
+            foreach (ZNetPeer p in m_peers)
+            {
+                ZRpc remote = p.m_rpc.m_remote;
+                ZNetPeer mirror = remote?.GetNet()?.m_peers.Find(sp => sp.m_rpc == remote);
+                if (mirror != null) mirror.m_refPos = pos;
+            }
+        }
+    }
+
+    // The self peer or a ready peer owning uid, as the ZDO hand-out sees owners.
+    internal ZNetPeer GetPlayerPeer(long uid)
+    {
+        if (m_selfPeer != null && m_selfPeer.m_uid == uid) return m_selfPeer;
+        ZNetPeer p = GetPeer(uid);
+        return p != null && p.IsReady() ? p : null;
+    }
+
+    // The first player (host first, then ready peers) other than exceptUid with pos in range.
+    internal ZNetPeer FindPeerInRange(Vector3 pos, long exceptUid)
+    {
+        if (m_selfPeer != null && m_selfPeer.m_uid != exceptUid && ZNetScene.InActiveArea(pos, m_selfPeer.GetRefPos())) return m_selfPeer;
+        foreach (ZNetPeer p in m_peers)
+        {
+            if (p.m_uid != exceptUid && p.IsReady() && ZNetScene.InActiveArea(pos, p.GetRefPos())) return p;
+        }
+        return null;
+    }
+
+    // ---- world data (server) ---------------------------------------------------------------------
+
+    // Sets the world uid and the net time (from a save).
+    internal void SetWorldData(long worldUID, double netTime)
+    {
+        m_worldUID = worldUID;
+        m_timeBase = netTime;
+        m_timeStart = Time.time;
+    }
+
+    // Saves the world this server runs.
+    public void SaveWorld() => WorldSave.Save(m_gameDir, m_worldName);
+}

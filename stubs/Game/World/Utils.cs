@@ -1,0 +1,32 @@
+// Stand-in for the game: small helpers (Utils) - prefab names of instances and the stable string
+// hash every prefab and data key is filed under.
+using UnityEngine;
+
+public static partial class Utils
+{
+    // The prefab name of an instance: its name without "(Clone)" marks.
+    public static string GetPrefabName(GameObject gameObject) => GetPrefabName(gameObject.name);
+
+    public static string GetPrefabName(string name)
+    {
+        string n = name ?? "";
+        int i;
+        while ((i = n.IndexOf("(Clone)", System.StringComparison.Ordinal)) >= 0) n = n.Remove(i, "(Clone)".Length);
+        return n.Trim();
+    }
+
+    // A hash of the string's characters that is the same in every run and process (FNV-1a).
+    public static int GetStableHashCode(this string s)
+    {
+        unchecked
+        {
+            uint h = 2166136261u;
+            foreach (char c in s ?? "")
+            {
+                h = (h ^ (byte)c) * 16777619u;
+                h = (h ^ (byte)(c >> 8)) * 16777619u;
+            }
+            return (int)h;
+        }
+    }
+}
