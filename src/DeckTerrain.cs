@@ -112,6 +112,12 @@ namespace Lyngbakr
             Heightmap vanilla = ZoneSystem.instance != null && ZoneSystem.instance.m_zonePrefab != null
                 ? ZoneSystem.instance.m_zonePrefab.GetComponentInChildren<Heightmap>(true) : null;
             Hmap.m_material = DeckLook.MakeMaterial(vanilla != null ? vanilla.m_material : null);
+            // his body's collider over the deck, ground for ray tests, hits and support
+            float low = land.Count > 0 ? land.Min(i => CellHeight(i % Width, i / Width)) : 0f;
+            float high = land.Count > 0 ? land.Max(i => CellHeight(i % Width, i / Width)) : 1f;
+            BoxCollider box = gameObject.AddComponent<BoxCollider>();
+            box.center = new Vector3(0f, (low + high) / 2f, 0f);
+            box.size = new Vector3(2f * LyngbakrBody.HalfWidth, high - low, 2f * LyngbakrBody.HalfLength);
         }
 
         private void Update()
