@@ -1,133 +1,60 @@
 // Stand-in for the engine (UnityEngine): the frame loop the host drives (Engine.RunFrame / Engine.Reset),
-// Time, coroutines and yield instructions, Instantiate's cloning and Destroy.
+// Time, coroutines, Instantiate's cloning and Destroy.
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Reflection;
 
 namespace UnityEngine
 {
     public static class Time
     {
-        private static double s_time, s_unscaledTime;
-        private static readonly Stopwatch s_clock = Stopwatch.StartNew();
+        private static double s_time;
 
         public static float time => (float)s_time;
-        public static double timeAsDouble => s_time;
-        public static float timeSinceLevelLoad => (float)s_time;
-        public static float unscaledTime => (float)s_unscaledTime;
         public static float deltaTime { get; private set; }
-        public static float unscaledDeltaTime { get; private set; }
-        public static float smoothDeltaTime => deltaTime;
-        // Each frame is one fixed step: RunFrame sets this to the frame's deltaTime.
-        public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedTime => (float)s_time;
-        public static float fixedUnscaledDeltaTime => unscaledDeltaTime;
-        public static float maximumDeltaTime { get; set; } = 0.3333333f;
         public static int frameCount { get; private set; }
-        public static float timeScale { get; set; } = 1f;
-        public static bool inFixedTimeStep { get; internal set; }
-        public static float realtimeSinceStartup => (float)s_clock.Elapsed.TotalSeconds;
-        public static double realtimeSinceStartupAsDouble => s_clock.Elapsed.TotalSeconds;
 
         internal static void Advance(float dt)
         {
             frameCount++;
-            unscaledDeltaTime = dt;
-            deltaTime = dt * timeScale;
-            s_time += deltaTime;
-            s_unscaledTime += dt;
-            if (deltaTime > 0f) fixedDeltaTime = deltaTime;
+            deltaTime = dt;
+            s_time += dt;
         }
 
         internal static void ResetClock()
         {
             s_time = 0;
-            s_unscaledTime = 0;
             deltaTime = 0f;
-            unscaledDeltaTime = 0f;
             frameCount = 0;
-            timeScale = 1f;
-            fixedDeltaTime = 0.02f;
         }
     }
 
-    public class YieldInstruction { }
-
-    public sealed class WaitForSeconds : YieldInstruction
+    public sealed class WaitForSeconds
     {
         internal readonly float m_Seconds;
         public WaitForSeconds(float seconds) { m_Seconds = seconds; }
     }
 
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
-
-    // A yield that keeps the coroutine waiting while keepWaiting is true (it is an IEnumerator, stepped once a frame).
-    public abstract class CustomYieldInstruction : IEnumerator
-    {
-        public abstract bool keepWaiting { get; }
-        public object Current => null;
-        public bool MoveNext() => keepWaiting;
-        public virtual void Reset() { }
-    }
-
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        private readonly Func<bool> m_Predicate;
-        public WaitUntil(Func<bool> predicate) { m_Predicate = predicate; }
-        public override bool keepWaiting => !m_Predicate();
-    }
-
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        private readonly Func<bool> m_Predicate;
-        public WaitWhile(Func<bool> predicate) { m_Predicate = predicate; }
-        public override bool keepWaiting => m_Predicate();
-    }
-
-    public sealed class WaitForSecondsRealtime : CustomYieldInstruction
-    {
-        private readonly float m_Until;
-        public WaitForSecondsRealtime(float time) { m_Until = Time.realtimeSinceStartup + time; }
-        public override bool keepWaiting => Time.realtimeSinceStartup < m_Until;
-    }
-
-    // A running coroutine: a stack of enumerators (nested IEnumerators run inside it) and what it waits for.
-    public sealed class Coroutine : YieldInstruction
+    // A running coroutine: a stack of enumerators (nested IEnumerators run inside it) and when it may go on.
+    public sealed class Coroutine
     {
         internal readonly MonoBehaviour m_owner;
-        internal readonly IEnumerator m_root;
         private readonly Stack<IEnumerator> m_stack = new Stack<IEnumerator>();
         internal bool m_done;
         internal int m_lastStep;
-        private object m_wait;
         private float m_resumeAt;
-        private List<Coroutine> m_waiters;
 
         internal Coroutine(MonoBehaviour owner, IEnumerator routine)
         {
             m_owner = owner;
-            m_root = routine;
             m_stack.Push(routine);
         }
 
-        internal bool Ready
-        {
-            get
-            {
-                if (m_done || m_lastStep >= Time.frameCount) return false;
-                switch (m_wait)
-                {
-                    case WaitForSeconds _: return Time.time >= m_resumeAt;
-                    case Coroutine other: return other.m_done;
-                    default: return true;
-                }
-            }
-        }
+        // Once a frame, and not before the time a WaitForSeconds asked for.
+        internal bool Ready => !m_done && m_lastStep < Time.frameCount && Time.time >= m_resumeAt;
 
-        // Runs until the next yield that waits, or to the end.
+        // Runs until the next yield, or to the end.
         internal void Advance()
         {
             m_lastStep = Time.frameCount;
@@ -141,7 +68,7 @@ namespace UnityEngine
                 }
                 catch (Exception e)
                 {
-                    Debug.LogException(e, m_owner);
+                    Debug.LogException(e);
                     Finish();
                     return;
                 }
@@ -158,44 +85,20 @@ namespace UnityEngine
                     m_stack.Push(nested);
                     continue;
                 }
-                if (y is Coroutine other)
-                {
-                    if (other.m_done) continue;
-                    (other.m_waiters ??= new List<Coroutine>()).Add(this);
-                }
-                m_wait = y;
-                if (y is WaitForSeconds ws) m_resumeAt = Time.time + ws.m_Seconds;
+                m_resumeAt = y is WaitForSeconds ws ? Time.time + ws.m_Seconds : 0f;
                 return;
             }
         }
 
-        // Coroutines waiting on this one carry on in the same frame.
         private void Finish()
         {
             m_done = true;
             m_owner.m_coroutines?.Remove(this);
-            if (m_waiters == null) return;
-            foreach (Coroutine w in m_waiters)
-            {
-                if (w.m_done || w.m_wait != this) continue;
-                MonoBehaviour o = w.m_owner;
-                if (o.m_destroyed || !o.m_gameObject.activeInHierarchy) continue;
-                w.m_wait = null;
-                w.Advance();
-            }
-            m_waiters = null;
         }
     }
 
     public static class Engine
     {
-        internal sealed class PendingInvoke
-        {
-            public MethodInfo Method;
-            public float At;
-            public float Repeat;
-        }
-
         private sealed class Life
         {
             public MethodInfo Awake, Start, FixedUpdate, Update, LateUpdate, OnDestroy;
@@ -204,12 +107,11 @@ namespace UnityEngine
         private static readonly List<GameObject> s_gameObjects = new List<GameObject>();
         private static readonly List<MonoBehaviour> s_behaviours = new List<MonoBehaviour>();
         private static readonly List<Object> s_pendingRemoval = new List<Object>();
-        private static readonly List<(Object obj, float at)> s_delayed = new List<(Object, float)>();
         private static readonly Dictionary<Type, Life> s_life = new Dictionary<Type, Life>();
         private static bool s_inFrame;
 
-        // One frame: Start (once, for behaviours alive at frame start), FixedUpdate, Update, Invoke calls,
-        // coroutine steps, LateUpdate, then delayed destroys, then destroyed objects leave the scene.
+        // One frame: Start (once, for behaviours alive at frame start), FixedUpdate, Update, coroutine steps,
+        // LateUpdate, then destroyed objects leave the scene.
         public static void RunFrame(float deltaTime)
         {
             if (s_inFrame) throw new InvalidOperationException("Engine.RunFrame called from inside a frame");
@@ -229,16 +131,9 @@ namespace UnityEngine
                     if (r is IEnumerator routine && !b.m_destroyed) b.StartCoroutine(routine);
                 }
 
-                Time.inFixedTimeStep = true;
-                try
-                {
-                    foreach (MonoBehaviour b in snap) if (Runnable(b) && b.m_started) CallLife(b, LifeOf(b.GetType()).FixedUpdate);
-                }
-                finally { Time.inFixedTimeStep = false; }
+                foreach (MonoBehaviour b in snap) if (Runnable(b) && b.m_started) CallLife(b, LifeOf(b.GetType()).FixedUpdate);
 
                 foreach (MonoBehaviour b in snap) if (Runnable(b) && b.m_started) CallLife(b, LifeOf(b.GetType()).Update);
-
-                foreach (MonoBehaviour b in snap) RunInvokes(b);
 
                 foreach (MonoBehaviour b in snap)
                 {
@@ -253,14 +148,6 @@ namespace UnityEngine
                 }
 
                 foreach (MonoBehaviour b in snap) if (Runnable(b) && b.m_started) CallLife(b, LifeOf(b.GetType()).LateUpdate);
-
-                if (s_delayed.Count > 0)
-                {
-                    float now = Time.time;
-                    var due = s_delayed.FindAll(d => d.at <= now);
-                    s_delayed.RemoveAll(d => d.at <= now);
-                    foreach (var d in due) Destroy(d.obj, 0f);
-                }
             }
             finally
             {
@@ -281,14 +168,11 @@ namespace UnityEngine
             s_gameObjects.Clear();
             s_behaviours.Clear();
             s_pendingRemoval.Clear();
-            s_delayed.Clear();
             Time.ResetClock();
         }
 
         private static bool Runnable(MonoBehaviour b) =>
             !b.m_destroyed && b.m_enabled && b.m_awoken && b.m_gameObject.activeInHierarchy;
-
-        internal static List<GameObject> AllGameObjects() => s_gameObjects.FindAll(g => !g.m_destroyed);
 
         internal static void Register(GameObject go) => s_gameObjects.Add(go);
 
@@ -299,15 +183,14 @@ namespace UnityEngine
             if (c is MonoBehaviour mb) s_behaviours.Add(mb);
         }
 
-        internal static List<T> Find<T>(bool includeInactive) where T : Object
+        // The live components of type T on active GameObjects.
+        internal static List<T> Find<T>() where T : Component
         {
             var l = new List<T>();
-            bool wantGo = typeof(T).IsAssignableFrom(typeof(GameObject));
             // No game code runs in this loop, so the live list is walked directly.
             foreach (GameObject g in s_gameObjects)
             {
-                if (g.m_destroyed || (!includeInactive && !g.activeInHierarchy)) continue;
-                if (wantGo) l.Add((T)(Object)g);
+                if (g.m_destroyed || !g.activeInHierarchy) continue;
                 foreach (Component c in g.m_components)
                     if (!c.m_destroyed && c is T t) l.Add(t);
             }
@@ -343,17 +226,6 @@ namespace UnityEngine
             return null;
         }
 
-        internal static MethodInfo FindMethod(Type t, string name) => FindLifeMethod(t, name);
-
-        internal static void CallIfPresent(object target, string name)
-        {
-            for (Type t = target.GetType(); t != null && t != typeof(Object); t = t.BaseType)
-            {
-                MethodInfo m = t.GetMethod(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
-                if (m != null) { Call(target, m); return; }
-            }
-        }
-
         private static void CallLife(MonoBehaviour b, MethodInfo m)
         {
             if (m != null && !b.m_destroyed) Call(b, m);
@@ -368,7 +240,7 @@ namespace UnityEngine
             }
             catch (TargetInvocationException e)
             {
-                Debug.LogException(e.InnerException ?? e, target as Object);
+                Debug.LogException(e.InnerException ?? e);
                 return null;
             }
         }
@@ -378,18 +250,6 @@ namespace UnityEngine
             if (mb.m_awoken || mb.m_destroyed) return;
             mb.m_awoken = true;
             CallLife(mb, LifeOf(mb.GetType()).Awake);
-        }
-
-        private static void RunInvokes(MonoBehaviour b)
-        {
-            if (b.m_destroyed || b.m_invokes == null || b.m_invokes.Count == 0) return;
-            foreach (PendingInvoke inv in b.m_invokes.ToArray())
-            {
-                if (b.m_destroyed || b.m_invokes == null || !b.m_invokes.Contains(inv) || Time.time < inv.At) continue;
-                if (inv.Repeat > 0f) inv.At += inv.Repeat;
-                else b.m_invokes.Remove(inv);
-                Call(b, inv.Method);
-            }
         }
 
         // Called when a GameObject's activeInHierarchy may have changed: behaviours that became active get
@@ -410,14 +270,9 @@ namespace UnityEngine
 
         // ---- destroy ----
 
-        internal static void Destroy(Object obj, float t)
+        internal static void Destroy(Object obj)
         {
             if (Object.IsNull(obj)) return;
-            if (t > 0f)
-            {
-                s_delayed.Add((obj, Time.time + t));
-                return;
-            }
             switch (obj)
             {
                 case GameObject go:
@@ -432,18 +287,6 @@ namespace UnityEngine
                 default:
                     obj.m_destroyed = true;
                     break;
-            }
-        }
-
-        internal static void DestroyImmediate(Object obj)
-        {
-            if (Object.IsNull(obj)) return;
-            Destroy(obj, 0f);
-            int i = s_pendingRemoval.IndexOf(obj);
-            if (i >= 0)
-            {
-                s_pendingRemoval.RemoveAt(i);
-                Remove(obj);
             }
         }
 
@@ -478,11 +321,10 @@ namespace UnityEngine
             s_pendingRemoval.Add(c);
         }
 
-        // Coroutines and invokes end; OnDestroy runs for behaviours that were awoken.
+        // Coroutines end; OnDestroy runs for behaviours that were awoken.
         private static void EndBehaviour(MonoBehaviour mb)
         {
             mb.StopAllCoroutines();
-            mb.CancelInvoke();
             if (mb.m_awoken) CallLife(mb, LifeOf(mb.GetType()).OnDestroy);
         }
 
@@ -513,63 +355,31 @@ namespace UnityEngine
 
         // ---- Instantiate ----
 
-        internal static Object Clone(Object original, Transform parent, bool worldStays, Vector3? pos, Quaternion? rot)
+        // GameObjects are cloned (a component by its GameObject), with their children; assets are not.
+        internal static Object Clone(Object original, Vector3? pos, Quaternion? rot)
         {
             if (Object.IsNull(original)) throw new ArgumentException("The Object you want to instantiate is null.");
-            if (IsNull(parent)) parent = null;
-            GameObject srcGo = original as GameObject ?? (original as Component)?.m_gameObject;
-            if ((object)srcGo == null)
-            {
-                Object asset = original.CloneObject();
-                asset.m_name = original.m_name + "(Clone)";
-                return asset;
-            }
-
+            GameObject srcGo = original as GameObject ?? ((Component)original).m_gameObject;
             var map = new Dictionary<Object, Object>(ReferenceEqualityComparer.Instance);
             var pairs = new List<Component>();
             GameObject root = CopyTree(srcGo, map, pairs);
             root.m_name = srcGo.m_name + "(Clone)";
-            Transform src = srcGo.m_transform, dst = root.m_transform;
-
-            if ((object)parent != null)
-            {
-                dst.m_parent = parent;
-                parent.m_children.Add(dst);
-            }
-            if (pos.HasValue)
-            {
-                dst.position = pos.Value;
-                dst.rotation = rot ?? Quaternion.identity;
-            }
-            else if ((object)parent == null || worldStays)
-            {
-                dst.position = src.position;
-                dst.rotation = src.rotation;
-            }
+            root.m_transform.position = pos ?? srcGo.m_transform.position;
+            root.m_transform.rotation = rot ?? srcGo.m_transform.rotation;
 
             var visited = new Dictionary<object, object>(ReferenceEqualityComparer.Instance);
             foreach (Component c in pairs) RemapFields(c, map, visited, true);
 
             AwakeTree(root);
-            return original is GameObject ? root : map[original];
+            return map[original];
         }
-
-        private static bool IsNull(Object o) => Object.IsNull(o);
 
         private static GameObject CopyTree(GameObject src, Dictionary<Object, Object> map, List<Component> pairs)
         {
-            var dst = new GameObject(src.m_name)
-            {
-                m_activeSelf = src.m_activeSelf,
-                m_layer = src.m_layer,
-                m_tag = src.m_tag,
-                isStatic = src.isStatic,
-                hideFlags = src.hideFlags,
-            };
+            var dst = new GameObject(src.m_name) { m_activeSelf = src.m_activeSelf };
             Transform st = src.m_transform, dt = dst.m_transform;
             dt.m_localPosition = st.m_localPosition;
             dt.m_localRotation = st.m_localRotation;
-            dt.m_localScale = st.m_localScale;
             map[src] = dst;
             map[st] = dt;
             foreach (Component c in src.m_components)
