@@ -369,7 +369,8 @@ internal static class GroundProbe
             what = "water";
         }
         Heightmap hm = Heightmap.FindHeightmap(p);
-        if (hm != null && hm.GetHeight(p, out float h) && h <= top && h > best)
+        // terrain is solid: what has sunk under it is pushed back up onto it
+        if (hm != null && hm.GetHeight(p, out float h) && h > best)
         {
             best = h;
             carrier = hm.transform;
