@@ -114,9 +114,7 @@ namespace Lyngbakr
             Hmap.m_material = DeckLook.MakeMaterial(vanilla != null ? vanilla.m_material : null);
             // his body's collider over the deck, ground for ray tests, hits and support
             float low = land.Count > 0 ? land.Min(i => CellHeight(i % Width, i / Width)) : 0f;
-            // up to the highest ground any seed gives (dome 8 m + hills 0.7 * 14 m), so what was built
-            // on his back before a reshape is still held up
-            float high = 8f + 0.7f * 14f;
+            float high = land.Count > 0 ? land.Max(i => CellHeight(i % Width, i / Width)) : 1f;
             BoxCollider box = gameObject.AddComponent<BoxCollider>();
             box.center = new Vector3(0f, (low + high) / 2f, 0f);
             box.size = new Vector3(2f * LyngbakrBody.HalfWidth, high - low, 2f * LyngbakrBody.HalfLength);

@@ -21,13 +21,12 @@ namespace Lyngbakr.Tests
             ZDO floor = Floor();
 
             Assert.Contains("Deck reshaped with seed 7 (player builds and plantings kept).", World.Run("lyng_seed 7"));
-            World.Wait(12);
             Assert.Equal(7, WorldSettings.DeckSeed(World.Him()));
             Assert.NotEqual(share, DeckTerrain.Instance.BiomeShare);
             Assert.Equal("deck 7", World.Him().GetString("lyng_scenery_sig", ""));
             Assert.NotEmpty(Scenery());
             Assert.Empty(Scenery().Intersect(scenery));
-            // still held up by his deck's collider, still riding on him
+            // kept by the reshape, still riding on him
             Assert.Same(floor, ZDOMan.instance.GetZDO(floor.m_uid));
             Assert.Equal(1, floor.GetInt("lyng_attached", 0));
             Assert.Same(body.PieceRoot, ZNetScene.instance.FindInstance(floor).transform.parent);
