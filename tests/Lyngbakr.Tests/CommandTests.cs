@@ -202,10 +202,8 @@ namespace Lyngbakr.Tests
             Assert.Contains(World.Run("lyng_remove confirm"), l => l.StartsWith("Removed Lyngbakr and "));
             Assert.Empty(his());
             Assert.True(ZDOMan.instance.GetZDO(moored.m_uid) != null && moored.GetInt("lyng_moored", 1) == 0);
-            World.Restart();
-            World.Wait(10f);
-            Assert.True(World.Logged("he won't rise again"));
-            Assert.Empty(his());
+            // for good: SpawnAndRoamingTests.AfterLyngRemoveAndARestartNothingOfHimComesBack restarts the world
+            Assert.True(ZoneSystem.instance.GetGlobalKey("lyngbakr_removed"));
         }
 
         [Fact]
