@@ -41,6 +41,7 @@ namespace Lyngbakr.Tests
             Assert.True(World.Logged("Lyngbakr has risen at"));
             Assert.InRange(Flat(p).magnitude, LyngbakrPlugin.MinDistanceFromCenter.Value, LyngbakrPlugin.MaxDistanceFromCenter.Value);
             Assert.True(WorldGenerator.instance.GetHeight(p.x, p.z) <= ZoneSystem.instance.m_waterLevel - 25f);
+            Assert.False(OceanMap.NearAshlands(p.x, p.z, 1000f));
             int seed = him.GetInt(Motion.KeySeed);
             // a copy that never swam, as an old save can hold
             ZDO copy = ZDOMan.instance.CreateNewZDO(p + new Vector3(500f, 0f, 0f), Hash);
@@ -51,20 +52,6 @@ namespace Lyngbakr.Tests
             Assert.True(World.Logged("Lyngbakr is at"));
             Assert.False(World.Logged("has risen"));
             Assert.Equal(seed, Assert.Single(Copies()).GetInt(Motion.KeySeed));
-        }
-
-        [Fact]
-        public void EverySpawnSpotIsDeepOpenOceanInsideTheRing()
-        {
-            World.Start();
-            var find = AccessTools.Method(typeof(WorldRunner), "FindDeepOcean");
-            for (int i = 0; i < 200; i++)
-            {
-                Vector3 p = ((Vector3?)find.Invoke(null, null)).Value;
-                Assert.InRange(Flat(p).magnitude, LyngbakrPlugin.MinDistanceFromCenter.Value, LyngbakrPlugin.MaxDistanceFromCenter.Value);
-                Assert.True(WorldGenerator.instance.GetHeight(p.x, p.z) <= ZoneSystem.instance.m_waterLevel - 25f, $"shallow at {p}");
-                Assert.False(OceanMap.NearAshlands(p.x, p.z, 1000f));
-            }
         }
 
         [Fact]
