@@ -16,10 +16,7 @@ public partial class EffectArea : MonoBehaviour
         Fire = 2,
         PlayerBase = 4,
         Burning = 8,
-        Teleport = 16,
-        NoMonsters = 32,
-        WarmCozyArea = 64,
-        PrivateProperty = 128
+        NoMonsters = 32
     }
 
     // How far around a no-monster area monsters keep off.
@@ -41,42 +38,36 @@ public partial class EffectArea : MonoBehaviour
         {
             return;
         }
-        Bounds b = m_collider.bounds;
-        s_allAreas.Add(new KeyValuePair<Bounds, EffectArea>(b, this));
+        s_allAreas.Add(Filed(0f));
         if ((m_type & Type.Burning) != 0)
         {
-            Bounds burn = b;
-            burn.Expand(0.25f);
-            s_BurningAreas.Add(new KeyValuePair<Bounds, EffectArea>(burn, this));
+            s_BurningAreas.Add(Filed(0.25f));
         }
         if ((m_type & Type.NoMonsters) != 0)
         {
-            s_noMonsterAreas.Add(new KeyValuePair<Bounds, EffectArea>(b, this));
-            Bounds close = b;
-            close.Expand(CloseToNoMonsters);
-            s_noMonsterCloseToAreas.Add(new KeyValuePair<Bounds, EffectArea>(close, this));
+            s_noMonsterAreas.Add(Filed(0f));
+            s_noMonsterCloseToAreas.Add(Filed(CloseToNoMonsters));
         }
+    }
+
+    // This area under its collider's bounds grown by the given amount.
+    private KeyValuePair<Bounds, EffectArea> Filed(float grow)
+    {
+        Bounds b = m_collider.bounds;
+        b.Expand(grow);
+        return KeyValuePair.Create(b, this);
     }
 
     private void OnDestroy()
     {
-        s_allAreas.RemoveAll(e => ReferenceEquals(e.Value, this));
-        s_BurningAreas.RemoveAll(e => ReferenceEquals(e.Value, this));
-        s_noMonsterAreas.RemoveAll(e => ReferenceEquals(e.Value, this));
-        s_noMonsterCloseToAreas.RemoveAll(e => ReferenceEquals(e.Value, this));
+        foreach (List<KeyValuePair<Bounds, EffectArea>> areas in new[] { s_allAreas, s_BurningAreas, s_noMonsterAreas, s_noMonsterCloseToAreas })
+        {
+            areas.RemoveAll(e => ReferenceEquals(e.Value, this));
+        }
     }
 
-    private static EffectArea Search(List<KeyValuePair<Bounds, EffectArea>> areas, Vector3 p, Type type)
-    {
-        foreach (KeyValuePair<Bounds, EffectArea> e in areas)
-        {
-            if (e.Value != null && (type == Type.None || (e.Value.m_type & type) != 0) && e.Key.Contains(p))
-            {
-                return e.Value;
-            }
-        }
-        return null;
-    }
+    private static EffectArea Search(List<KeyValuePair<Bounds, EffectArea>> areas, Vector3 p, Type type) =>
+        areas.Find(e => e.Value != null && (type == Type.None || (e.Value.m_type & type) != 0) && e.Key.Contains(p)).Value;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static bool IsPointPlus025InsideBurningArea(Vector3 p) => Search(s_BurningAreas, p, Type.None) != null;
@@ -107,34 +98,17 @@ public partial class EnvMan : MonoBehaviour
         instance = this;
     }
 
-    private void OnDestroy()
-    {
-        if (instance == this)
-        {
-            instance = null;
-        }
-    }
-
     private static double Now() => ZNet.instance != null ? ZNet.instance.GetTimeSeconds() : Time.time;
 
-    // 0 at midnight, 0.5 at noon; a new world starts in the morning.
-    public float GetDayFraction()
-    {
-        float day = instance != null ? instance.m_dayLengthSec : 1800f;
-        double t = Now() + day * 0.3;
-        return (float)(t % day / day);
-    }
+    // Days since the world began (a fraction of .5 is noon); a new world starts in the morning.
+    private double Days() => (Now() + m_dayLengthSec * 0.3) / m_dayLengthSec;
 
-    public int GetDay()
-    {
-        float day = instance != null ? instance.m_dayLengthSec : 1800f;
-        return (int)((Now() + day * 0.3) / day);
-    }
+    public int GetDay() => (int)Days();
 
     public static bool IsDay()
     {
-        float f = instance != null ? instance.GetDayFraction() : 0.5f;
-        return f >= 0.25f && f < 0.75f;
+        double f = instance.Days() % 1.0;
+        return f >= 0.25 && f < 0.75;
     }
 
     public static bool IsNight() => !IsDay();
@@ -142,8 +116,7 @@ public partial class EnvMan : MonoBehaviour
     public string GetCurrentEnvironment()
     {
         long period = (long)(Now() / m_environmentDuration);
-        int seed = WorldGenerator.instance != null ? WorldGenerator.instance.GetSeed() : 0;
-        System.Random rng = new System.Random(unchecked((int)period * 7919 + seed));
+        System.Random rng = new System.Random(unchecked((int)period * 7919 + WorldGenerator.instance.GetSeed()));
         return m_environments[rng.Next(m_environments.Count)];
     }
 

@@ -3,6 +3,7 @@
 // and holds nothing up; one without, or the world's ground, does. Unsupported parts wear away and
 // break. Static objects settle onto the ground. Portals link by tag and send a player to their pair.
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -10,29 +11,6 @@ public partial class Piece : MonoBehaviour
 {
     public string m_name = "";
     public bool m_waterPiece;
-
-    private ZNetView m_nview;
-    private long m_creator;
-
-    private void Awake()
-    {
-        m_nview = GetComponent<ZNetView>();
-        if (m_nview != null && m_nview.GetZDO() != null)
-        {
-            m_creator = m_nview.GetZDO().GetLong("creator", 0L);
-        }
-    }
-
-    public void SetCreator(long uid)
-    {
-        m_creator = uid;
-        if (m_nview != null && m_nview.GetZDO() != null)
-        {
-            m_nview.GetZDO().Set("creator", uid);
-        }
-    }
-
-    public long GetCreator() => m_creator;
 }
 
 // A piece that must be held up: by the world's ground, by static colliders, or by other pieces
@@ -65,18 +43,10 @@ public partial class WearNTear : MonoBehaviour
 
     private void Update()
     {
-        m_age += Time.deltaTime;
-        m_timer += Time.deltaTime;
-        if (!ZNetScene.InInnerArea(transform.position))
-        {
-            m_age = 0f;
-            return;
-        }
-        if (m_timer < Interval || m_nview == null || !m_nview.IsOwner())
+        if (!Due(this, m_nview, ref m_age, ref m_timer, Interval))
         {
             return;
         }
-        m_timer = 0f;
         UpdateSupport();
         if (m_age > Grace && m_support < m_minSupport)
         {
@@ -90,6 +60,25 @@ public partial class WearNTear : MonoBehaviour
         }
     }
 
+    // Counts time for a check: true every interval while the owner has the object inside the
+    // loaded area; its age starts again while it lies in the outer ring.
+    internal static bool Due(Component c, ZNetView nview, ref float age, ref float timer, float interval)
+    {
+        age += Time.deltaTime;
+        timer += Time.deltaTime;
+        if (!ZNetScene.InInnerArea(c.transform.position))
+        {
+            age = 0f;
+            return false;
+        }
+        if (timer < interval || nview == null || !nview.IsOwner())
+        {
+            return false;
+        }
+        timer = 0f;
+        return true;
+    }
+
     // This piece's own solid shape: its colliders that are not part of a moving body.
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void SetupColliders()
@@ -97,15 +86,10 @@ public partial class WearNTear : MonoBehaviour
         List<Collider> mine = new List<Collider>();
         foreach (Collider c in GetComponentsInChildren<Collider>())
         {
-            if (c.isTrigger)
+            if (!c.isTrigger && c.attachedRigidbody == null)
             {
-                continue;
+                mine.Add(c);
             }
-            if (c.attachedRigidbody != null)
-            {
-                continue;
-            }
-            mine.Add(c);
         }
         m_colliders = mine.ToArray();
     }
@@ -117,11 +101,6 @@ public partial class WearNTear : MonoBehaviour
         if (m_colliders == null)
         {
             SetupColliders();
-        }
-        if (m_colliders.Length == 0)
-        {
-            m_support = 0f;
-            return;
         }
         float best = 0f;
         foreach (Collider own in m_colliders)
@@ -149,23 +128,21 @@ public partial class WearNTear : MonoBehaviour
                     continue; // a moving object holds nothing up
                 }
                 WearNTear wnt = other.GetComponentInParent<WearNTear>();
-                float s = wnt == null ? 100f : wnt.m_support - m_supportLoss;
                 // only what lies lower or level can hold this piece up
-                if (other.bounds.min.y > b.min.y + 0.05f && wnt != null)
+                if (wnt == null || other.bounds.min.y <= b.min.y + 0.05f)
                 {
-                    continue;
+                    best = Mathf.Max(best, wnt == null ? 100f : wnt.m_support - m_supportLoss);
                 }
-                best = Mathf.Max(best, s);
             }
         }
         m_support = best;
     }
 
     // The world's ground (or a heightmap without a collider) reaching this box's bottom.
-    private static bool StandsOnStaticGround(Bounds b)
+    internal static bool StandsOnStaticGround(Bounds b)
     {
         Vector3 c = b.center;
-        float ground = WorldGenerator.instance != null ? WorldGenerator.instance.GetHeight(c.x, c.z) : 0f;
+        float ground = WorldGenerator.instance.GetHeight(c.x, c.z);
         Heightmap hm = Heightmap.FindHeightmap(c);
         if (hm != null && hm.GetComponent<Collider>() == null && hm.GetHeight(c, out float h))
         {
@@ -202,50 +179,21 @@ public partial class MineRock5 : MonoBehaviour
         ZDO zdo = m_nview != null ? m_nview.GetZDO() : null;
         foreach (Collider c in GetComponentsInChildren<Collider>())
         {
-            int i = m_hitAreas.Count;
-            m_hitAreas.Add(new HitArea { m_collider = c, m_health = zdo != null ? zdo.GetFloat("health" + i, m_health) : m_health });
+            float health = zdo != null ? zdo.GetFloat("health" + m_hitAreas.Count, m_health) : m_health;
+            m_hitAreas.Add(new HitArea { m_collider = c, m_health = health });
         }
         UpdateMesh();
     }
 
     private void Update()
     {
-        m_age += Time.deltaTime;
-        m_timer += Time.deltaTime;
-        if (!ZNetScene.InInnerArea(transform.position))
+        if (WearNTear.Due(this, m_nview, ref m_age, ref m_timer, Interval))
         {
-            m_age = 0f;
-            return;
+            UpdateSupport();
         }
-        if (m_timer < Interval || m_nview == null || !m_nview.IsOwner())
-        {
-            return;
-        }
-        m_timer = 0f;
-        UpdateSupport();
     }
 
-    public int RemainingParts()
-    {
-        int n = 0;
-        foreach (HitArea a in m_hitAreas)
-        {
-            if (a.m_health > 0f)
-            {
-                n++;
-            }
-        }
-        return n;
-    }
-
-    private void SetupBounds()
-    {
-        foreach (HitArea a in m_hitAreas)
-        {
-            a.m_bound = a.m_collider.bounds;
-        }
-        m_haveSetupBounds = true;
-    }
+    public int RemainingParts() => m_hitAreas.Count(a => a.m_health > 0f);
 
     // Parts resting on nothing static wear away; a rock with no part left is gone. A part is held
     // by the world's ground, a heightmap without a collider, a static collider touching it, or a
@@ -255,7 +203,8 @@ public partial class MineRock5 : MonoBehaviour
     {
         if (!m_haveSetupBounds)
         {
-            SetupBounds();
+            m_hitAreas.ForEach(a => a.m_bound = a.m_collider.bounds);
+            m_haveSetupBounds = true;
         }
         int n = m_hitAreas.Count;
         bool[] held = new bool[n];
@@ -269,17 +218,10 @@ public partial class MineRock5 : MonoBehaviour
                 continue;
             }
             Bounds b = area.m_bound;
-            Vector3 c = b.center;
-            float ground = WorldGenerator.instance != null ? WorldGenerator.instance.GetHeight(c.x, c.z) : 0f;
-            Heightmap hm = Heightmap.FindHeightmap(c);
-            if (hm != null && hm.GetComponent<Collider>() == null && hm.GetHeight(c, out float h))
-            {
-                ground = Mathf.Max(ground, h);
-            }
-            held[i] = b.min.y <= ground + 0.3f;
+            held[i] = WearNTear.StandsOnStaticGround(b);
             Bounds touch = b;
             touch.Expand(0.2f);
-            foreach (Collider other in Physics.OverlapSphere(c, b.extents.magnitude + 0.2f))
+            foreach (Collider other in Physics.OverlapSphere(b.center, b.extents.magnitude + 0.2f))
             {
                 if (other == null || other == area.m_collider || other.isTrigger || !touch.Intersects(other.bounds))
                 {
@@ -342,10 +284,9 @@ public partial class MineRock5 : MonoBehaviour
     {
         foreach (HitArea a in m_hitAreas)
         {
-            GameObject part = a.m_collider.gameObject;
-            if (part != gameObject)
+            if (a.m_collider.gameObject != gameObject)
             {
-                part.SetActive(a.m_health > 0f);
+                a.m_collider.gameObject.SetActive(a.m_health > 0f);
             }
         }
     }
@@ -354,11 +295,9 @@ public partial class MineRock5 : MonoBehaviour
 // Something lying loose: it falls onto what is under it and is pushed up out of the ground.
 public partial class StaticPhysics : MonoBehaviour
 {
-    public bool m_fall = true;
-    public bool m_pushUp = true;
-
     private ZNetView m_nview;
     private float m_timer;
+    private float m_age;
 
     private void Awake()
     {
@@ -367,18 +306,9 @@ public partial class StaticPhysics : MonoBehaviour
 
     private void Update()
     {
-        m_timer += Time.deltaTime;
-        if (m_timer < 1f || m_nview == null || !m_nview.IsOwner() || !ZNetScene.InInnerArea(transform.position))
-        {
-            return;
-        }
-        m_timer = 0f;
-        if (m_fall)
+        if (WearNTear.Due(this, m_nview, ref m_age, ref m_timer, 1f))
         {
             CheckFall();
-        }
-        if (m_pushUp)
-        {
             PushUp();
         }
     }
@@ -388,7 +318,7 @@ public partial class StaticPhysics : MonoBehaviour
     private void CheckFall()
     {
         Vector3 p = transform.position;
-        float ground = GroundProbe.Surface(p, p.y + 0.05f, transform, false, out _);
+        float ground = GroundProbe.Surface(p, p.y + 0.05f, transform, false, out _, out _);
         if (p.y > ground + 0.05f)
         {
             SetY(ground);
@@ -400,7 +330,7 @@ public partial class StaticPhysics : MonoBehaviour
     private void PushUp()
     {
         Vector3 p = transform.position;
-        float ground = WorldGenerator.instance != null ? WorldGenerator.instance.GetHeight(p.x, p.z) : 0f;
+        float ground = WorldGenerator.instance.GetHeight(p.x, p.z);
         Heightmap hm = Heightmap.FindHeightmap(p);
         if (hm != null && hm.GetHeight(p, out float h) && h > ground)
         {
@@ -417,10 +347,7 @@ public partial class StaticPhysics : MonoBehaviour
         Vector3 p = transform.position;
         p.y = y;
         transform.position = p;
-        if (m_nview.GetZDO() != null)
-        {
-            m_nview.GetZDO().SetPosition(p);
-        }
+        m_nview.GetZDO()?.SetPosition(p);
     }
 }
 
@@ -428,7 +355,7 @@ public partial class Bed : MonoBehaviour
 {
     public Transform m_spawnPoint;
 
-    public Vector3 GetSpawnPoint() => m_spawnPoint != null ? m_spawnPoint.position : transform.position + Vector3.up * 0.5f;
+    public Vector3 GetSpawnPoint() => m_spawnPoint.position;
 }
 
 // A portal: named by its tag, linked to the other portal with that tag (see Game), sending a
@@ -444,20 +371,14 @@ public partial class TeleportWorld : MonoBehaviour
         m_nview = GetComponent<ZNetView>();
     }
 
-    public string GetText() => m_nview != null && m_nview.GetZDO() != null ? m_nview.GetZDO().GetString("tag", "") : "";
+    public string GetText() => m_nview.GetZDO()?.GetString("tag", "") ?? "";
 
-    public void SetText(string tag)
-    {
-        if (m_nview != null && m_nview.GetZDO() != null)
-        {
-            m_nview.GetZDO().Set("tag", tag ?? "");
-        }
-    }
+    public void SetText(string tag) => m_nview.GetZDO()?.Set("tag", tag);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Teleport(Player player)
     {
-        ZDO target = m_nview != null && m_nview.GetZDO() != null
+        ZDO target = m_nview.GetZDO() != null
             ? ZDOMan.instance.GetZDO(m_nview.GetZDO().GetConnectionZDOID(ZDOExtraData.ConnectionType.Portal))
             : null;
         if (target == null)
@@ -466,8 +387,7 @@ public partial class TeleportWorld : MonoBehaviour
             return;
         }
         Quaternion rot = target.GetRotation();
-        Vector3 pos = target.GetPosition() + rot * Vector3.forward * m_exitDistance + Vector3.up;
-        player.TeleportTo(pos, rot, true);
+        player.TeleportTo(target.GetPosition() + rot * Vector3.forward * m_exitDistance + Vector3.up, rot, true);
     }
 }
 
@@ -487,30 +407,17 @@ public partial class Ship : MonoBehaviour
 
     private void FixedUpdate()
     {
-        if (m_nview == null || !m_nview.IsOwner() || m_body == null)
+        if (!m_nview.IsOwner())
         {
             return;
         }
         float dt = Time.deltaTime;
         Vector3 p = m_body.position + m_body.linearVelocity * dt;
-        float water = ZoneSystem.instance != null ? ZoneSystem.instance.m_waterLevel : 30f;
-        float ground = WorldGenerator.instance != null ? WorldGenerator.instance.GetHeight(p.x, p.z) : 0f;
-        p.y = Mathf.Max(water, ground) + m_floatHeight;
+        p.y = Mathf.Max(ZoneSystem.instance.m_waterLevel, WorldGenerator.instance.GetHeight(p.x, p.z)) + m_floatHeight;
         m_body.position = p;
         m_body.linearVelocity *= Mathf.Clamp01(1f - 0.2f * dt);
     }
 
     // Whether a player stands on this boat.
-    public bool HasPlayerOnboard()
-    {
-        foreach (Player p in Player.GetAllPlayers())
-        {
-            Transform on = p != null ? p.GetStandingOn() : null;
-            if (on != null && on.IsChildOf(transform))
-            {
-                return true;
-            }
-        }
-        return false;
-    }
+    public bool HasPlayerOnboard() => Player.GetAllPlayers().Any(p => p != null && p.GetStandingOn() != null && p.GetStandingOn().IsChildOf(transform));
 }

@@ -1,6 +1,6 @@
 // Stand-in for the game: the stand-in game's own console commands, registered by
 // Terminal.InitTerminal: devcommands, goto, pos, save, wait, quit, connect, as, build, spawn, use,
-// setspawn, die, pins and help.
+// setspawn, die and pins.
 using System.Globalization;
 using System.Linq;
 using UnityEngine;
@@ -9,14 +9,6 @@ internal static class GameCommands
 {
     internal static void Register()
     {
-        new Terminal.ConsoleCommand("help", "- list the console commands", args =>
-        {
-            foreach (Terminal.ConsoleCommand c in Terminal.commands.Values.OrderBy(c => c.Command))
-            {
-                args.Context.AddString($"{c.Command} {c.Description}{(c.IsCheat ? " [cheat]" : "")}");
-            }
-        });
-
         new Terminal.ConsoleCommand("devcommands", "- turn cheats on or off", args =>
         {
             Terminal.SetCheats(!Terminal.IsCheatsEnabled());
@@ -25,10 +17,9 @@ internal static class GameCommands
 
         new Terminal.ConsoleCommand("goto", "<x> <z> - teleport to a spot of the world", args =>
         {
-            Player player = Player.m_localPlayer;
+            Player player = Me(args, 1, "");
             if (player == null)
             {
-                args.Context.AddString("No player (dead or not spawned yet).");
                 return;
             }
             if (args.Length < 3 || !TryFloat(args[1], out float x) || !TryFloat(args[2], out float z))
@@ -49,19 +40,17 @@ internal static class GameCommands
 
         new Terminal.ConsoleCommand("pos", "- where you are and what is around you", args =>
         {
-            Player player = Player.m_localPlayer;
+            Player player = Me(args, 1, "");
             if (player == null)
             {
-                args.Context.AddString("No player (dead or not spawned yet).");
                 return;
             }
             Vector3 p = player.transform.position;
-            Vector2i zone = ZoneSystem.GetZone(p);
             Vector3 g = p;
-            ZoneSystem.instance.GetGroundData(ref g, out _, out Heightmap.Biome biome, out _, out Heightmap hm);
+            ZoneSystem.instance.GetGroundData(ref g, out _, out Heightmap.Biome biome, out _, out _);
             Transform on = player.GetStandingOn();
             GameObject hover = player.GetHoverObject();
-            args.Context.AddString($"You are at ({p.x:F1}, {p.y:F1}, {p.z:F1}), zone {zone}, biome {biome}, " +
+            args.Context.AddString($"You are at {Where(p)}, zone {ZoneSystem.GetZone(p)}, biome {biome}, " +
                 $"standing on {player.GetStandingOnName()}{(on != null ? $" (moving with {on.name})" : "")}" +
                 (hover != null ? $", looking at {hover.name}" : ""));
             string areas = string.Join(", ", new[]
@@ -71,8 +60,9 @@ internal static class GameCommands
                 EffectArea.IsPointCloseToNoMonsterArea(p) != null ? "close to no monsters" : null,
                 EffectArea.IsPointInsideArea(p, EffectArea.Type.PlayerBase) != null ? "player base" : null
             }.Where(s => s != null));
-            string day = EnvMan.instance != null ? $"day {EnvMan.instance.GetDay()}, {(EnvMan.IsDay() ? "daytime" : "night")}, {EnvMan.instance.GetCurrentEnvironment()}" : "";
-            args.Context.AddString((areas.Length > 0 ? "In: " + areas + ". " : "") + day);
+            EnvMan env = EnvMan.instance;
+            args.Context.AddString((areas.Length > 0 ? "In: " + areas + ". " : "") +
+                $"day {env.GetDay()}, {(EnvMan.IsDay() ? "daytime" : "night")}, {env.GetCurrentEnvironment()}");
         });
 
         new Terminal.ConsoleCommand("save", "- save the world and your character", args =>
@@ -114,10 +104,8 @@ internal static class GameCommands
             if (args.Length < 3)
             {
                 args.Context.AddString("Use: as <name> <command...>");
-                return;
             }
-            string line = string.Join(" ", args.Args.Skip(2));
-            if (!StandInGame.RunAs(args[1], line))
+            else if (!StandInGame.RunAs(args[1], string.Join(" ", args.Args.Skip(2))))
             {
                 args.Context.AddString($"No player '{args[1]}' is connected (connect first).");
             }
@@ -125,16 +113,10 @@ internal static class GameCommands
 
         new Terminal.ConsoleCommand("build", "<prefab> [tag] - build a piece in front of you, as the hammer does", args =>
         {
-            Player player = Player.m_localPlayer;
-            if (player == null || args.Length < 2)
-            {
-                args.Context.AddString(player == null ? "No player (dead or not spawned yet)." : "Use: build <prefab> [tag]");
-                return;
-            }
-            GameObject prefab = ZNetScene.instance.GetPrefab(args[1]);
+            Player player = Me(args, 2, "build <prefab> [tag]");
+            GameObject prefab = player != null ? Prefab(args, true) : null;
             if (prefab == null)
             {
-                args.Context.AddString($"No prefab '{args[1]}'. Pieces: {string.Join(", ", PrefabCatalogue.Pieces())}");
                 return;
             }
             GameObject made = player.Build(prefab, out string refused);
@@ -148,53 +130,41 @@ internal static class GameCommands
             {
                 portal.SetText(string.Join(" ", args.Args.Skip(2)));
             }
-            Vector3 at = made.transform.position;
-            args.Context.AddString($"Built {args[1]}{(portal != null ? $" '{portal.GetText()}'" : "")} at ({at.x:F1}, {at.y:F1}, {at.z:F1}).");
+            args.Context.AddString($"Built {args[1]}{(portal != null ? $" '{portal.GetText()}'" : "")} at {Where(made.transform.position)}.");
         });
 
         new Terminal.ConsoleCommand("spawn", "<prefab> - put a boat, an animal or a raven beside you", args =>
         {
-            Player player = Player.m_localPlayer;
-            if (player == null || args.Length < 2)
-            {
-                args.Context.AddString(player == null ? "No player (dead or not spawned yet)." : "Use: spawn <prefab>");
-                return;
-            }
-            GameObject prefab = ZNetScene.instance.GetPrefab(args[1]);
+            Player player = Me(args, 2, "spawn <prefab>");
+            GameObject prefab = player != null ? Prefab(args, false) : null;
             if (prefab == null)
             {
-                args.Context.AddString($"No prefab '{args[1]}'.");
                 return;
             }
             Transform t = player.transform;
             if (prefab.GetComponent<Raven>() != null)
             {
                 Raven raven = Game.instance.LandRaven(t.position + t.forward * 3f);
-                Vector3 r = raven.transform.position;
-                args.Context.AddString($"A raven landed at ({r.x:F1}, {r.y:F1}, {r.z:F1}).");
+                args.Context.AddString($"A raven landed at {Where(raven.transform.position)}.");
                 return;
             }
             bool boat = prefab.GetComponent<Ship>() != null;
-            Vector3 p = t.position + t.right * (boat ? 8f : 3f);
-            p.y += boat ? 0f : 1f;
+            Vector3 p = t.position + t.right * (boat ? 8f : 3f) + (boat ? Vector3.zero : Vector3.up);
             GameObject go = Object.Instantiate(prefab, p, t.rotation);
-            Vector3 at = go.transform.position;
-            args.Context.AddString($"Spawned {args[1]} at ({at.x:F1}, {at.y:F1}, {at.z:F1}).");
+            args.Context.AddString($"Spawned {args[1]} at {Where(go.transform.position)}.");
         });
 
         new Terminal.ConsoleCommand("use", "<portal tag> - step into that portal", args =>
         {
-            Player player = Player.m_localPlayer;
-            if (player == null || args.Length < 2)
+            Player player = Me(args, 2, "use <portal tag>");
+            if (player == null)
             {
-                args.Context.AddString(player == null ? "No player (dead or not spawned yet)." : "Use: use <portal tag>");
                 return;
             }
             string tag = string.Join(" ", args.Args.Skip(1));
             TeleportWorld portal = ZNetScene.instance.LoadedObjects()
                 .Select(v => v.GetComponent<TeleportWorld>())
-                .Where(tw => tw != null)
-                .Where(tw => string.Equals(tw.GetText(), tag, System.StringComparison.OrdinalIgnoreCase))
+                .Where(tw => tw != null && string.Equals(tw.GetText(), tag, System.StringComparison.OrdinalIgnoreCase))
                 .OrderBy(tw => Vector3.Distance(tw.transform.position, player.transform.position))
                 .FirstOrDefault();
             if (portal == null)
@@ -204,21 +174,18 @@ internal static class GameCommands
             }
             player.transform.position = portal.transform.position;
             portal.Teleport(player);
-            if (!player.IsTeleporting())
+            if (player.IsTeleporting())
             {
-                return;
+                StandInGame.StepUntil(() => !player.IsTeleporting(), 15f);
+                args.Context.AddString($"You came out at {Where(player.transform.position)}.");
             }
-            StandInGame.StepUntil(() => !player.IsTeleporting(), 15f);
-            Vector3 at = player.transform.position;
-            args.Context.AddString($"You came out at ({at.x:F1}, {at.y:F1}, {at.z:F1}).");
         });
 
         new Terminal.ConsoleCommand("setspawn", "- build a bed in front of you and sleep there: your spawn point", args =>
         {
-            Player player = Player.m_localPlayer;
+            Player player = Me(args, 1, "");
             if (player == null)
             {
-                args.Context.AddString("No player (dead or not spawned yet).");
                 return;
             }
             GameObject made = player.Build(ZNetScene.instance.GetPrefab(PrefabCatalogue.BedName), out string refused);
@@ -229,7 +196,7 @@ internal static class GameCommands
             }
             Vector3 point = made.GetComponent<Bed>().GetSpawnPoint();
             Game.instance.GetPlayerProfile().SetCustomSpawnPoint(point);
-            args.Context.AddString($"Spawn point set at the bed ({point.x:F1}, {point.y:F1}, {point.z:F1}).");
+            args.Context.AddString($"Spawn point set at the bed {Where(point)}.");
         });
 
         new Terminal.ConsoleCommand("die", "- die and respawn at your spawn point", args =>
@@ -250,10 +217,9 @@ internal static class GameCommands
 
         new Terminal.ConsoleCommand("pins", "- the pins on your map", args =>
         {
-            if (Minimap.instance == null || Minimap.instance.GetPins().Count == 0)
+            if (Minimap.instance.GetPins().Count == 0)
             {
                 args.Context.AddString("No pins on the map.");
-                return;
             }
             foreach (Minimap.PinData pin in Minimap.instance.GetPins())
             {
@@ -262,6 +228,32 @@ internal static class GameCommands
             }
         });
     }
+
+    // The local player when there is one and the line has at least minArgs words; else null,
+    // after saying why.
+    private static Player Me(Terminal.ConsoleEventArgs args, int minArgs, string usage)
+    {
+        Player player = Player.m_localPlayer;
+        if (player == null || args.Length < minArgs)
+        {
+            args.Context.AddString(player == null ? "No player (dead or not spawned yet)." : "Use: " + usage);
+            return null;
+        }
+        return player;
+    }
+
+    // The prefab named by the line's second word; null after saying there is none.
+    private static GameObject Prefab(Terminal.ConsoleEventArgs args, bool listPieces)
+    {
+        GameObject prefab = ZNetScene.instance.GetPrefab(args[1]);
+        if (prefab == null)
+        {
+            args.Context.AddString($"No prefab '{args[1]}'." + (listPieces ? " Pieces: " + string.Join(", ", PrefabCatalogue.Pieces()) : ""));
+        }
+        return prefab;
+    }
+
+    private static string Where(Vector3 v) => $"({v.x:F1}, {v.y:F1}, {v.z:F1})";
 
     private static bool TryFloat(string s, out float v) => float.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out v);
 }

@@ -12,22 +12,14 @@ public partial class Character : MonoBehaviour
         Players,
         AnimalsVeg,
         ForestMonsters,
-        Undead,
-        Demon,
-        MountainMonsters,
-        SeaMonsters,
-        PlainsMonsters,
-        Boss,
-        MistlandsMonsters
+        PlainsMonsters
     }
 
     public const float StepHeight = 0.6f;
 
-    public string m_name = "";
     public Faction m_faction = Faction.AnimalsVeg;
     public bool m_boss;
     public bool m_flying;
-    public float m_health = 100f;
 
     protected ZNetView m_nview;
     // what the character stands on, and its pose there, so it is carried along
@@ -62,11 +54,7 @@ public partial class Character : MonoBehaviour
 
     protected virtual void LateUpdate()
     {
-        if (m_nview != null && m_nview.GetZDO() != null && !m_nview.IsOwner())
-        {
-            return;
-        }
-        if (!m_flying)
+        if (!m_flying && (m_nview == null || m_nview.GetZDO() == null || m_nview.IsOwner()))
         {
             StandOnGround();
         }
@@ -141,7 +129,7 @@ public partial class Fish : MonoBehaviour
         {
             // stranded: it drops to the surface under it
             Vector3 at = transform.position;
-            at.y = GroundProbe.Surface(at, at.y, transform, true, out _);
+            at.y = GroundProbe.Surface(at, at.y, transform, true, out _, out _);
             transform.position = at;
             return;
         }
@@ -153,22 +141,17 @@ public partial class Fish : MonoBehaviour
             m_goal = m_home + new Vector3(off.x, 0f, off.y);
         }
         Vector3 p = Vector3.MoveTowards(transform.position, m_goal, m_speed * dt);
-        float water = ZoneSystem.instance != null ? ZoneSystem.instance.m_waterLevel : 30f;
-        float bed = WorldGenerator.instance != null ? WorldGenerator.instance.GetHeight(p.x, p.z) : water - 10f;
+        float water = ZoneSystem.instance.m_waterLevel;
+        float bed = WorldGenerator.instance.GetHeight(p.x, p.z);
         p.y = Mathf.Clamp(water - 1.5f, bed + 0.5f, water - 0.2f);
-        if (bed > water - 0.5f)
+        if (bed <= water - 0.5f)
         {
-            return; // the shore: turn back next time
+            transform.position = p; // toward the shore it turns back next time
         }
-        transform.position = p;
     }
 
     // Out of water: its spot lies above the water surface.
-    public bool IsOutOfWater()
-    {
-        float water = ZoneSystem.instance != null ? ZoneSystem.instance.m_waterLevel : 30f;
-        return transform.position.y > water + 0.1f;
-    }
+    public bool IsOutOfWater() => transform.position.y > ZoneSystem.instance.m_waterLevel + 0.1f;
 }
 
 // A raven that lands at a spot, stays a while and flies off. Local only, not networked.
@@ -176,31 +159,22 @@ public partial class Raven : MonoBehaviour
 {
     public float m_stayTime = 60f;
 
-    private bool m_visible;
     private float m_timer;
-
-    public bool IsVisible() => m_visible;
 
     // Lands on the surface under point.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Spawn(Vector3 point, bool forceTeleport)
     {
-        point.y = GroundProbe.Surface(point, point.y + 3f, transform, true, out _);
+        point.y = GroundProbe.Surface(point, point.y + 3f, transform, true, out _, out _);
         transform.position = point;
-        m_visible = true;
         m_timer = 0f;
     }
 
     private void Update()
     {
-        if (!m_visible)
-        {
-            return;
-        }
         m_timer += Time.deltaTime;
         if (m_timer > m_stayTime)
         {
-            m_visible = false;
             transform.SetParent(null, true);
             Destroy(gameObject);
         }
@@ -256,10 +230,11 @@ public partial class Projectile : MonoBehaviour
             }
         }
         transform.position += step;
-        float ground = WorldGenerator.instance != null ? WorldGenerator.instance.GetHeight(transform.position.x, transform.position.z) : 0f;
-        if (transform.position.y < ground)
+        Vector3 at = transform.position;
+        float ground = WorldGenerator.instance.GetHeight(at.x, at.z);
+        if (at.y < ground)
         {
-            OnHit(null, new Vector3(transform.position.x, ground, transform.position.z));
+            OnHit(null, new Vector3(at.x, ground, at.z));
         }
     }
 
@@ -268,16 +243,8 @@ public partial class Projectile : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static GameObject FindHitObject(Collider collider)
     {
-        if (collider == null)
-        {
-            return null;
-        }
         Rigidbody rb = collider.attachedRigidbody;
-        if (rb != null)
-        {
-            return rb.gameObject;
-        }
-        return collider.gameObject;
+        return rb != null ? rb.gameObject : collider.gameObject;
     }
 
     // Sticks in static ground; a moving object takes the hit and the shot drops off it.
@@ -286,19 +253,13 @@ public partial class Projectile : MonoBehaviour
         m_didHit = true;
         m_hitObject = hitObject;
         transform.position = point;
-        Rigidbody rb = hitObject != null ? hitObject.GetComponent<Rigidbody>() : null;
-        if (hitObject != null && rb == null)
-        {
-            transform.SetParent(hitObject.transform, true);
-        }
-        Character ch = hitObject != null ? hitObject.GetComponentInParent<Character>() : null;
-        if (ch != null)
-        {
-            ch.m_health -= m_vel.magnitude;
-        }
-        if (rb != null)
+        if (hitObject != null && hitObject.GetComponent<Rigidbody>() != null)
         {
             Destroy(gameObject);
+        }
+        else if (hitObject != null)
+        {
+            transform.SetParent(hitObject.transform, true);
         }
     }
 }

@@ -3,6 +3,7 @@
 // loaded), looks at what is in front of him and places pieces as the hammer does: a ray test finds
 // the spot, the ghost takes the chosen turn, and the piece is made there.
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -13,8 +14,6 @@ public partial class Player : Character
     private static readonly List<Player> s_players = new List<Player>();
 
     public Dictionary<string, string> m_customData = new Dictionary<string, string>();
-    public string m_playerName = "";
-    public long m_playerID;
 
     // building: the chosen turn in steps, how far ahead pieces go
     public int m_placeRotation;
@@ -34,21 +33,14 @@ public partial class Player : Character
     private string m_placementStatus = "";
 
     private GameObject m_hovering;
-    private Character m_hoveringCreature;
 
     public static List<Player> GetAllPlayers() => s_players;
 
     public override bool IsPlayer() => true;
 
-    public long GetPlayerID() => m_playerID;
-
-    public string GetPlayerName() => m_playerName;
-
     public bool IsTeleporting() => m_teleporting;
 
     public GameObject GetHoverObject() => m_hovering;
-
-    public Character GetHoverCreature() => m_hoveringCreature;
 
     protected override void Awake()
     {
@@ -78,43 +70,27 @@ public partial class Player : Character
             return;
         }
         UpdateTeleport(Time.deltaTime);
-        FindHoverObject(out m_hovering, out m_hoveringCreature);
-        if (m_buildPiece != null)
-        {
-            UpdatePlacementGhost(false);
-        }
+        FindHoverObject(out m_hovering, out _);
     }
 
     protected override void LateUpdate()
     {
-        if (this != m_localPlayer || m_teleporting)
+        if (this == m_localPlayer && !m_teleporting)
         {
-            return;
+            StandOnGround();
         }
-        StandOnGround();
     }
 
-    public void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
+    public void Message(MessageHud.MessageType type, string msg)
     {
         if (this == m_localPlayer && MessageHud.instance != null)
         {
-            MessageHud.instance.ShowMessage(type, msg, amount, icon);
+            MessageHud.instance.ShowMessage(type, msg);
         }
     }
 
-    public static bool IsPlayerInRange(Vector3 point, float range)
-    {
-        foreach (Player p in s_players)
-        {
-            if (p != null && Vector3.Distance(p.transform.position, point) < range)
-            {
-                return true;
-            }
-        }
-        return false;
-    }
-
-    // ---- teleporting -------------------------------------------------------------------------
+    public static bool IsPlayerInRange(Vector3 point, float range) =>
+        s_players.Any(p => p != null && Vector3.Distance(p.transform.position, point) < range);
 
     // Starts a teleport to pos; refused while one is under way.
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -144,15 +120,13 @@ public partial class Player : Character
         transform.position = m_teleportTargetPos;
         transform.rotation = m_teleportTargetRot;
         m_standingOn = null;
-        bool loaded = !m_distantTeleport || ZNetScene.instance == null || ZNetScene.instance.IsAreaReady(m_teleportTargetPos);
+        bool loaded = !m_distantTeleport || ZNetScene.instance.IsAreaReady(m_teleportTargetPos);
         if (m_teleportTimer >= 0.25f && (loaded || m_teleportTimer > 10f))
         {
             m_teleporting = false;
             StandOnGround();
         }
     }
-
-    // ---- looking and building -----------------------------------------------------------------
 
     private Vector3 EyePoint() => transform.position + Vector3.up * 1.6f;
 
@@ -162,7 +136,6 @@ public partial class Player : Character
     private void FindHoverObject(out GameObject hover, out Character hoverCreature)
     {
         hover = null;
-        hoverCreature = null;
         Vector3 dir = transform.forward;
         dir.y -= 0.3f;
         float bestDist = float.MaxValue;
@@ -177,10 +150,7 @@ public partial class Player : Character
             Rigidbody rb = c.attachedRigidbody;
             hover = rb != null ? rb.gameObject : c.gameObject;
         }
-        if (hover != null)
-        {
-            hoverCreature = hover.GetComponentInParent<Character>();
-        }
+        hoverCreature = hover != null ? hover.GetComponentInParent<Character>() : null;
     }
 
     // The building ray: down onto the spot ahead of the player. The highest surface there wins:
@@ -198,8 +168,8 @@ public partial class Player : Character
         ahead = ahead.sqrMagnitude > 0.0001f ? ahead.normalized : Vector3.forward;
         Vector3 spot = transform.position + ahead * m_placeDistance;
         float top = EyePoint().y;
-        float best = WorldGenerator.instance != null ? WorldGenerator.instance.GetHeight(spot.x, spot.z) : 0f;
-        float waterLevel = ZoneSystem.instance != null ? ZoneSystem.instance.m_waterLevel : 30f;
+        float best = WorldGenerator.instance.GetHeight(spot.x, spot.z);
+        float waterLevel = ZoneSystem.instance.m_waterLevel;
         if (water && waterLevel > best)
         {
             best = waterLevel;
@@ -237,23 +207,10 @@ public partial class Player : Character
             normal = hit.normal;
         }
         point = new Vector3(spot.x, best, spot.z);
-        if (moving)
-        {
-            m_placementStatus = "that moves";
-            return false;
-        }
-        if (!water && waterLevel > best + 0.5f)
-        {
-            m_placementStatus = "under water";
-            return false;
-        }
-        if (top - best > m_maxPlaceDistance)
-        {
-            m_placementStatus = "too far down";
-            return false;
-        }
-        m_placementStatus = "";
-        return true;
+        m_placementStatus = moving ? "that moves"
+            : !water && waterLevel > best + 0.5f ? "under water"
+            : top - best > m_maxPlaceDistance ? "too far down" : "";
+        return m_placementStatus == "";
     }
 
     // Puts the ghost where the ray test lands, turned by the chosen turn.
@@ -273,37 +230,22 @@ public partial class Player : Character
         {
             m_placementGhost = new GameObject("PlacementGhost");
         }
-        m_placementValid = PieceRayTest(out Vector3 point, out Vector3 normal, out Piece onPiece, out Heightmap hm,
-            out Collider waterSurface, m_buildPiece.m_waterPiece);
+        m_placementValid = PieceRayTest(out Vector3 point, out _, out _, out _, out _, m_buildPiece.m_waterPiece);
         m_placementGhost.transform.position = point;
         m_placementGhost.transform.rotation = Quaternion.Euler(0f, m_placeRotationDegrees * m_placeRotation, 0f);
     }
 
-    // Makes the selected piece at the ghost's pose.
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    private GameObject PlacePiece(Piece piece)
-    {
-        Transform ghost = m_placementGhost.transform;
-        GameObject go = Instantiate(piece.gameObject, ghost.position, ghost.rotation);
-        Piece made = go.GetComponent<Piece>();
-        if (made != null)
-        {
-            made.SetCreator(m_playerID);
-        }
-        return go;
-    }
-
-    // Builds prefab ahead of the player, as the hammer does; null (with the reason) when refused.
+    // Builds prefab ahead of the player at the ghost's pose, as the hammer does; null (with the
+    // reason) when refused.
     public GameObject Build(GameObject prefab, out string refused)
     {
         refused = null;
-        Piece piece = prefab != null ? prefab.GetComponent<Piece>() : null;
-        if (piece == null)
+        m_buildPiece = prefab != null ? prefab.GetComponent<Piece>() : null;
+        if (m_buildPiece == null)
         {
             refused = "that is not a piece you can build";
             return null;
         }
-        m_buildPiece = piece;
         try
         {
             UpdatePlacementGhost(false);
@@ -312,7 +254,7 @@ public partial class Player : Character
                 refused = "can't build there (" + m_placementStatus + ")";
                 return null;
             }
-            return PlacePiece(piece);
+            return Instantiate(prefab, m_placementGhost.transform.position, m_placementGhost.transform.rotation);
         }
         finally
         {

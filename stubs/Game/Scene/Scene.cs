@@ -2,9 +2,12 @@
 // the prefab tables and the scene object of each loaded ZDO; each frame the session calls
 // UpdateScene, which makes objects for the ZDOs in the local player's active area and unloads the
 // rest. ZNetView binds a new ZDO, or the loaded one the scene hands it, when it wakes.
+using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
+using Object = UnityEngine.Object;
 
 public partial class ZNetScene : MonoBehaviour
 {
@@ -19,10 +22,6 @@ public partial class ZNetScene : MonoBehaviour
 
     // Where to load while there is no local player (the spawn point being waited for).
     internal static Vector3? s_refPos;
-
-    private readonly List<ZDO> m_tempNear = new List<ZDO>();
-    private readonly List<ZDO> m_tempRemove = new List<ZDO>();
-    private readonly HashSet<int> m_missingPrefabs = new HashSet<int>();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Awake()
@@ -47,23 +46,15 @@ public partial class ZNetScene : MonoBehaviour
 
     public GameObject GetPrefab(int hash) => m_namedPrefabs.TryGetValue(hash, out GameObject prefab) ? prefab : null;
 
-    public ZNetView FindInstance(ZDO zdo)
-    {
-        if (zdo == null || !m_instances.TryGetValue(zdo, out ZNetView view) || view == null)
-        {
-            return null;
-        }
-        return view;
-    }
+    public ZNetView FindInstance(ZDO zdo) => zdo != null && m_instances.TryGetValue(zdo, out ZNetView view) && view != null ? view : null;
 
     internal void AddInstance(ZDO zdo, ZNetView view) => m_instances[zdo] = view;
 
     internal void RemoveInstance(ZDO zdo, ZNetView view)
     {
-        if (zdo != null && m_instances.TryGetValue(zdo, out ZNetView held) && ReferenceEquals(held, view))
+        if (m_instances.TryGetValue(zdo, out ZNetView held) && ReferenceEquals(held, view))
         {
             m_instances.Remove(zdo);
-            zdo.Created = false;
         }
     }
 
@@ -80,8 +71,7 @@ public partial class ZNetScene : MonoBehaviour
         {
             view.ResetZDO();
             m_instances.Remove(zdo);
-            zdo.Created = false;
-            if (zdo.IsOwner() && ZDOMan.instance != null)
+            if (zdo.IsOwner())
             {
                 ZDOMan.instance.DestroyZDO(zdo);
             }
@@ -89,102 +79,83 @@ public partial class ZNetScene : MonoBehaviour
         Object.Destroy(go);
     }
 
-    // Whether point lies within the active area (in zones) around refPos.
-    public static bool InActiveArea(Vector3 point, Vector3 refPos)
+    internal static int ActiveArea => ZoneSystem.instance != null ? ZoneSystem.instance.m_activeArea : 2;
+
+    private static int ZoneDistance(Vector3 a, Vector3 b)
     {
-        int area = ZoneSystem.instance != null ? ZoneSystem.instance.m_activeArea : 2;
-        Vector2i a = ZoneSystem.GetZone(point);
-        Vector2i b = ZoneSystem.GetZone(refPos);
-        return Mathf.Abs(a.x - b.x) <= area && Mathf.Abs(a.y - b.y) <= area;
+        Vector2i za = ZoneSystem.GetZone(a), zb = ZoneSystem.GetZone(b);
+        return Math.Max(Math.Abs(za.x - zb.x), Math.Abs(za.y - zb.y));
     }
+
+    // Whether point lies within the active area (in zones) around refPos.
+    public static bool InActiveArea(Vector3 point, Vector3 refPos) => ZoneDistance(point, refPos) <= ActiveArea;
 
     // Whether point lies inside the loaded area with a zone to spare: the outermost ring may hold
     // objects whose neighbours haven't loaded yet, so support and settling wait there.
-    public static bool InInnerArea(Vector3 point)
-    {
-        int area = ZoneSystem.instance != null ? ZoneSystem.instance.m_activeArea : 2;
-        Vector2i a = ZoneSystem.GetZone(point);
-        Vector2i b = ZoneSystem.GetZone(ReferencePosition());
-        return Mathf.Abs(a.x - b.x) < area && Mathf.Abs(a.y - b.y) < area;
-    }
+    internal static bool InInnerArea(Vector3 point) => ZoneDistance(point, ReferencePosition()) < ActiveArea;
 
     // The point the scene loads around: the local player, else the spawn point waited for.
-    public static Vector3 ReferencePosition()
-    {
-        if (Player.m_localPlayer != null)
-        {
-            return Player.m_localPlayer.transform.position;
-        }
-        return s_refPos ?? Vector3.zero;
-    }
+    internal static Vector3 ReferencePosition() =>
+        Player.m_localPlayer != null ? Player.m_localPlayer.transform.position : s_refPos ?? Vector3.zero;
 
     // Whether every object of the zones around point has been made.
-    public bool IsAreaReady(Vector3 point)
+    internal bool IsAreaReady(Vector3 point)
     {
-        if (ZDOMan.instance == null || !InActiveArea(point, ReferencePosition()))
+        if (!InActiveArea(point, ReferencePosition()))
         {
             return false;
         }
-        m_tempNear.Clear();
-        ZDOMan.instance.FindSectorObjects(ZoneSystem.GetZone(point), 1, m_tempNear);
-        foreach (ZDO zdo in m_tempNear)
-        {
-            if (FindInstance(zdo) == null && GetPrefab(zdo.GetPrefab()) != null)
-            {
-                m_tempNear.Clear();
-                return false;
-            }
-        }
-        m_tempNear.Clear();
-        return true;
+        List<ZDO> near = new List<ZDO>();
+        ZDOMan.instance.FindSectorObjects(ZoneSystem.GetZone(point), 1, near);
+        return near.All(zdo => FindInstance(zdo) != null || GetPrefab(zdo.GetPrefab()) == null);
     }
 
-    // One frame of loading: objects for ZDOs in the active area, unloading those outside it and
-    // dropping objects whose ZDO is gone.
-    public void UpdateScene()
+    // One frame of loading: unloads objects outside the active area or whose ZDO is gone, then
+    // makes objects for ZDOs in the active area.
+    internal void UpdateScene()
     {
-        if (ZDOMan.instance == null || ZoneSystem.instance == null)
+        if (ZDOMan.instance == null)
         {
             return;
         }
         Vector3 refPos = ReferencePosition();
-        RemoveObjects(refPos);
-        CreateObjects(refPos);
-    }
-
-    private void CreateObjects(Vector3 refPos)
-    {
-        m_tempNear.Clear();
-        ZDOMan.instance.FindSectorObjects(ZoneSystem.GetZone(refPos), ZoneSystem.instance.m_activeArea, m_tempNear);
-        int made = 0;
-        foreach (ZDO zdo in m_tempNear)
+        List<ZDO> gone = m_instances.Where(e => e.Value == null || ZDOMan.instance.GetZDO(e.Key.m_uid) != e.Key ||
+            !InActiveArea(e.Key.GetPosition(), refPos)).Select(e => e.Key).ToList();
+        foreach (ZDO zdo in gone)
         {
-            if (made >= m_createPerFrame)
+            // unloading a parent may already have taken its children along
+            m_instances.TryGetValue(zdo, out ZNetView view);
+            m_instances.Remove(zdo);
+            if (view != null)
             {
-                break;
+                view.ResetZDO();
+                Object.Destroy(view.gameObject);
             }
-            if (m_instances.ContainsKey(zdo) || !InActiveArea(zdo.GetPosition(), refPos))
+            // an unloaded temporary object of ours is gone for good
+            if (!zdo.Persistent && zdo.IsOwner() && ZDOMan.instance.GetZDO(zdo.m_uid) == zdo)
             {
-                continue;
+                ZDOMan.instance.DestroyZDO(zdo);
             }
-            if (CreateObject(zdo) != null)
+        }
+
+        List<ZDO> near = new List<ZDO>();
+        ZDOMan.instance.FindSectorObjects(ZoneSystem.GetZone(refPos), ActiveArea, near);
+        int made = 0;
+        foreach (ZDO zdo in near)
+        {
+            if (made < m_createPerFrame && !m_instances.ContainsKey(zdo) && InActiveArea(zdo.GetPosition(), refPos) && CreateObject(zdo))
             {
                 made++;
             }
         }
-        m_tempNear.Clear();
     }
 
-    public GameObject CreateObject(ZDO zdo)
+    private bool CreateObject(ZDO zdo)
     {
         GameObject prefab = GetPrefab(zdo.GetPrefab());
         if (prefab == null)
         {
-            if (m_missingPrefabs.Add(zdo.GetPrefab()))
-            {
-                Debug.LogWarning($"No prefab for ZDO {zdo.m_uid} (hash {zdo.GetPrefab()})");
-            }
-            return null;
+            return false;
         }
         ZNetView.s_loadingZDO = zdo;
         GameObject go;
@@ -200,56 +171,13 @@ public partial class ZNetScene : MonoBehaviour
         {
             // woke without binding it (no ZNetView on the prefab): nothing can own it here
             Object.Destroy(go);
-            return null;
+            return false;
         }
-        return go;
-    }
-
-    private void RemoveObjects(Vector3 refPos)
-    {
-        m_tempRemove.Clear();
-        foreach (KeyValuePair<ZDO, ZNetView> e in m_instances)
-        {
-            ZDO zdo = e.Key;
-            ZNetView view = e.Value;
-            if (view == null || ZDOMan.instance.GetZDO(zdo.m_uid) != zdo || !InActiveArea(zdo.GetPosition(), refPos))
-            {
-                m_tempRemove.Add(zdo);
-            }
-        }
-        foreach (ZDO zdo in m_tempRemove)
-        {
-            // unloading a parent may already have taken its children along
-            m_instances.TryGetValue(zdo, out ZNetView view);
-            m_instances.Remove(zdo);
-            zdo.Created = false;
-            if (view != null)
-            {
-                view.ResetZDO();
-                Object.Destroy(view.gameObject);
-            }
-            // an unloaded temporary object of ours is gone for good
-            if (!zdo.Persistent && zdo.IsOwner() && ZDOMan.instance.GetZDO(zdo.m_uid) == zdo)
-            {
-                ZDOMan.instance.DestroyZDO(zdo);
-            }
-        }
-        m_tempRemove.Clear();
+        return go != null;
     }
 
     // The loaded objects (a copy, safe to change the scene while walking it).
-    public List<ZNetView> LoadedObjects()
-    {
-        List<ZNetView> views = new List<ZNetView>();
-        foreach (ZNetView v in m_instances.Values)
-        {
-            if (v != null)
-            {
-                views.Add(v);
-            }
-        }
-        return views;
-    }
+    public List<ZNetView> LoadedObjects() => m_instances.Values.Where(v => v != null).ToList();
 }
 
 public partial class ZNetView : MonoBehaviour
@@ -279,7 +207,6 @@ public partial class ZNetView : MonoBehaviour
             m_zdo.Persistent = m_persistent;
             m_zdo.SetRotation(transform.rotation);
         }
-        m_zdo.Created = true;
         ZNetScene.instance.AddInstance(m_zdo, this);
     }
 
@@ -300,17 +227,7 @@ public partial class ZNetView : MonoBehaviour
     internal void ResetZDO() => m_zdo = null;
 
     // Destroys the object and its ZDO.
-    public void Destroy()
-    {
-        if (ZNetScene.instance != null)
-        {
-            ZNetScene.instance.Destroy(gameObject);
-        }
-        else
-        {
-            Object.Destroy(gameObject);
-        }
-    }
+    public void Destroy() => ZNetScene.instance.Destroy(gameObject);
 }
 
 // Keeps a moving object's ZDO at its pose (owner), or the object at its ZDO's pose (others).
@@ -353,17 +270,14 @@ public partial class ZSyncTransform : MonoBehaviour
 internal static class GroundProbe
 {
     // The highest surface at or below top under p. carrier is what a body standing there moves
-    // with: the heightmap's transform, or the rigidbody a collider belongs to; null for static ground.
-    internal static float Surface(Vector3 p, float top, Transform self, bool water, out Transform carrier) =>
-        Surface(p, top, self, water, out carrier, out _);
-
-    // As above; what names the surface: "ground", "water", or the heightmap's or collider's object.
+    // with: the heightmap's transform, or the rigidbody a collider belongs to; null for static
+    // ground. what names the surface: "ground", "water", or the heightmap's or collider's object.
     internal static float Surface(Vector3 p, float top, Transform self, bool water, out Transform carrier, out string what)
     {
         carrier = null;
         what = "ground";
-        float best = WorldGenerator.instance != null ? WorldGenerator.instance.GetHeight(p.x, p.z) : 0f;
-        if (water && ZoneSystem.instance != null && ZoneSystem.instance.m_waterLevel > best)
+        float best = WorldGenerator.instance.GetHeight(p.x, p.z);
+        if (water && ZoneSystem.instance.m_waterLevel > best)
         {
             best = ZoneSystem.instance.m_waterLevel;
             what = "water";
@@ -376,13 +290,12 @@ internal static class GroundProbe
             carrier = hm.transform;
             what = hm.name;
         }
-        Vector3 origin = new Vector3(p.x, top, p.z);
         float reach = top - best + 0.01f;
         if (reach <= 0f)
         {
             return best;
         }
-        foreach (RaycastHit hit in Physics.RaycastAll(origin, Vector3.down, reach))
+        foreach (RaycastHit hit in Physics.RaycastAll(new Vector3(p.x, top, p.z), Vector3.down, reach))
         {
             Collider c = hit.collider;
             if (c == null || c.isTrigger || (self != null && c.transform.IsChildOf(self)))

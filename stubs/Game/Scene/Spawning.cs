@@ -14,7 +14,6 @@ public partial class SpawnSystem : MonoBehaviour
 {
     public class SpawnData
     {
-        public string m_name = "";
         public bool m_enabled = true;
         public GameObject m_prefab;
         public Heightmap.Biome m_biome;

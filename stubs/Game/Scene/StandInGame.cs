@@ -14,57 +14,44 @@ public static class StandInGame
 
     private static readonly Dictionary<string, ZNet> s_guests = new Dictionary<string, ZNet>(StringComparer.OrdinalIgnoreCase);
     private static int s_readIndex;
+    private static string s_gameDir;
 
-    public static string GameDir { get; private set; }
-    public static string WorldName { get; private set; }
-    public static string PlayerName { get; private set; }
     public static bool Running { get; private set; }
 
     // Empties the engine and points the loader at the game's folder.
     public static void Boot(string gameDir)
     {
-        GameDir = Path.GetFullPath(gameDir);
-        Directory.CreateDirectory(GameDir);
+        s_gameDir = Path.GetFullPath(gameDir);
+        Directory.CreateDirectory(s_gameDir);
         Engine.Reset();
-        BepInEx.Paths.SetGameRoot(GameDir);
+        BepInEx.Paths.SetGameRoot(s_gameDir);
         Terminal.SetCheats(false);
         s_guests.Clear();
         ZNetScene.s_refPos = null;
         Player.m_localPlayer = null;
         Running = false;
-        s_readIndex = Terminal.LineCount;
+        s_readIndex = Terminal.s_lines.Count;
     }
 
     // Hosts the world (loading its save if there is one) and spawns the local player.
     public static void StartWorld(string worldName, int seed, string playerName = "Player")
     {
-        if (GameDir == null)
-        {
-            throw new InvalidOperationException("Boot the stand-in game first");
-        }
-        WorldName = worldName;
-        PlayerName = playerName;
-        ZNet.StartServer(GameDir, worldName, seed, playerName);
+        ZNet.StartServer(s_gameDir, worldName, seed, playerName);
         new GameObject("_ZoneSystem").AddComponent<ZoneSystem>();
         new GameObject("_EnvMan").AddComponent<EnvMan>();
         new GameObject("_NetScene").AddComponent<ZNetScene>();
         Game game = new GameObject("_Game").AddComponent<Game>();
         game.m_playerPrefab = ZNetScene.instance.GetPrefab(PrefabCatalogue.PlayerName);
-        game.SetPlayerProfile(PlayerProfile.Load(GameDir, playerName));
+        game.SetPlayerProfile(PlayerProfile.Load(s_gameDir, playerName));
         new GameObject("_Minimap").AddComponent<Minimap>();
         new GameObject("_MessageHud").AddComponent<MessageHud>();
         new GameObject("_Console").AddComponent<Terminal>();
         Terminal.InitTerminal();
-        if (ZoneSystem.instance.m_zoneCtrlPrefab != null)
-        {
-            GameObject spawner = UnityEngine.Object.Instantiate(ZoneSystem.instance.m_zoneCtrlPrefab);
-            spawner.SetActive(true);
-        }
+        UnityEngine.Object.Instantiate(ZoneSystem.instance.m_zoneCtrlPrefab).SetActive(true);
         Running = true;
         Terminal.Print($"World '{worldName}' (seed {WorldGenerator.instance.GetSeed()}) hosted here; waiting for {playerName} to spawn...");
         game.RequestSpawn(false);
-        StepUntil(() => Player.m_localPlayer != null, 60f);
-        if (Player.m_localPlayer == null)
+        if (!StepUntil(() => Player.m_localPlayer != null, 60f))
         {
             Terminal.Print("No spawn point could be used yet; the game keeps trying.");
         }
@@ -103,11 +90,8 @@ public static class StandInGame
         {
             server?.SetReferencePosition(ZNetScene.ReferencePosition());
             Engine.RunFrame(FrameTime);
-            if (ZNetScene.instance != null)
-            {
-                ZNetScene.instance.UpdateScene();
-            }
-            ZNet.DeliverAll();
+            ZNetScene.instance?.UpdateScene();
+            ZRpc.Deliver();
         }
         finally
         {
@@ -119,29 +103,31 @@ public static class StandInGame
     // (and anything printed since the last call).
     public static List<string> Run(string line)
     {
-        if (!Running)
+        if (Running)
+        {
+            Terminal.instance.TryRunCommand(line);
+            Step(1f);
+        }
+        else
         {
             Terminal.Print("The game is not running.");
-            return TakeOutput();
         }
-        Terminal.instance.TryRunCommand(line);
-        Step(1f);
         return TakeOutput();
     }
 
     // The console lines not handed out yet.
     public static List<string> TakeOutput()
     {
-        List<string> lines = Terminal.LinesFrom(Math.Min(s_readIndex, Terminal.LineCount));
-        s_readIndex = Terminal.LineCount;
+        List<string> lines = Terminal.s_lines.GetRange(s_readIndex, Terminal.s_lines.Count - s_readIndex);
+        s_readIndex = Terminal.s_lines.Count;
         return lines;
     }
 
     // Saves the world and the character.
     public static void Save()
     {
-        Game.instance?.GetPlayerProfile()?.Save();
-        ZNet.GetServer()?.SaveWorld();
+        Game.instance.GetPlayerProfile().Save();
+        ZNet.GetServer().SaveWorld();
     }
 
     // Sets the logout point where the player stands, saves and ends.
@@ -151,10 +137,9 @@ public static class StandInGame
         {
             return;
         }
-        PlayerProfile profile = Game.instance?.GetPlayerProfile();
-        if (profile != null && Player.m_localPlayer != null)
+        if (Player.m_localPlayer != null)
         {
-            profile.SetLogoutPoint(Player.m_localPlayer.transform.position);
+            Game.instance.GetPlayerProfile().SetLogoutPoint(Player.m_localPlayer.transform.position);
         }
         Save();
         Running = false;
@@ -163,17 +148,12 @@ public static class StandInGame
     // A second player joins this world at pos.
     public static string Connect(string name, Vector3 pos, bool admin)
     {
-        ZNet server = ZNet.GetServer();
-        if (server == null)
-        {
-            return "No world is hosted.";
-        }
         if (s_guests.ContainsKey(name))
         {
             return $"{name} is already connected.";
         }
         pos.y = Mathf.Max(WorldGenerator.instance.GetHeight(pos.x, pos.z), ZoneSystem.instance.m_waterLevel);
-        s_guests[name] = server.Connect(name, pos, admin);
+        s_guests[name] = ZNet.GetServer().Connect(name, pos, admin);
         return $"{name} joined at ({pos.x:F0}, {pos.z:F0}){(admin ? " as a server admin" : "")}.";
     }
 

@@ -14,14 +14,12 @@ public partial class Terminal : MonoBehaviour
     public class ConsoleEventArgs
     {
         public string[] Args;
-        public string FullLine;
         public Terminal Context;
 
         public ConsoleEventArgs(string line, Terminal context)
         {
-            FullLine = line;
             Context = context;
-            Args = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            Args = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
         }
 
         public int Length => Args.Length;
@@ -31,22 +29,17 @@ public partial class Terminal : MonoBehaviour
 
     public class ConsoleCommand
     {
-        public string Command;
-        public string Description;
         public bool IsCheat;
         private readonly ConsoleEvent m_action;
 
-        public ConsoleCommand(string command, string description, ConsoleEvent action, bool isCheat = false,
-            bool isNetwork = false, bool onlyServer = false, bool isSecret = false, bool allowInDevBuild = false)
+        public ConsoleCommand(string command, string description, ConsoleEvent action, bool isCheat = false)
         {
-            Command = command.ToLowerInvariant();
-            Description = description;
             IsCheat = isCheat;
             m_action = action;
-            commands[Command] = this;
+            commands[command.ToLowerInvariant()] = this;
         }
 
-        public void RunAction(ConsoleEventArgs args) => m_action?.Invoke(args);
+        public void RunAction(ConsoleEventArgs args) => m_action(args);
     }
 
     public static Terminal instance;
@@ -57,67 +50,44 @@ public partial class Terminal : MonoBehaviour
     private static bool s_gameCommandsAdded;
 
     // Every line printed, in order.
-    private static readonly List<string> s_lines = new List<string>();
+    internal static readonly List<string> s_lines = new List<string>();
 
-    public static bool IsCheatsEnabled() => s_cheat;
+    internal static bool IsCheatsEnabled() => s_cheat;
 
-    public static void SetCheats(bool on) => s_cheat = on;
+    internal static void SetCheats(bool on) => s_cheat = on;
 
-    public static int LineCount => s_lines.Count;
-
-    public static List<string> LinesFrom(int index) => s_lines.GetRange(index, s_lines.Count - index);
-
-    protected virtual void Awake()
+    private void Awake()
     {
         instance = this;
-    }
-
-    protected virtual void OnDestroy()
-    {
-        if (instance == this)
-        {
-            instance = null;
-        }
     }
 
     // Registers the game's own commands (once per process); mods hook in here.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static void InitTerminal()
     {
-        if (s_gameCommandsAdded)
+        if (!s_gameCommandsAdded)
         {
-            return;
-        }
-        s_gameCommandsAdded = true;
-        GameCommands.Register();
-    }
-
-    public void AddString(string text)
-    {
-        Print(text);
-    }
-
-    public static void Print(string text)
-    {
-        foreach (string line in (text ?? "").Split('\n'))
-        {
-            s_lines.Add(line);
+            s_gameCommandsAdded = true;
+            GameCommands.Register();
         }
     }
+
+    public void AddString(string text) => Print(text);
+
+    internal static void Print(string text) => s_lines.AddRange(text.Split('\n'));
 
     // Runs one console line.
     public void TryRunCommand(string line)
     {
-        line = (line ?? "").Trim();
-        if (line.Length == 0)
+        ConsoleEventArgs args = new ConsoleEventArgs(line, this);
+        if (args.Length == 0)
         {
             return;
         }
-        ConsoleEventArgs args = new ConsoleEventArgs(line, this);
         string name = args[0].ToLowerInvariant();
         if (!commands.TryGetValue(name, out ConsoleCommand cmd))
         {
-            AddString($"Unknown command '{name}' (help lists the commands)");
+            AddString($"Unknown command '{name}'");
             return;
         }
         if (cmd.IsCheat && !s_cheat)

@@ -27,23 +27,20 @@ public partial class Heightmap : MonoBehaviour
     public enum BiomeArea
     {
         Edge = 1,
-        Median = 2,
-        Everything = 3
+        Median = 2
     }
 
-    // Cells per side; the grid has (m_width + 1)^2 points, index z * (m_width + 1) + x.
+    // Cells per side (the grid has (m_width + 1)^2 points, index z * (m_width + 1) + x) and their size.
     public int m_width = 32;
-    // Cell size in local units.
     public float m_scale = 1f;
     public Material m_material;
     public float[] m_heights;
 
-    // Every awake heightmap, searched by FindHeightmap.
     private static readonly List<Heightmap> s_heightmaps = new List<Heightmap>();
 
     private void Awake()
     {
-        if (!s_heightmaps.Contains(this)) s_heightmaps.Add(this);
+        s_heightmaps.Add(this);
     }
 
     private void OnDestroy()
@@ -51,8 +48,7 @@ public partial class Heightmap : MonoBehaviour
         s_heightmaps.Remove(this);
     }
 
-    // The ground height at a world point: bilinear between the four grid points around it, in
-    // the transform's frame. False off the grid or with no heights.
+    // The ground height at a world point, bilinear in the transform's frame; false off the grid.
     public bool GetHeight(Vector3 worldPos, out float height)
     {
         height = 0f;
@@ -75,24 +71,13 @@ public partial class Heightmap : MonoBehaviour
     // An enabled, active heightmap whose grid covers the point (the last made wins).
     public static Heightmap FindHeightmap(Vector3 point)
     {
-        for (int i = s_heightmaps.Count - 1; i >= 0; i--)
-        {
-            Heightmap hm = s_heightmaps[i];
-            if (hm == null)
-            {
-                s_heightmaps.RemoveAt(i);
-                continue;
-            }
-            if (!hm.enabled || !hm.gameObject.activeInHierarchy) continue;
-            if (hm.GetHeight(point, out _)) return hm;
-        }
-        return null;
+        s_heightmaps.RemoveAll(hm => hm == null);
+        return s_heightmaps.FindLast(hm => hm.enabled && hm.gameObject.activeInHierarchy && hm.GetHeight(point, out _));
     }
 
-    public Biome GetBiome(Vector3 point) =>
-        WorldGenerator.instance != null ? WorldGenerator.instance.GetBiome(point.x, point.z) : Biome.None;
+    public Biome GetBiome(Vector3 point) => WorldGenerator.instance.GetBiome(point.x, point.z);
 
-    // The terrain material of the zone prefab: textures and tuning values a terrain shader reads.
+    // The terrain material of the zone prefab: textures and values a terrain shader reads.
     internal static Material MakeTerrainMaterial()
     {
         string[] textures = { "_DiffuseArrayTex", "_NormalArrayTex", "_ColorVarietyNoise", "_SnowNormal",
@@ -105,7 +90,6 @@ public partial class Heightmap : MonoBehaviour
         shader.propertyNames = declared.ToArray();
 
         Material m = new Material(shader) { name = "Terrain" };
-        // Layered ground textures: colour (sRGB) and normals (linear), one layer per ground kind.
         m.SetTexture("_DiffuseArrayTex", new Texture2DArray(16, 16, 14, TextureFormat.RGBA32, false, false) { name = "DiffuseArray" });
         m.SetTexture("_NormalArrayTex", new Texture2DArray(16, 16, 14, TextureFormat.RGBA32, false, true) { name = "NormalArray" });
         for (int i = 2; i < textures.Length; i++)

@@ -1,10 +1,11 @@
 // Stand-in for the game: networking in one process. A server ZNet and any number of client ZNets
 // (ZNet.Connect), each side holding a ZNetPeer for the other; remote calls (ZRpc) are queued and
-// delivered by ZNet.DeliverAll with ZNet.instance set to the receiving side. All sides share the
+// delivered by ZRpc.Deliver with ZNet.instance set to the receiving side. All sides share the
 // one ZDOMan.
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -14,16 +15,9 @@ public partial interface ISocket
 }
 
 // The in-process socket: knows the host name of the far end.
-public partial class InProcessSocket : ISocket
+internal record InProcessSocket(string HostName) : ISocket
 {
-    private readonly string m_hostName;
-
-    public InProcessSocket(string hostName)
-    {
-        m_hostName = hostName;
-    }
-
-    public string GetHostName() => m_hostName;
+    public string GetHostName() => HostName;
 }
 
 public partial class ZRpc
@@ -45,10 +39,6 @@ public partial class ZRpc
 
     public ISocket GetSocket() => m_socket;
     internal ZNet GetNet() => m_net;
-    private bool IsConnected() => !m_closed && m_remote != null && !m_remote.m_closed;
-
-    public void Register(string method, Action<ZRpc> handler) =>
-        m_handlers[method] = (rpc, args) => handler(rpc);
 
     public void Register<T>(string method, Action<ZRpc, T> handler) =>
         m_handlers[method] = (rpc, args) => handler(rpc, (T)args[0]);
@@ -56,7 +46,7 @@ public partial class ZRpc
     // Queues the call for the other end; it runs there on a later delivery.
     public void Invoke(string method, params object[] parameters)
     {
-        if (!IsConnected()) return;
+        if (m_closed || m_remote == null || m_remote.m_closed) return;
         s_queue.Add((m_remote, method, parameters ?? Array.Empty<object>()));
     }
 
@@ -67,23 +57,21 @@ public partial class ZRpc
     }
 
     // Delivers queued calls, including calls made while delivering, until none are left (at most
-    // 16 rounds). Returns how many ran.
-    internal static int Deliver()
+    // 16 rounds).
+    internal static void Deliver()
     {
-        int delivered = 0;
         for (int round = 0; round < 16 && s_queue.Count > 0; round++)
         {
             var batch = s_queue.ToArray();
             s_queue.Clear();
             foreach (var (to, method, args) in batch)
             {
-                if (to.m_closed || to.m_net == null || !to.m_handlers.TryGetValue(method, out Action<ZRpc, object[]> handler)) continue;
+                if (to.m_closed || !to.m_handlers.TryGetValue(method, out Action<ZRpc, object[]> handler)) continue;
                 ZNet before = ZNet.instance;
                 ZNet.instance = to.m_net;
                 try
                 {
                     handler(to, args);
-                    delivered++;
                 }
                 catch (Exception e)
                 {
@@ -95,7 +83,6 @@ public partial class ZRpc
                 }
             }
         }
-        return delivered;
     }
 }
 
@@ -111,7 +98,6 @@ public partial class ZNetPeer
 
     public bool IsReady() => m_ready;
     public Vector3 GetRefPos() => m_refPos;
-    public override string ToString() => $"peer {m_playerName} ({m_uid})";
 }
 
 public partial class ZNet : MonoBehaviour
@@ -145,7 +131,7 @@ public partial class ZNet : MonoBehaviour
     {
         long uid = NewUID();
         ZDOMan.instance = new ZDOMan(uid);
-        ZoneSystem.ClearPendingKeys();
+        ZoneSystem.GlobalKeys.Clear();
         WorldGenerator.Initialize(seed);
         ZNet net = new GameObject("_ZNet").AddComponent<ZNet>();
         net.m_isServer = true;
@@ -170,11 +156,7 @@ public partial class ZNet : MonoBehaviour
 
     private void Update()
     {
-        if (m_isServer && s_server == this)
-        {
-            m_selfPeer.m_refPos = m_referencePosition;
-            ZDOMan.instance?.Update(Time.deltaTime);
-        }
+        if (m_isServer && s_server == this) ZDOMan.instance?.Update(Time.deltaTime);
     }
 
     private void OnDestroy()
@@ -183,8 +165,7 @@ public partial class ZNet : MonoBehaviour
         {
             foreach (ZNetPeer p in m_peers.ToArray())
             {
-                ZNet client = p.m_rpc.m_remote?.GetNet();
-                if (client != null && client != this) client.Disconnect();
+                p.m_rpc.m_remote?.GetNet()?.Disconnect();
             }
             if (s_server == this)
             {
@@ -196,20 +177,15 @@ public partial class ZNet : MonoBehaviour
         if (instance == this) instance = null;
     }
 
-    // ---- connections -------------------------------------------------------------------------
-
     // Joins a new client (a player named playerName at refPos) to this server. Both sides get a
     // peer, OnNewConnection runs on each side, and the peers become ready when their handshakes
     // are delivered.
     public ZNet Connect(string playerName, Vector3 refPos, bool admin = false)
     {
-        if (!m_isServer) throw new InvalidOperationException("Connect is called on the server's ZNet");
         ZNet client = new GameObject("_ZNet client " + playerName).AddComponent<ZNet>();
         client.m_uid = NewUID();
         client.m_playerName = playerName;
         client.m_server = this;
-        client.m_gameDir = m_gameDir;
-        client.m_worldName = m_worldName;
         client.m_referencePosition = refPos;
 
         ZRpc atServer = new ZRpc(this, new InProcessSocket(playerName));
@@ -255,26 +231,19 @@ public partial class ZNet : MonoBehaviour
     }
 
     // A client leaves: both peers go, pending calls to either end are dropped.
-    public void Disconnect()
+    private void Disconnect()
     {
-        if (m_isServer) return;
-        foreach (ZNetPeer p in m_peers.ToArray())
+        foreach (ZNetPeer p in m_peers)
         {
             ZRpc remote = p.m_rpc.m_remote;
-            ZNet server = remote?.GetNet();
-            if (server != null) server.m_peers.RemoveAll(sp => sp.m_rpc == remote);
-            remote?.Close();
+            remote.GetNet().m_peers.RemoveAll(sp => sp.m_rpc == remote);
+            remote.Close();
             p.m_rpc.Close();
             p.m_ready = false;
         }
         m_peers.Clear();
         if (instance == this) instance = m_server;
     }
-
-    // Runs every queued remote call (see ZRpc); returns how many ran.
-    public static int DeliverAll() => ZRpc.Deliver();
-
-    // ---- queries -------------------------------------------------------------------------------
 
     public static ZNet GetServer() => s_server;
 
@@ -288,7 +257,7 @@ public partial class ZNet : MonoBehaviour
     public ZNetPeer GetServerPeer() => m_isServer ? null : m_peers.Find(p => p.m_server);
 
     // The server's peer for the host's own player (not in GetPeers).
-    public ZNetPeer GetSelfPeer() => m_selfPeer;
+    internal ZNetPeer GetSelfPeer() => m_selfPeer;
 
     public double GetTimeSeconds() =>
         m_server != null ? m_server.GetTimeSeconds() : m_timeBase + (Time.time - m_timeStart);
@@ -296,13 +265,7 @@ public partial class ZNet : MonoBehaviour
     public long GetWorldUID() => m_server != null ? m_server.GetWorldUID() : m_worldUID;
 
     // Players in the world: the local one plus every ready peer on the server.
-    public int GetNrOfPlayers()
-    {
-        if (m_server != null) return m_server.GetNrOfPlayers();
-        int n = 1;
-        foreach (ZNetPeer p in m_peers) if (p.IsReady()) n++;
-        return n;
-    }
+    public int GetNrOfPlayers() => m_server != null ? m_server.GetNrOfPlayers() : 1 + m_peers.Count(p => p.IsReady());
 
     // Whether a host name is a server admin: listed in <gameDir>/adminlist.txt (one per line) or
     // made admin by Connect.
@@ -310,40 +273,22 @@ public partial class ZNet : MonoBehaviour
     {
         if (m_server != null) return m_server.IsAdmin(hostName);
         if (string.IsNullOrWhiteSpace(hostName)) return false;
-        hostName = hostName.Trim();
-        if (m_addedAdmins.Contains(hostName)) return true;
-        string path = Path.Combine(m_gameDir ?? "", "adminlist.txt");
-        if (!File.Exists(path)) return false;
-        foreach (string line in File.ReadAllLines(path))
-        {
-            string name = line.Trim();
-            if (name.Length == 0 || name.StartsWith("//")) continue;
-            if (string.Equals(name, hostName, StringComparison.OrdinalIgnoreCase)) return true;
-        }
-        return false;
+        string name = hostName.Trim();
+        string path = Path.Combine(m_gameDir, "adminlist.txt");
+        return m_addedAdmins.Contains(name) ||
+            File.Exists(path) && File.ReadAllLines(path).Any(l => string.Equals(l.Trim(), name, StringComparison.OrdinalIgnoreCase));
     }
 
-    // The local player's position: decides what this side keeps loaded and owns.
+    // The host player's position: decides what the server keeps loaded and owns; its clients'
+    // peers for the server follow it.
     public void SetReferencePosition(Vector3 pos)
     {
         m_referencePosition = pos;
-        if (m_isServer)
+        if (m_selfPeer != null) m_selfPeer.m_refPos = pos;
+        foreach (ZNetPeer p in m_peers)
         {
-            if (m_selfPeer != null) m_selfPeer.m_refPos = pos;
-            foreach (ZNetPeer p in m_peers)
-            {
-                ZNetPeer mirror = p.m_rpc.m_remote?.GetNet()?.GetServerPeer();
-                if (mirror != null) mirror.m_refPos = pos;
-            }
-        }
-        else
-        {
-            foreach (ZNetPeer p in m_peers)
-            {
-                ZRpc remote = p.m_rpc.m_remote;
-                ZNetPeer mirror = remote?.GetNet()?.m_peers.Find(sp => sp.m_rpc == remote);
-                if (mirror != null) mirror.m_refPos = pos;
-            }
+            ZNetPeer mirror = p.m_rpc.m_remote.GetNet().GetServerPeer();
+            if (mirror != null) mirror.m_refPos = pos;
         }
     }
 
@@ -359,14 +304,8 @@ public partial class ZNet : MonoBehaviour
     internal ZNetPeer FindPeerInRange(Vector3 pos, long exceptUid)
     {
         if (m_selfPeer != null && m_selfPeer.m_uid != exceptUid && ZNetScene.InActiveArea(pos, m_selfPeer.GetRefPos())) return m_selfPeer;
-        foreach (ZNetPeer p in m_peers)
-        {
-            if (p.m_uid != exceptUid && p.IsReady() && ZNetScene.InActiveArea(pos, p.GetRefPos())) return p;
-        }
-        return null;
+        return m_peers.Find(p => p.m_uid != exceptUid && p.IsReady() && ZNetScene.InActiveArea(pos, p.GetRefPos()));
     }
-
-    // ---- world data (server) ---------------------------------------------------------------------
 
     // Sets the world uid and the net time (from a save).
     internal void SetWorldData(long worldUID, double netTime)
@@ -376,6 +315,5 @@ public partial class ZNet : MonoBehaviour
         m_timeStart = Time.time;
     }
 
-    // Saves the world this server runs.
     public void SaveWorld() => WorldSave.Save(m_gameDir, m_worldName);
 }

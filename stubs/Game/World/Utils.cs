@@ -5,15 +5,7 @@ using UnityEngine;
 public static partial class Utils
 {
     // The prefab name of an instance: its name without "(Clone)" marks.
-    public static string GetPrefabName(GameObject gameObject) => GetPrefabName(gameObject.name);
-
-    public static string GetPrefabName(string name)
-    {
-        string n = name ?? "";
-        int i;
-        while ((i = n.IndexOf("(Clone)", System.StringComparison.Ordinal)) >= 0) n = n.Remove(i, "(Clone)".Length);
-        return n.Trim();
-    }
+    public static string GetPrefabName(GameObject gameObject) => gameObject.name.Replace("(Clone)", "").Trim();
 
     // A hash of the string's characters that is the same in every run and process (FNV-1a).
     public static int GetStableHashCode(this string s)

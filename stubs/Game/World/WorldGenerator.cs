@@ -9,13 +9,11 @@ public partial class WorldGenerator
 {
     public static WorldGenerator instance;
 
-    public const float WorldRadius = 10000f;
     public const float WaterLevel = 30f;
     private const float AshlandsZ = -7000f;
     private const float DeepNorthZ = 7000f;
 
     private readonly int m_seed;
-    // Noise offsets drawn from the seed.
     private readonly float[] m_off = new float[16];
     // Centre directions (degrees, 0 = +z, 90 = +x) of the deep-sea wedges.
     private readonly float[] m_seaDirs = new float[3];

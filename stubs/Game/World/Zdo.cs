@@ -5,25 +5,11 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public partial struct ZDOID : System.IEquatable<ZDOID>
+public partial record struct ZDOID(long UserID, uint ID)
 {
     public static readonly ZDOID None = new ZDOID(0L, 0u);
 
-    public long UserID;
-    public uint ID;
-
-    public ZDOID(long userID, uint id)
-    {
-        UserID = userID;
-        ID = id;
-    }
-
     public bool IsNone() => UserID == 0L && ID == 0u;
-    public bool Equals(ZDOID other) => UserID == other.UserID && ID == other.ID;
-    public override bool Equals(object obj) => obj is ZDOID o && Equals(o);
-    public override int GetHashCode() => UserID.GetHashCode() * 31 + (int)ID;
-    public static bool operator ==(ZDOID a, ZDOID b) => a.Equals(b);
-    public static bool operator !=(ZDOID a, ZDOID b) => !a.Equals(b);
     public override string ToString() => $"{UserID}:{ID}";
 }
 
@@ -36,7 +22,6 @@ public partial class ZDOExtraData
 {
     public enum ConnectionType
     {
-        None = 0,
         Portal = 1
     }
 }
@@ -51,8 +36,8 @@ public partial class ZDO
     private Quaternion m_rotation = Quaternion.identity;
     private long m_owner;
 
-    // The manager holding this ZDO (null before CreateNewZDO/load and after DestroyZDO) and the
-    // slot of m_objectsBySector it is filed in.
+    // The manager holding this ZDO (null before it is filed and after DestroyZDO) and the slot of
+    // m_objectsBySector it is filed in.
     internal ZDOMan m_man;
     internal int m_sectorSlot = -1;
 
@@ -61,22 +46,16 @@ public partial class ZDO
     internal readonly Dictionary<int, long> m_longs = new Dictionary<int, long>();
     internal readonly Dictionary<int, string> m_strings = new Dictionary<int, string>();
     internal readonly Dictionary<int, Vector3> m_vec3s = new Dictionary<int, Vector3>();
-    internal readonly Dictionary<int, Quaternion> m_quats = new Dictionary<int, Quaternion>();
     internal readonly Dictionary<ZDOExtraData.ConnectionType, ZDOID> m_connections = new Dictionary<ZDOExtraData.ConnectionType, ZDOID>();
 
-    // Saved with the world when true. New ZDOs are persistent; ZNetView sets its own flag.
+    // Saved with the world when true.
     public bool Persistent { get; set; } = true;
-
-    // Whether a scene object was made for this ZDO in this session (kept by ZNetScene).
-    public bool Created { get; set; }
 
     public ZDO(ZDOID uid, Vector3 position)
     {
         m_uid = uid;
         m_position = position;
     }
-
-    // ---- pose --------------------------------------------------------------------------
 
     public Vector3 GetPosition() => m_position;
 
@@ -99,8 +78,6 @@ public partial class ZDO
 
     public void SetRotation(Quaternion rot) => m_rotation = rot;
 
-    // ---- prefab and owner ----------------------------------------------------------------
-
     public int GetPrefab() => m_prefab;
 
     public void SetPrefab(int prefab)
@@ -116,8 +93,6 @@ public partial class ZDO
 
     public void SetOwner(long uid) => m_owner = uid;
 
-    // ---- connections --------------------------------------------------------------------
-
     public ZDOID GetConnectionZDOID(ZDOExtraData.ConnectionType type) =>
         m_connections.TryGetValue(type, out ZDOID id) ? id : ZDOID.None;
 
@@ -127,15 +102,12 @@ public partial class ZDO
         else m_connections[type] = target;
     }
 
-    // ---- data by hash ---------------------------------------------------------------------
-
     public int GetInt(int hash, int defaultValue = 0) => m_ints.TryGetValue(hash, out int v) ? v : defaultValue;
     public float GetFloat(int hash, float defaultValue = 0f) => m_floats.TryGetValue(hash, out float v) ? v : defaultValue;
     public long GetLong(int hash, long defaultValue = 0L) => m_longs.TryGetValue(hash, out long v) ? v : defaultValue;
     public string GetString(int hash, string defaultValue = "") => m_strings.TryGetValue(hash, out string v) ? v : defaultValue;
     public bool GetBool(int hash, bool defaultValue = false) => m_ints.TryGetValue(hash, out int v) ? v != 0 : defaultValue;
     public Vector3 GetVec3(int hash, Vector3 defaultValue) => m_vec3s.TryGetValue(hash, out Vector3 v) ? v : defaultValue;
-    public Quaternion GetQuaternion(int hash, Quaternion defaultValue) => m_quats.TryGetValue(hash, out Quaternion v) ? v : defaultValue;
 
     public void Set(int hash, int value) { m_ints[hash] = value; }
     public void Set(int hash, float value) { m_floats[hash] = value; }
@@ -143,9 +115,6 @@ public partial class ZDO
     public void Set(int hash, string value) { m_strings[hash] = value ?? ""; }
     public void Set(int hash, bool value) { m_ints[hash] = value ? 1 : 0; }
     public void Set(int hash, Vector3 value) { m_vec3s[hash] = value; }
-    public void Set(int hash, Quaternion value) { m_quats[hash] = value; }
-
-    // ---- data by name ---------------------------------------------------------------------
 
     public int GetInt(string name, int defaultValue = 0) => GetInt(name.GetStableHashCode(), defaultValue);
     public float GetFloat(string name, float defaultValue = 0f) => GetFloat(name.GetStableHashCode(), defaultValue);
@@ -153,7 +122,6 @@ public partial class ZDO
     public string GetString(string name, string defaultValue = "") => GetString(name.GetStableHashCode(), defaultValue);
     public bool GetBool(string name, bool defaultValue = false) => GetBool(name.GetStableHashCode(), defaultValue);
     public Vector3 GetVec3(string name, Vector3 defaultValue) => GetVec3(name.GetStableHashCode(), defaultValue);
-    public Quaternion GetQuaternion(string name, Quaternion defaultValue) => GetQuaternion(name.GetStableHashCode(), defaultValue);
 
     public void Set(string name, int value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, float value) => Set(name.GetStableHashCode(), value);
@@ -161,7 +129,4 @@ public partial class ZDO
     public void Set(string name, string value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, bool value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, Vector3 value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, Quaternion value) => Set(name.GetStableHashCode(), value);
-
-    public override string ToString() => $"ZDO {m_uid} prefab {m_prefab} at {m_position}";
 }

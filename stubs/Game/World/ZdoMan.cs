@@ -11,9 +11,8 @@ public partial class ChunkSaveMapping
 {
     public class ChunkInfo
     {
-        // The world save holds an entry for this chunk.
+        // The world save holds an entry for this chunk, with this many ZDOs when last loaded or saved.
         public bool SaveChunk;
-        // How many ZDOs that entry held when last loaded or saved.
         public int m_numZDOs;
     }
 
@@ -31,11 +30,10 @@ public partial class ZDOMan
 {
     public static ZDOMan instance;
 
-    // Prefab hashes of portals; the scene helper's Game.PortalPrefabHash hands out this same set.
+    // Prefab hashes of portals (Game.PortalPrefabHash hands out this same set).
     public static readonly HashSet<int> PortalPrefabs = new HashSet<int>();
 
-    // Sectors walked per GetAllZDOsWithPrefabIterative call (32 rows of the grid: 16 calls walk
-    // the world).
+    // Sectors walked per GetAllZDOsWithPrefabIterative call: 16 calls walk the world.
     private const int SectorsPerStep = ZoneSystem.SectorGrid * 32;
     private const float ReleaseInterval = 2f;
 
@@ -48,8 +46,6 @@ public partial class ZDOMan
     private List<ZDO>[] m_objectsBySector = new List<ZDO>[ZoneSystem.SectorGrid * ZoneSystem.SectorGrid];
     private Dictionary<ZoneSystem.SectorIndex, List<ZDO>> m_portalObjects = new Dictionary<ZoneSystem.SectorIndex, List<ZDO>>();
     private ChunkSaveMapping m_chunkSaveMapping = new ChunkSaveMapping();
-    // ZDOs marked to go out with the next send (each Update "sends" and clears them).
-    private HashSet<ZDOID> m_forceSend = new HashSet<ZDOID>();
     private readonly List<ZDO> m_tempNearby = new List<ZDO>();
     private readonly HashSet<ZDO> m_tempSeen = new HashSet<ZDO>();
 
@@ -71,14 +67,10 @@ public partial class ZDOMan
 
     internal ChunkSaveMapping GetChunkSaveMapping() => m_chunkSaveMapping;
 
-    // ---- create, find, destroy -------------------------------------------------------------
-
     public ZDO CreateNewZDO(Vector3 position, int prefabHash)
     {
         long owner = GetSessionID();
-        ZDOID id;
-        do id = new ZDOID(owner, m_nextUid++); while (m_objectsByID.ContainsKey(id));
-        ZDO zdo = new ZDO(id, position);
+        ZDO zdo = new ZDO(FreeID(owner), position);
         zdo.SetPrefab(prefabHash);
         zdo.SetOwner(owner);
         AddZDO(zdo);
@@ -86,9 +78,8 @@ public partial class ZDOMan
     }
 
     // Files a ZDO (new or loaded) in every table.
-    public void AddZDO(ZDO zdo)
+    internal void AddZDO(ZDO zdo)
     {
-        if (zdo.m_man == this) return;
         if (m_objectsByID.TryGetValue(zdo.m_uid, out ZDO old)) DestroyZDO(old);
         m_objectsByID[zdo.m_uid] = zdo;
         zdo.m_man = this;
@@ -97,7 +88,7 @@ public partial class ZDOMan
         RefilePortal(zdo);
     }
 
-    // A fresh id for userID (a loaded copy whose id was taken).
+    // An id of userID that no ZDO holds.
     internal ZDOID FreeID(long userID)
     {
         ZDOID id;
@@ -118,17 +109,13 @@ public partial class ZDOMan
         if (zdo.m_sectorSlot >= 0) m_objectsBySector[zdo.m_sectorSlot]?.Remove(zdo);
         zdo.m_sectorSlot = -1;
         RemovePortal(zdo);
-        m_forceSend.Remove(zdo.m_uid);
         zdo.m_man = null;
     }
 
-    // Marks a ZDO to be sent to every peer with the next update.
+    // Every side of this process reads the one shared manager: a ZDO is always sent already.
     public void ForceSendZDO(ZDOID id)
     {
-        if (m_objectsByID.ContainsKey(id)) m_forceSend.Add(id);
     }
-
-    // ---- sector and portal filing -------------------------------------------------------------
 
     internal void Refile(ZDO zdo)
     {
@@ -147,7 +134,7 @@ public partial class ZDOMan
         bool filed = false;
         foreach (List<ZDO> list in m_portalObjects.Values)
         {
-            if (list.Contains(zdo)) { filed = true; break; }
+            filed |= list.Contains(zdo);
         }
         if (isPortal && !filed)
         {
@@ -161,33 +148,24 @@ public partial class ZDOMan
 
     private void RemovePortal(ZDO zdo)
     {
-        List<ZoneSystem.SectorIndex> emptied = null;
+        List<ZoneSystem.SectorIndex> emptied = new List<ZoneSystem.SectorIndex>();
         foreach (KeyValuePair<ZoneSystem.SectorIndex, List<ZDO>> e in m_portalObjects)
         {
-            if (!e.Value.Remove(zdo)) continue;
-            while (e.Value.Remove(zdo)) { }
+            if (e.Value.RemoveAll(z => z == zdo) == 0) continue;
             DirtyPortalObjects = true;
-            if (e.Value.Count == 0) (emptied ??= new List<ZoneSystem.SectorIndex>()).Add(e.Key);
+            if (e.Value.Count == 0) emptied.Add(e.Key);
         }
-        if (emptied != null) foreach (ZoneSystem.SectorIndex k in emptied) m_portalObjects.Remove(k);
-    }
-
-    // Files every portal anew (after PortalPrefabs was filled late).
-    public void RefilePortals()
-    {
-        foreach (ZDO zdo in m_objectsByID.Values) RefilePortal(zdo);
+        foreach (ZoneSystem.SectorIndex k in emptied) m_portalObjects.Remove(k);
     }
 
     // Every portal in the index (each once).
-    public List<ZDO> GetPortals()
+    internal List<ZDO> GetPortals()
     {
         List<ZDO> all = new List<ZDO>();
         foreach (List<ZDO> list in m_portalObjects.Values)
             foreach (ZDO z in list) if (!all.Contains(z)) all.Add(z);
         return all;
     }
-
-    // ---- queries -------------------------------------------------------------------------------
 
     // The ZDOs filed in the square of sectors sector-area .. sector+area.
     public void FindSectorObjects(Vector2i sector, int area, List<ZDO> objects)
@@ -197,9 +175,7 @@ public partial class ZDOMan
             for (int x = sector.x - area; x <= sector.x + area; x++)
             {
                 uint slot = ZoneSystem.SectorToIndex(x, z).Sector;
-                if (slot >= m_objectsBySector.Length) continue;
-                List<ZDO> list = m_objectsBySector[slot];
-                if (list != null) objects.AddRange(list);
+                if (slot < m_objectsBySector.Length && m_objectsBySector[slot] != null) objects.AddRange(m_objectsBySector[slot]);
             }
         }
     }
@@ -212,48 +188,35 @@ public partial class ZDOMan
         int end = Math.Min(index + SectorsPerStep, m_objectsBySector.Length);
         for (; index < end; index++)
         {
-            List<ZDO> list = m_objectsBySector[index];
-            if (list == null) continue;
-            foreach (ZDO zdo in list)
-            {
-                if (zdo.GetPrefab() == hash) zdos.Add(zdo);
-            }
+            if (m_objectsBySector[index] != null) zdos.AddRange(m_objectsBySector[index].FindAll(z => z.GetPrefab() == hash));
         }
         return index >= m_objectsBySector.Length;
     }
 
-    // ---- ownership hand-out -----------------------------------------------------------------------
-
-    // Runs on the server (the server ZNet's Update calls it each frame): files portals whose
-    // prefab was registered late, and every 2 s hands ZDOs out by position to the host itself and
-    // each ready peer, then sends the forced ZDOs.
+    // Runs on the server each frame: files portals whose prefab was registered late, and every 2 s
+    // hands ZDOs out to the host itself and each ready peer.
     public void Update(float dt)
     {
-        // Portal prefabs registered after ZDOs were loaded: file the portals now.
         if (PortalPrefabs.Count != m_portalPrefabCount)
         {
             m_portalPrefabCount = PortalPrefabs.Count;
-            RefilePortals();
+            foreach (ZDO zdo in m_objectsByID.Values) RefilePortal(zdo);
         }
         m_releaseTimer += dt;
         if (m_releaseTimer < ReleaseInterval) return;
         m_releaseTimer = 0f;
         ZNet net = ZNet.GetServer();
-        if (net != null)
+        if (net == null) return;
+        ReleaseNearbyZDOS(net.GetSelfPeer());
+        foreach (ZNetPeer peer in net.GetPeers().ToArray())
         {
-            ReleaseNearbyZDOS(net.GetSelfPeer());
-            foreach (ZNetPeer peer in net.GetPeers().ToArray())
-            {
-                if (peer.IsReady()) ReleaseNearbyZDOS(peer);
-            }
+            if (peer.IsReady()) ReleaseNearbyZDOS(peer);
         }
-        m_forceSend.Clear();
     }
 
-    // For every ZDO near the peer (its active area) or owned by it, judged by where the ZDO is:
-    // an unowned one in the peer's range, or one whose owner no longer has it in range, goes to
-    // this peer; one the peer owns but no longer has in range goes to another player that has it
-    // in range, or to no one.
+    // For every ZDO near the peer or owned by it, judged by where the ZDO is: an unowned one in the
+    // peer's range, or one whose owner no longer has it in range, goes to this peer; one the peer
+    // owns but no longer has in range goes to another player that has it in range, or to no one.
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void ReleaseNearbyZDOS(ZNetPeer peer)
     {
@@ -265,7 +228,7 @@ public partial class ZDOMan
         m_tempSeen.Clear();
         // One sector of margin: a ZDO's real spot may lie a little off its stored one.
         FindSectorObjects(ZoneSystem.GetZone(refPos), area + 1, m_tempNearby);
-        foreach (ZDO zdo in m_tempNearby) m_tempSeen.Add(zdo);
+        m_tempSeen.UnionWith(m_tempNearby);
         foreach (ZDO zdo in m_objectsByID.Values)
         {
             if (zdo.GetOwner() == peer.m_uid && m_tempSeen.Add(zdo)) m_tempNearby.Add(zdo);
@@ -292,11 +255,9 @@ public partial class ZDOMan
         m_tempSeen.Clear();
     }
 
-    // ---- saving ------------------------------------------------------------------------------------
-
-    // The chunks to save: each chunk holding at least one persistent ZDO with its persistent ZDOs.
-    // Portals go to ZoneSystem.ChunkPortal, which is also returned (maybe empty) once the save
-    // held portals. Records each returned chunk's count in the mapping.
+    // The chunks holding persistent ZDOs, each with its persistent ZDOs. Portals go to
+    // ZoneSystem.ChunkPortal, which is also returned (maybe empty) once the save held portals.
+    // Records each returned chunk's count in the mapping.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public List<Tuple<ZoneSystem.ChunkIndex, List<ZDO>>> GetSaveClonePerChunk()
     {
@@ -304,32 +265,23 @@ public partial class ZDOMan
         List<ZDO> portals = new List<ZDO>();
         for (int slot = 0; slot < m_objectsBySector.Length; slot++)
         {
-            List<ZDO> list = m_objectsBySector[slot];
-            if (list == null || list.Count == 0) continue;
+            if (m_objectsBySector[slot] == null) continue;
             ZoneSystem.ChunkIndex chunk = ZoneSystem.GetChunk(new ZoneSystem.SectorIndex((uint)slot));
-            foreach (ZDO zdo in list)
+            foreach (ZDO zdo in m_objectsBySector[slot])
             {
                 if (!zdo.Persistent) continue;
-                if (PortalPrefabs.Contains(zdo.GetPrefab()))
-                {
-                    portals.Add(zdo);
-                    continue;
-                }
-                if (!byChunk.TryGetValue(chunk, out List<ZDO> inChunk)) byChunk[chunk] = inChunk = new List<ZDO>();
-                inChunk.Add(zdo);
+                if (PortalPrefabs.Contains(zdo.GetPrefab())) portals.Add(zdo);
+                else if (byChunk.TryGetValue(chunk, out List<ZDO> inChunk)) inChunk.Add(zdo);
+                else byChunk[chunk] = new List<ZDO> { zdo };
             }
         }
+        if (portals.Count > 0 || m_chunkSaveMapping.Chunks.ContainsKey(ZoneSystem.ChunkPortal)) byChunk[ZoneSystem.ChunkPortal] = portals;
 
         List<Tuple<ZoneSystem.ChunkIndex, List<ZDO>>> result = new List<Tuple<ZoneSystem.ChunkIndex, List<ZDO>>>();
         foreach (KeyValuePair<ZoneSystem.ChunkIndex, List<ZDO>> e in byChunk)
         {
-            result.Add(new Tuple<ZoneSystem.ChunkIndex, List<ZDO>>(e.Key, e.Value));
+            result.Add(Tuple.Create(e.Key, e.Value));
             m_chunkSaveMapping.Record(e.Key, e.Value.Count);
-        }
-        if (portals.Count > 0 || m_chunkSaveMapping.Chunks.ContainsKey(ZoneSystem.ChunkPortal))
-        {
-            result.Add(new Tuple<ZoneSystem.ChunkIndex, List<ZDO>>(ZoneSystem.ChunkPortal, portals));
-            m_chunkSaveMapping.Record(ZoneSystem.ChunkPortal, portals.Count);
         }
         return result;
     }

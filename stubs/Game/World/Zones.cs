@@ -6,22 +6,8 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public partial struct Vector2i : IEquatable<Vector2i>
+public partial record struct Vector2i(int x, int y)
 {
-    public int x;
-    public int y;
-
-    public Vector2i(int x, int y)
-    {
-        this.x = x;
-        this.y = y;
-    }
-
-    public bool Equals(Vector2i o) => x == o.x && y == o.y;
-    public override bool Equals(object obj) => obj is Vector2i o && Equals(o);
-    public override int GetHashCode() => x * 73856093 ^ y * 19349663;
-    public static bool operator ==(Vector2i a, Vector2i b) => a.Equals(b);
-    public static bool operator !=(Vector2i a, Vector2i b) => !a.Equals(b);
     public override string ToString() => $"({x}, {y})";
 }
 
@@ -35,87 +21,39 @@ public partial class ZoneSystem : MonoBehaviour
     // Sectors along one side of a chunk of m_chunkSize 0.
     public const int ChunkSectors = 8;
 
-    public struct SectorIndex : IEquatable<SectorIndex>
-    {
-        public uint Sector;
-
-        public SectorIndex(uint sector)
-        {
-            Sector = sector;
-        }
-
-        public bool Equals(SectorIndex o) => Sector == o.Sector;
-        public override bool Equals(object obj) => obj is SectorIndex o && Equals(o);
-        public override int GetHashCode() => (int)Sector;
-        public static bool operator ==(SectorIndex a, SectorIndex b) => a.Sector == b.Sector;
-        public static bool operator !=(SectorIndex a, SectorIndex b) => a.Sector != b.Sector;
-        public override string ToString() => $"sector {Sector}";
-    }
+    public record struct SectorIndex(uint Sector);
 
     // A block of (8 << m_chunkSize) x (8 << m_chunkSize) sectors whose first sector is
     // (m_x, m_z) times that side, or the portal chunk that holds every portal.
-    public struct ChunkIndex : IEquatable<ChunkIndex>
-    {
-        public int m_x;
-        public int m_z;
-        public int m_chunkSize;
-        public bool m_portals;
-
-        public ChunkIndex(int x, int z, int chunkSize, bool portals = false)
-        {
-            m_x = x;
-            m_z = z;
-            m_chunkSize = chunkSize;
-            m_portals = portals;
-        }
-
-        public bool Equals(ChunkIndex o) => m_x == o.m_x && m_z == o.m_z && m_chunkSize == o.m_chunkSize && m_portals == o.m_portals;
-        public override bool Equals(object obj) => obj is ChunkIndex o && Equals(o);
-        public override int GetHashCode() => HashCode.Combine(m_x, m_z, m_chunkSize, m_portals);
-        public static bool operator ==(ChunkIndex a, ChunkIndex b) => a.Equals(b);
-        public static bool operator !=(ChunkIndex a, ChunkIndex b) => !a.Equals(b);
-        public override string ToString() => m_portals ? "portal chunk" : $"chunk ({m_x}, {m_z}) size {m_chunkSize}";
-    }
+    public record struct ChunkIndex(int m_x, int m_z, int m_chunkSize, bool m_portals = false);
 
     public static readonly ChunkIndex ChunkPortal = new ChunkIndex(0, 0, 0, true);
 
-    [Serializable]
     public class ZoneVegetation
     {
-        public string m_name = "veg";
         public GameObject m_prefab;
         public bool m_enable = true;
         public Heightmap.Biome m_biome;
         public float m_min;
         public float m_max = 10f;
-        public float m_scaleMin = 1f;
-        public float m_scaleMax = 1f;
-        public float m_minAltitude = -1000f;
-        public float m_maxAltitude = 1000f;
     }
 
     public float m_waterLevel = 30f;
     // Zones around the player that are kept loaded.
     public int m_activeArea = 2;
-    // Holds the SpawnSystem and its spawn lists (filled by the scene side).
+    // Holds the SpawnSystem and its spawn lists (filled by the prefab catalogue).
     public GameObject m_zoneCtrlPrefab;
     // Inactive prefab with a child Heightmap carrying the terrain material.
     public GameObject m_zonePrefab;
     public List<ZoneVegetation> m_vegetation = new List<ZoneVegetation>();
 
-    private readonly HashSet<string> m_globalKeys = new HashSet<string>();
-    // Keys read from a save before a ZoneSystem existed; taken over by the next Awake.
-    private static List<string> s_pendingKeys;
+    // The keys of the world being run: cleared when a server starts, then filled from its save.
+    internal static readonly HashSet<string> GlobalKeys = new HashSet<string>();
 
     private void Awake()
     {
         instance = this;
-        if (s_pendingKeys != null)
-        {
-            foreach (string k in s_pendingKeys) m_globalKeys.Add(k);
-            s_pendingKeys = null;
-        }
-        if (m_zonePrefab == null) m_zonePrefab = MakeZonePrefab();
+        m_zonePrefab ??= MakeZonePrefab();
     }
 
     private void OnDestroy()
@@ -123,28 +61,8 @@ public partial class ZoneSystem : MonoBehaviour
         if (instance == this) instance = null;
     }
 
-    // ---- global keys ---------------------------------------------------------------------
-
-    private static string KeyName(string name) => (name ?? "").Trim().ToLowerInvariant();
-
-    public bool GetGlobalKey(string name) => m_globalKeys.Contains(KeyName(name));
-    public void SetGlobalKey(string name) => m_globalKeys.Add(KeyName(name));
-    internal List<string> GetGlobalKeys() => new List<string>(m_globalKeys);
-
-    // Loads saved keys into the live ZoneSystem, or parks them for the next one.
-    internal static void LoadGlobalKeys(List<string> keys)
-    {
-        if (instance != null)
-        {
-            instance.m_globalKeys.Clear();
-            foreach (string k in keys) instance.m_globalKeys.Add(k);
-        }
-        else s_pendingKeys = new List<string>(keys);
-    }
-
-    internal static void ClearPendingKeys() => s_pendingKeys = null;
-
-    // ---- zones, sectors, chunks ----------------------------------------------------------------
+    public bool GetGlobalKey(string name) => GlobalKeys.Contains(name.Trim().ToLowerInvariant());
+    public void SetGlobalKey(string name) => GlobalKeys.Add(name.Trim().ToLowerInvariant());
 
     // The zone a point lies in; zone (0, 0) is centred on the origin.
     public static Vector2i GetZone(Vector3 p) =>
@@ -165,14 +83,12 @@ public partial class ZoneSystem : MonoBehaviour
 
     public static SectorIndex SectorToIndex(Vector2i zone) => SectorToIndex(zone.x, zone.y);
 
-    public static Vector2i IndexToSector(SectorIndex index) =>
-        new Vector2i((int)(index.Sector % SectorGrid) - HalfGrid, (int)(index.Sector / SectorGrid) - HalfGrid);
-
-    // The chunk (m_chunkSize 0) holding a zone.
-    public static ChunkIndex GetChunk(Vector2i zone) =>
-        new ChunkIndex(FloorDiv(zone.x, ChunkSectors), FloorDiv(zone.y, ChunkSectors), 0);
-
-    public static ChunkIndex GetChunk(SectorIndex sector) => GetChunk(IndexToSector(sector));
+    // The chunk (m_chunkSize 0) holding a sector.
+    public static ChunkIndex GetChunk(SectorIndex sector)
+    {
+        int x = (int)(sector.Sector % SectorGrid) - HalfGrid, z = (int)(sector.Sector / SectorGrid) - HalfGrid;
+        return new ChunkIndex(Mathf.FloorToInt(x / (float)ChunkSectors), Mathf.FloorToInt(z / (float)ChunkSectors), 0);
+    }
 
     // The zone of the chunk's first (lowest x and z) sector.
     public static (int, int) GetZoneFromChunk(ChunkIndex chunk)
@@ -180,10 +96,6 @@ public partial class ZoneSystem : MonoBehaviour
         int side = ChunkSectors << chunk.m_chunkSize;
         return (chunk.m_x * side, chunk.m_z * side);
     }
-
-    private static int FloorDiv(int a, int b) => a >= 0 ? a / b : -((-a + b - 1) / b);
-
-    // ---- ground ------------------------------------------------------------------------------
 
     // Sets p.y to the ground under p and reports the ground's normal, biome and heightmap: the
     // loaded Heightmap under the point if any, else the world generator's ground (hmap null).
@@ -193,31 +105,22 @@ public partial class ZoneSystem : MonoBehaviour
         const float e = 0.5f;
         WorldGenerator gen = WorldGenerator.instance;
         hmap = Heightmap.FindHeightmap(p);
+        float y = p.y;
+        Func<float, float, float> height = (x, z) => gen.GetHeight(x, z);
         if (hmap != null && hmap.GetHeight(p, out float h))
         {
             Heightmap hm = hmap;
-            float y = p.y;
-            float Sample(float x, float z) => hm.GetHeight(new Vector3(x, y, z), out float s) ? s : h;
-            p.y = h;
-            normal = SlopeNormal(Sample(p.x - e, p.z), Sample(p.x + e, p.z), Sample(p.x, p.z - e), Sample(p.x, p.z + e), e);
+            height = (x, z) => hm.GetHeight(new Vector3(x, y, z), out float s) ? s : h;
             biome = hmap.GetBiome(p);
         }
         else
         {
             hmap = null;
-            if (gen == null)
-            {
-                normal = Vector3.up;
-                biome = Heightmap.Biome.None;
-                biomeArea = Heightmap.BiomeArea.Everything;
-                return;
-            }
-            p.y = gen.GetHeight(p.x, p.z);
-            normal = SlopeNormal(gen.GetHeight(p.x - e, p.z), gen.GetHeight(p.x + e, p.z),
-                gen.GetHeight(p.x, p.z - e), gen.GetHeight(p.x, p.z + e), e);
             biome = gen.GetBiome(p.x, p.z);
         }
-        biomeArea = gen != null ? gen.GetBiomeArea(p) : Heightmap.BiomeArea.Everything;
+        p.y = height(p.x, p.z);
+        normal = new Vector3(height(p.x - e, p.z) - height(p.x + e, p.z), 2f * e, height(p.x, p.z - e) - height(p.x, p.z + e)).normalized;
+        biomeArea = gen.GetBiomeArea(p);
     }
 
     // The ground height at a point (heightmap or generator).
@@ -226,9 +129,6 @@ public partial class ZoneSystem : MonoBehaviour
         GetGroundData(ref p, out _, out _, out _, out _);
         return p.y;
     }
-
-    private static Vector3 SlopeNormal(float left, float right, float back, float front, float e) =>
-        new Vector3(left - right, 2f * e, back - front).normalized;
 
     // The zone prefab: an inactive object with a child Heightmap using the terrain material.
     private static GameObject MakeZonePrefab()
@@ -239,7 +139,6 @@ public partial class ZoneSystem : MonoBehaviour
         terrain.transform.SetParent(root.transform, false);
         Heightmap hm = terrain.AddComponent<Heightmap>();
         hm.m_width = 64;
-        hm.m_scale = 1f;
         hm.m_material = Heightmap.MakeTerrainMaterial();
         return root;
     }
