@@ -19,7 +19,6 @@ public partial class EffectArea : MonoBehaviour
         NoMonsters = 32
     }
 
-    // How far around a no-monster area monsters keep off.
     public const float CloseToNoMonsters = 15f;
 
     public Type m_type = Type.None;
@@ -50,7 +49,6 @@ public partial class EffectArea : MonoBehaviour
         }
     }
 
-    // This area under its collider's bounds grown by the given amount.
     private KeyValuePair<Bounds, EffectArea> Filed(float grow)
     {
         Bounds b = m_collider.bounds;
@@ -93,10 +91,7 @@ public partial class EnvMan : MonoBehaviour
     public float m_environmentDuration = 600f;
     public List<string> m_environments = new List<string> { "Clear", "Misty", "Rain", "ThunderStorm" };
 
-    private void Awake()
-    {
-        instance = this;
-    }
+    private void Awake() => instance = this;
 
     private static double Now() => ZNet.instance != null ? ZNet.instance.GetTimeSeconds() : Time.time;
 

@@ -13,8 +13,7 @@ public partial class Piece : MonoBehaviour
     public bool m_waterPiece;
 }
 
-// A piece that must be held up: by the world's ground, by static colliders, or by other pieces
-// that are held up themselves (each step loses some support).
+// A piece held up by the ground, static colliders, or pieces held up themselves (losing some).
 public partial class WearNTear : MonoBehaviour
 {
     public float m_health = 100f;
@@ -60,8 +59,7 @@ public partial class WearNTear : MonoBehaviour
         }
     }
 
-    // Counts time for a check: true every interval while the owner has the object inside the
-    // loaded area; its age starts again while it lies in the outer ring.
+    // True every interval while the owner has it inside the loaded area; age restarts outside.
     internal static bool Due(Component c, ZNetView nview, ref float age, ref float timer, float interval)
     {
         age += Time.deltaTime;
@@ -79,7 +77,6 @@ public partial class WearNTear : MonoBehaviour
         return true;
     }
 
-    // This piece's own solid shape: its colliders that are not part of a moving body.
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void SetupColliders()
     {
@@ -94,7 +91,6 @@ public partial class WearNTear : MonoBehaviour
         m_colliders = mine.ToArray();
     }
 
-    // Support from what touches this piece's shape.
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void UpdateSupport()
     {
@@ -119,13 +115,11 @@ public partial class WearNTear : MonoBehaviour
             touch.Expand(0.1f);
             foreach (Collider other in Physics.OverlapSphere(b.center, b.extents.magnitude + 0.1f))
             {
-                if (other == null || other.isTrigger || other.transform.IsChildOf(transform) || !touch.Intersects(other.bounds))
+                // a moving object holds nothing up
+                if (other == null || other.isTrigger || other.transform.IsChildOf(transform) || !touch.Intersects(other.bounds) ||
+                    other.attachedRigidbody != null)
                 {
                     continue;
-                }
-                if (other.attachedRigidbody != null)
-                {
-                    continue; // a moving object holds nothing up
                 }
                 WearNTear wnt = other.GetComponentInParent<WearNTear>();
                 // only what lies lower or level can hold this piece up
@@ -138,7 +132,6 @@ public partial class WearNTear : MonoBehaviour
         m_support = best;
     }
 
-    // The world's ground (or a heightmap without a collider) reaching this box's bottom.
     internal static bool StandsOnStaticGround(Bounds b)
     {
         Vector3 c = b.center;
@@ -195,9 +188,8 @@ public partial class MineRock5 : MonoBehaviour
 
     public int RemainingParts() => m_hitAreas.Count(a => a.m_health > 0f);
 
-    // Parts resting on nothing static wear away; a rock with no part left is gone. A part is held
-    // by the world's ground, a heightmap without a collider, a static collider touching it, or a
-    // whole part touching it that is held itself; a collider on a rigidbody holds nothing.
+    // A part is held by static ground or colliders, or by a whole part touching it that is held;
+    // the rest wear away.
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void UpdateSupport()
     {
@@ -223,11 +215,8 @@ public partial class MineRock5 : MonoBehaviour
             touch.Expand(0.2f);
             foreach (Collider other in Physics.OverlapSphere(b.center, b.extents.magnitude + 0.2f))
             {
-                if (other == null || other == area.m_collider || other.isTrigger || !touch.Intersects(other.bounds))
-                {
-                    continue;
-                }
-                if (other.attachedRigidbody != null)
+                if (other == null || other == area.m_collider || other.isTrigger || !touch.Intersects(other.bounds) ||
+                    other.attachedRigidbody != null)
                 {
                     continue;
                 }
@@ -278,7 +267,6 @@ public partial class MineRock5 : MonoBehaviour
         }
     }
 
-    // Shows the parts that are left.
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void UpdateMesh()
     {
@@ -299,10 +287,7 @@ public partial class StaticPhysics : MonoBehaviour
     private float m_timer;
     private float m_age;
 
-    private void Awake()
-    {
-        m_nview = GetComponent<ZNetView>();
-    }
+    private void Awake() => m_nview = GetComponent<ZNetView>();
 
     private void Update()
     {
@@ -313,7 +298,6 @@ public partial class StaticPhysics : MonoBehaviour
         }
     }
 
-    // Drops onto the highest surface under it.
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void CheckFall()
     {
@@ -325,17 +309,12 @@ public partial class StaticPhysics : MonoBehaviour
         }
     }
 
-    // Rises out of the ground or a heightmap above it.
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void PushUp()
     {
         Vector3 p = transform.position;
-        float ground = WorldGenerator.instance.GetHeight(p.x, p.z);
-        Heightmap hm = Heightmap.FindHeightmap(p);
-        if (hm != null && hm.GetHeight(p, out float h) && h > ground)
-        {
-            ground = h;
-        }
+        // the ground or terrain, whatever lies on it
+        float ground = GroundProbe.Surface(p, float.NegativeInfinity, transform, false, out _, out _);
         if (p.y < ground - 0.05f)
         {
             SetY(ground);
@@ -358,18 +337,14 @@ public partial class Bed : MonoBehaviour
     public Vector3 GetSpawnPoint() => m_spawnPoint.position;
 }
 
-// A portal: named by its tag, linked to the other portal with that tag (see Game), sending a
-// player stepping in to the spot in front of its pair.
+// A portal, linked by its tag to another (see Game).
 public partial class TeleportWorld : MonoBehaviour
 {
     public float m_exitDistance = 1f;
 
     private ZNetView m_nview;
 
-    private void Awake()
-    {
-        m_nview = GetComponent<ZNetView>();
-    }
+    private void Awake() => m_nview = GetComponent<ZNetView>();
 
     public string GetText() => m_nview.GetZDO()?.GetString("tag", "") ?? "";
 
@@ -418,6 +393,6 @@ public partial class Ship : MonoBehaviour
         m_body.linearVelocity *= Mathf.Clamp01(1f - 0.2f * dt);
     }
 
-    // Whether a player stands on this boat.
-    public bool HasPlayerOnboard() => Player.GetAllPlayers().Any(p => p != null && p.GetStandingOn() != null && p.GetStandingOn().IsChildOf(transform));
+    public bool HasPlayerOnboard() =>
+        Character.GetAllCharacters().Any(p => p is Player && p.GetStandingOn() != null && p.GetStandingOn().IsChildOf(transform));
 }

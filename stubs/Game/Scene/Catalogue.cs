@@ -24,7 +24,6 @@ internal static class PrefabCatalogue
         ZoneSystem zs = ZoneSystem.instance;
         zs.m_vegetation.Clear();
 
-        // a networked prefab in the scene's table
         GameObject Make(string name, bool persistent = true)
         {
             GameObject go = Child(holder, name, Vector3.zero);
@@ -33,7 +32,7 @@ internal static class PrefabCatalogue
             return go;
         }
 
-        // scenery the zones grow: trees with a trunk to bump into, rocks, loose things
+        // scenery the zones grow: trees, rocks, loose things
         GameObject Scenery(string name, Biome biome, float min, float max)
         {
             GameObject go = Make(name);
@@ -191,7 +190,6 @@ internal static class PrefabCatalogue
         return box;
     }
 
-    // An upright capsule standing on the object's origin.
     private static void Capsule(GameObject go, float radius, float height)
     {
         CapsuleCollider c = go.AddComponent<CapsuleCollider>();

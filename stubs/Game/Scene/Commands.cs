@@ -229,8 +229,7 @@ internal static class GameCommands
         });
     }
 
-    // The local player when there is one and the line has at least minArgs words; else null,
-    // after saying why.
+    // The local player if the line has minArgs words; else null, after saying why.
     private static Player Me(Terminal.ConsoleEventArgs args, int minArgs, string usage)
     {
         Player player = Player.m_localPlayer;
@@ -242,7 +241,6 @@ internal static class GameCommands
         return player;
     }
 
-    // The prefab named by the line's second word; null after saying there is none.
     private static GameObject Prefab(Terminal.ConsoleEventArgs args, bool listPieces)
     {
         GameObject prefab = ZNetScene.instance.GetPrefab(args[1]);

@@ -32,13 +32,13 @@ public partial class Character : MonoBehaviour
 
     public static List<Character> GetAllCharacters() => s_characters;
 
-    public virtual bool IsPlayer() => false;
+    public bool IsPlayer() => this is Player;
 
     public bool IsBoss() => m_boss;
 
     public Transform GetStandingOn() => m_standingOn;
 
-    // What it stands on: "ground", "water", or the object's name.
+    // "ground", "water", or the object's name.
     public string GetStandingOnName() => m_standingOnName;
 
     protected virtual void Awake()
@@ -47,10 +47,7 @@ public partial class Character : MonoBehaviour
         s_characters.Add(this);
     }
 
-    protected virtual void OnDestroy()
-    {
-        s_characters.Remove(this);
-    }
+    protected virtual void OnDestroy() => s_characters.Remove(this);
 
     protected virtual void LateUpdate()
     {
@@ -60,7 +57,7 @@ public partial class Character : MonoBehaviour
         }
     }
 
-    // Follows what it stood on since the last frame, then stands on the highest surface under it.
+    // Follows what it stood on, then stands on the highest surface under it.
     protected void StandOnGround()
     {
         Vector3 p = transform.position;
@@ -112,12 +109,8 @@ public partial class Fish : MonoBehaviour
         m_goal = m_home;
     }
 
-    private void FixedUpdate()
-    {
-        CustomFixedUpdate(Time.deltaTime);
-    }
+    private void FixedUpdate() => CustomFixedUpdate(Time.deltaTime);
 
-    // Swims toward a goal near home, just under the surface and above the seabed.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void CustomFixedUpdate(float dt)
     {
@@ -150,18 +143,16 @@ public partial class Fish : MonoBehaviour
         }
     }
 
-    // Out of water: its spot lies above the water surface.
     public bool IsOutOfWater() => transform.position.y > ZoneSystem.instance.m_waterLevel + 0.1f;
 }
 
-// A raven that lands at a spot, stays a while and flies off. Local only, not networked.
+// Lands at a spot, stays a while and flies off. Not networked.
 public partial class Raven : MonoBehaviour
 {
     public float m_stayTime = 60f;
 
     private float m_timer;
 
-    // Lands on the surface under point.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Spawn(Vector3 point, bool forceTeleport)
     {
@@ -181,7 +172,6 @@ public partial class Raven : MonoBehaviour
     }
 }
 
-// A shot that flies along its velocity and stops at the first thing it hits.
 public partial class Projectile : MonoBehaviour
 {
     public Vector3 m_vel;
@@ -238,8 +228,7 @@ public partial class Projectile : MonoBehaviour
         }
     }
 
-    // What a hit counts as: a collider on a rigidbody hits that moving object as a whole; one
-    // without is static ground or a static object itself.
+    // A collider on a rigidbody hits that moving object as a whole.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static GameObject FindHitObject(Collider collider)
     {
@@ -247,7 +236,7 @@ public partial class Projectile : MonoBehaviour
         return rb != null ? rb.gameObject : collider.gameObject;
     }
 
-    // Sticks in static ground; a moving object takes the hit and the shot drops off it.
+    // Sticks in static things; drops off a moving one.
     private void OnHit(GameObject hitObject, Vector3 point)
     {
         m_didHit = true;

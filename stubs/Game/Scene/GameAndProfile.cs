@@ -26,19 +26,14 @@ public partial class Game : MonoBehaviour
     private float m_ravenTimer;
     private Raven m_raven;
 
-    // Hashes of the portal prefabs (the same set the ZDO manager files portals by).
     public HashSet<int> PortalPrefabHash => ZDOMan.PortalPrefabs;
 
-    private void Awake()
-    {
-        instance = this;
-    }
+    private void Awake() => instance = this;
 
     public PlayerProfile GetPlayerProfile() => m_playerProfile;
 
     internal void SetPlayerProfile(PlayerProfile profile) => m_playerProfile = profile;
 
-    // Starts waiting for a spawn point: at the start of a session, or after death.
     internal void RequestSpawn(bool afterDeath)
     {
         m_respawnAfterDeath = afterDeath;
@@ -46,7 +41,6 @@ public partial class Game : MonoBehaviour
         m_areaReadyFor = 0f;
     }
 
-    // The local player dies: his data goes to the profile, he is removed and respawns.
     internal void KillLocalPlayer()
     {
         Player player = Player.m_localPlayer;
@@ -80,8 +74,7 @@ public partial class Game : MonoBehaviour
         }
     }
 
-    // The logout point (unless respawning after death), else the custom spawn point, else the
-    // start; true once the area around it has loaded and settled.
+    // True once the area around the point has loaded and settled.
     [MethodImpl(MethodImplOptions.NoInlining)]
     private bool FindSpawnPoint(out Vector3 point, out bool usedLogoutPoint, float dt)
     {
@@ -139,8 +132,7 @@ public partial class Game : MonoBehaviour
         return m_startPoint.Value;
     }
 
-    // Each portal without a live pair of its tag is linked to another portal of the same tag that
-    // has none, or else unlinked.
+    // A portal without a live pair of its tag is linked to a free one of its tag, or unlinked.
     private void ConnectPortals()
     {
         List<ZDO> portals = ZDOMan.instance.GetPortals();
@@ -158,7 +150,6 @@ public partial class Game : MonoBehaviour
         }
     }
 
-    // A raven lands near a point (one at a time).
     public Raven LandRaven(Vector3 point)
     {
         if (m_raven == null)
@@ -171,7 +162,6 @@ public partial class Game : MonoBehaviour
     }
 }
 
-// The character: custom data, and per world the custom spawn point and the logout point.
 public partial class PlayerProfile
 {
     private class WorldData
@@ -182,7 +172,7 @@ public partial class PlayerProfile
         public Vector3 m_logoutPoint;
     }
 
-    // The character file: custom data and, per world uid, the points as (x, y, z).
+    // The file: custom data and, per world uid, the points as (x, y, z).
     private class Saved
     {
         public Dictionary<string, string> Custom { get; set; }
@@ -231,7 +221,6 @@ public partial class PlayerProfile
 
     public void ClearLoguoutPoint() => World().m_haveLogoutPoint = false;
 
-    // Player <-> profile: the character's own data.
     public void SavePlayerData(Player player) => m_customData = new Dictionary<string, string>(player.m_customData);
 
     public void LoadPlayerData(Player player) => player.m_customData = new Dictionary<string, string>(m_customData);
@@ -252,7 +241,6 @@ public partial class PlayerProfile
         File.WriteAllText(m_filename, JsonSerializer.Serialize(saved));
     }
 
-    // The saved profile, or a new one when there is none.
     public static PlayerProfile Load(string gameDir, string playerName)
     {
         PlayerProfile profile = new PlayerProfile(Path.Combine(gameDir, "characters", playerName + ".character"));
@@ -298,10 +286,7 @@ public partial class Minimap : MonoBehaviour
 
     private readonly List<PinData> m_pins = new List<PinData>();
 
-    private void Awake()
-    {
-        instance = this;
-    }
+    private void Awake() => instance = this;
 
     public PinData AddPin(Vector3 pos, PinType type, string name, bool save, bool isChecked)
     {
@@ -323,10 +308,7 @@ public partial class MessageHud : MonoBehaviour
         Center = 2
     }
 
-    private void Awake()
-    {
-        instance = this;
-    }
+    private void Awake() => instance = this;
 
     // Nothing is drawn here: the message goes to the console.
     public void ShowMessage(MessageType type, string text)

@@ -11,8 +11,6 @@ public partial class Player : Character
 {
     public static Player m_localPlayer;
 
-    private static readonly List<Player> s_players = new List<Player>();
-
     public Dictionary<string, string> m_customData = new Dictionary<string, string>();
 
     // building: the chosen turn in steps, how far ahead pieces go
@@ -34,10 +32,6 @@ public partial class Player : Character
 
     private GameObject m_hovering;
 
-    public static List<Player> GetAllPlayers() => s_players;
-
-    public override bool IsPlayer() => true;
-
     public bool IsTeleporting() => m_teleporting;
 
     public GameObject GetHoverObject() => m_hovering;
@@ -46,13 +40,11 @@ public partial class Player : Character
     {
         base.Awake();
         m_faction = Faction.Players;
-        s_players.Add(this);
     }
 
     protected override void OnDestroy()
     {
         base.OnDestroy();
-        s_players.Remove(this);
         if (m_placementGhost != null)
         {
             Destroy(m_placementGhost);
@@ -90,9 +82,8 @@ public partial class Player : Character
     }
 
     public static bool IsPlayerInRange(Vector3 point, float range) =>
-        s_players.Any(p => p != null && Vector3.Distance(p.transform.position, point) < range);
+        GetAllCharacters().Any(p => p is Player && Vector3.Distance(p.transform.position, point) < range);
 
-    // Starts a teleport to pos; refused while one is under way.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool TeleportTo(Vector3 pos, Quaternion rot, bool distantTeleport)
     {
@@ -108,7 +99,7 @@ public partial class Player : Character
         return true;
     }
 
-    // The player waits at the target while the area there loads, then stands on the ground there.
+    // He waits at the target while the area there loads.
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void UpdateTeleport(float dt)
     {
@@ -130,8 +121,7 @@ public partial class Player : Character
 
     private Vector3 EyePoint() => transform.position + Vector3.up * 1.6f;
 
-    // Where the player looks: the first thing ahead. A collider on a rigidbody is that moving
-    // object as a whole; one without is the static thing itself.
+    // The first thing ahead; a collider on a rigidbody is that moving object as a whole.
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void FindHoverObject(out GameObject hover, out Character hoverCreature)
     {
@@ -153,9 +143,8 @@ public partial class Player : Character
         hoverCreature = hover != null ? hover.GetComponentInParent<Character>() : null;
     }
 
-    // The building ray: down onto the spot ahead of the player. The highest surface there wins:
-    // the world's ground, the water (when asked), a heightmap, or a collider - one on a rigidbody
-    // is a moving object, which can't be built on; one without is static ground.
+    // Down onto the spot ahead: the highest surface wins; a collider on a rigidbody moves and
+    // can't be built on.
     [MethodImpl(MethodImplOptions.NoInlining)]
     private bool PieceRayTest(out Vector3 point, out Vector3 normal, out Piece piece, out Heightmap heightmap, out Collider waterSurface, bool water)
     {
@@ -185,17 +174,8 @@ public partial class Player : Character
         {
             Collider c = hit.collider;
             if (c == null || c.isTrigger || c.transform.IsChildOf(transform) ||
-                (m_placementGhost != null && c.transform.IsChildOf(m_placementGhost.transform)))
-            {
-                continue;
-            }
-            float y = hit.point.y;
-            Heightmap onHm = c.GetComponent<Heightmap>();
-            if (onHm != null && onHm.GetHeight(spot, out float hy))
-            {
-                y = hy;
-            }
-            if (y > top || y <= best)
+                (m_placementGhost != null && c.transform.IsChildOf(m_placementGhost.transform)) ||
+                !GroundProbe.Higher(hit, spot, top, best, out float y, out Heightmap onHm))
             {
                 continue;
             }
@@ -213,7 +193,6 @@ public partial class Player : Character
         return m_placementStatus == "";
     }
 
-    // Puts the ghost where the ray test lands, turned by the chosen turn.
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void UpdatePlacementGhost(bool flashGuardStone)
     {
@@ -235,8 +214,7 @@ public partial class Player : Character
         m_placementGhost.transform.rotation = Quaternion.Euler(0f, m_placeRotationDegrees * m_placeRotation, 0f);
     }
 
-    // Builds prefab ahead of the player at the ghost's pose, as the hammer does; null (with the
-    // reason) when refused.
+    // As the hammer does; null (with the reason) when refused.
     public GameObject Build(GameObject prefab, out string refused)
     {
         refused = null;

@@ -17,10 +17,9 @@ public partial class ZNetScene : MonoBehaviour
     public Dictionary<int, GameObject> m_namedPrefabs = new Dictionary<int, GameObject>();
     private Dictionary<ZDO, ZNetView> m_instances = new Dictionary<ZDO, ZNetView>();
 
-    // Objects made per frame, so a big area loads over several frames.
     public int m_createPerFrame = 150;
 
-    // Where to load while there is no local player (the spawn point being waited for).
+    // Where to load while there is no local player.
     internal static Vector3? s_refPos;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -58,7 +57,6 @@ public partial class ZNetScene : MonoBehaviour
         }
     }
 
-    // Destroys the object and, when this session owns it, its ZDO.
     public void Destroy(GameObject go)
     {
         if (go == null)
@@ -87,18 +85,14 @@ public partial class ZNetScene : MonoBehaviour
         return Math.Max(Math.Abs(za.x - zb.x), Math.Abs(za.y - zb.y));
     }
 
-    // Whether point lies within the active area (in zones) around refPos.
     public static bool InActiveArea(Vector3 point, Vector3 refPos) => ZoneDistance(point, refPos) <= ActiveArea;
 
-    // Whether point lies inside the loaded area with a zone to spare: the outermost ring may hold
-    // objects whose neighbours haven't loaded yet, so support and settling wait there.
+    // Inside the loaded area with a zone to spare: the outer ring may miss neighbours yet.
     internal static bool InInnerArea(Vector3 point) => ZoneDistance(point, ReferencePosition()) < ActiveArea;
 
-    // The point the scene loads around: the local player, else the spawn point waited for.
     internal static Vector3 ReferencePosition() =>
         Player.m_localPlayer != null ? Player.m_localPlayer.transform.position : s_refPos ?? Vector3.zero;
 
-    // Whether every object of the zones around point has been made.
     internal bool IsAreaReady(Vector3 point)
     {
         if (!InActiveArea(point, ReferencePosition()))
@@ -110,8 +104,6 @@ public partial class ZNetScene : MonoBehaviour
         return near.All(zdo => FindInstance(zdo) != null || GetPrefab(zdo.GetPrefab()) == null);
     }
 
-    // One frame of loading: unloads objects outside the active area or whose ZDO is gone, then
-    // makes objects for ZDOs in the active area.
     internal void UpdateScene()
     {
         if (ZDOMan.instance == null)
@@ -176,7 +168,6 @@ public partial class ZNetScene : MonoBehaviour
         return go != null;
     }
 
-    // The loaded objects (a copy, safe to change the scene while walking it).
     public List<ZNetView> LoadedObjects() => m_instances.Values.Where(v => v != null).ToList();
 }
 
@@ -186,7 +177,7 @@ public partial class ZNetView : MonoBehaviour
 
     private ZDO m_zdo;
 
-    // The loaded ZDO that ZNetScene is making this object for; null for a new object.
+    // The loaded ZDO ZNetScene is making this object for.
     internal static ZDO s_loadingZDO;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -226,7 +217,6 @@ public partial class ZNetView : MonoBehaviour
 
     internal void ResetZDO() => m_zdo = null;
 
-    // Destroys the object and its ZDO.
     public void Destroy() => ZNetScene.instance.Destroy(gameObject);
 }
 
@@ -235,10 +225,7 @@ public partial class ZSyncTransform : MonoBehaviour
 {
     private ZNetView m_nview;
 
-    private void Awake()
-    {
-        m_nview = GetComponent<ZNetView>();
-    }
+    private void Awake() => m_nview = GetComponent<ZNetView>();
 
     private void LateUpdate()
     {
@@ -266,12 +253,9 @@ public partial class ZSyncTransform : MonoBehaviour
     }
 }
 
-// Finds what stands under a point: the world's ground, the water, a heightmap or a collider.
 internal static class GroundProbe
 {
-    // The highest surface at or below top under p. carrier is what a body standing there moves
-    // with: the heightmap's transform, or the rigidbody a collider belongs to; null for static
-    // ground. what names the surface: "ground", "water", or the heightmap's or collider's object.
+    // The highest surface at or below top under p, what a body there moves with, and its name.
     internal static float Surface(Vector3 p, float top, Transform self, bool water, out Transform carrier, out string what)
     {
         carrier = null;
@@ -298,17 +282,8 @@ internal static class GroundProbe
         foreach (RaycastHit hit in Physics.RaycastAll(new Vector3(p.x, top, p.z), Vector3.down, reach))
         {
             Collider c = hit.collider;
-            if (c == null || c.isTrigger || (self != null && c.transform.IsChildOf(self)))
-            {
-                continue;
-            }
-            float y = hit.point.y;
-            Heightmap onHm = c.GetComponent<Heightmap>();
-            if (onHm != null && onHm.GetHeight(p, out float hy))
-            {
-                y = hy;
-            }
-            if (y > top || y <= best)
+            if (c == null || c.isTrigger || (self != null && c.transform.IsChildOf(self)) ||
+                !Higher(hit, p, top, best, out float y, out Heightmap onHm))
             {
                 continue;
             }
@@ -318,5 +293,18 @@ internal static class GroundProbe
             carrier = rb != null ? rb.transform : onHm != null ? onHm.transform : null;
         }
         return best;
+    }
+
+    // The height a ray hit gives the spot p (a heightmap's own where it has one), if above best
+    // and not above top.
+    internal static bool Higher(RaycastHit hit, Vector3 p, float top, float best, out float y, out Heightmap onHm)
+    {
+        y = hit.point.y;
+        onHm = hit.collider.GetComponent<Heightmap>();
+        if (onHm != null && onHm.GetHeight(p, out float hy))
+        {
+            y = hy;
+        }
+        return y <= top && y > best;
     }
 }

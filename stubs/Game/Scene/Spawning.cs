@@ -2,6 +2,7 @@
 // prefab carries the spawn lists; the session runs one spawner that now and then tries each entry
 // at a random spot around the local player, judged by IsSpawnPointGood.
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -46,26 +47,19 @@ public partial class SpawnSystem : MonoBehaviour
     private void Update()
     {
         Player player = Player.m_localPlayer;
-        if (player == null || ZNet.instance == null || !ZNet.instance.IsServer() || ZNetScene.instance == null)
+        if (player == null || !ZNet.instance.IsServer())
         {
             return;
         }
-        float dt = Time.deltaTime;
-        foreach (SpawnSystemList list in m_spawnLists)
+        foreach (SpawnData spawn in m_spawnLists.SelectMany(list => list.m_spawners))
         {
-            foreach (SpawnData spawn in list.m_spawners)
+            if (!spawn.m_enabled || spawn.m_prefab == null)
             {
-                if (!spawn.m_enabled || spawn.m_prefab == null)
-                {
-                    continue;
-                }
-                m_timers.TryGetValue(spawn, out float t);
-                t += dt;
-                if (t < spawn.m_spawnInterval)
-                {
-                    m_timers[spawn] = t;
-                    continue;
-                }
+                continue;
+            }
+            m_timers[spawn] = m_timers.GetValueOrDefault(spawn) + Time.deltaTime;
+            if (m_timers[spawn] >= spawn.m_spawnInterval)
+            {
                 m_timers[spawn] = 0f;
                 TrySpawn(spawn, player.transform.position);
             }
@@ -74,112 +68,63 @@ public partial class SpawnSystem : MonoBehaviour
 
     private void TrySpawn(SpawnData spawn, Vector3 around)
     {
-        if (Random.Range(0f, 100f) > spawn.m_spawnChance)
-        {
-            return;
-        }
-        if (!string.IsNullOrEmpty(spawn.m_requiredGlobalKey) && !ZoneSystem.instance.GetGlobalKey(spawn.m_requiredGlobalKey))
-        {
-            return;
-        }
-        if (spawn.m_requiredEnvironments.Count > 0 && (EnvMan.instance == null || !EnvMan.instance.IsEnvironment(spawn.m_requiredEnvironments)))
-        {
-            return;
-        }
-        if ((!spawn.m_spawnAtDay && EnvMan.IsDay()) || (!spawn.m_spawnAtNight && EnvMan.IsNight()))
-        {
-            return;
-        }
-        if (CountNear(spawn.m_prefab, around, spawn.m_spawnRadiusMax * 1.5f) >= spawn.m_maxSpawned)
+        float range = spawn.m_spawnRadiusMax * 1.5f;
+        bool allowed = Random.Range(0f, 100f) <= spawn.m_spawnChance &&
+            (string.IsNullOrEmpty(spawn.m_requiredGlobalKey) || ZoneSystem.instance.GetGlobalKey(spawn.m_requiredGlobalKey)) &&
+            (spawn.m_requiredEnvironments.Count == 0 || EnvMan.instance.IsEnvironment(spawn.m_requiredEnvironments)) &&
+            (spawn.m_spawnAtDay || !EnvMan.IsDay()) && (spawn.m_spawnAtNight || !EnvMan.IsNight()) &&
+            Character.GetAllCharacters().Count(c => c != null && Utils.GetPrefabName(c.gameObject) == spawn.m_prefab.name &&
+                Vector3.Distance(c.transform.position, around) < range) < spawn.m_maxSpawned;
+        if (!allowed)
         {
             return;
         }
         Vector2 dir = Random.insideUnitCircle.normalized;
         Vector3 point = around + new Vector3(dir.x, 0f, dir.y) * Random.Range(spawn.m_spawnRadiusMin, spawn.m_spawnRadiusMax);
         ZoneSystem.instance.GetGroundData(ref point, out Vector3 normal, out Heightmap.Biome biome, out _, out _);
-        if ((spawn.m_biome & biome) == 0 || normal.y < Mathf.Cos(spawn.m_maxTilt * Mathf.Deg2Rad))
-        {
-            return;
-        }
-        if (!IsSpawnPointGood(spawn, ref point))
+        if ((spawn.m_biome & biome) == 0 || normal.y < Mathf.Cos(spawn.m_maxTilt * Mathf.Deg2Rad) || !IsSpawnPointGood(spawn, ref point))
         {
             return;
         }
         int count = Random.Range(spawn.m_groupSizeMin, spawn.m_groupSizeMax + 1);
         for (int i = 0; i < count; i++)
         {
-            Vector3 p = point;
-            if (i > 0)
+            Vector2 off = i > 0 ? Random.insideUnitCircle * spawn.m_groupRadius : Vector2.zero;
+            Vector3 p = point + new Vector3(off.x, 0f, off.y);
+            if (i == 0 || IsSpawnPointGood(spawn, ref p))
             {
-                Vector2 off = Random.insideUnitCircle * spawn.m_groupRadius;
-                p += new Vector3(off.x, 0f, off.y);
-                if (!IsSpawnPointGood(spawn, ref p))
-                {
-                    continue;
-                }
+                Object.Instantiate(spawn.m_prefab, p, Quaternion.Euler(0f, Random.Range(0f, 360f), 0f));
             }
-            Object.Instantiate(spawn.m_prefab, p, Quaternion.Euler(0f, Random.Range(0f, 360f), 0f));
         }
     }
 
-    private static int CountNear(GameObject prefab, Vector3 around, float range)
-    {
-        int n = 0;
-        foreach (Character c in Character.GetAllCharacters())
-        {
-            if (c != null && Utils.GetPrefabName(c.gameObject) == prefab.name && Vector3.Distance(c.transform.position, around) < range)
-            {
-                n++;
-            }
-        }
-        return n;
-    }
-
-    // Whether a creature of this entry may appear at spawnPoint: water depth or dry ground as it
-    // needs, altitude, no player close, no monster in or near a no-monster area, no player base
-    // unless allowed. Sets spawnPoint's height to where it appears.
+    // Sets spawnPoint's height to where the creature would appear.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool IsSpawnPointGood(SpawnData spawn, ref Vector3 spawnPoint)
     {
         float water = ZoneSystem.instance.m_waterLevel;
         float ground = ZoneSystem.instance.GetGroundHeight(spawnPoint);
-        bool ocean = spawn.m_minOceanDepth != spawn.m_maxOceanDepth && spawn.m_maxOceanDepth > 0f;
-        if (ocean)
+        float depth = water - ground;
+        if (spawn.m_minOceanDepth != spawn.m_maxOceanDepth && spawn.m_maxOceanDepth > 0f)
         {
-            float depth = water - ground;
             if (depth < spawn.m_minOceanDepth || depth > spawn.m_maxOceanDepth)
             {
                 return false;
             }
             spawnPoint.y = water - Mathf.Min(1.5f, depth * 0.5f);
         }
+        else if (depth > 0f)
+        {
+            return false;
+        }
         else
         {
-            if (ground < water)
-            {
-                return false;
-            }
             spawnPoint.y = ground;
-        }
-        float altitude = ground - water;
-        if (altitude < spawn.m_minAltitude || altitude > spawn.m_maxAltitude)
-        {
-            return false;
-        }
-        if (Player.IsPlayerInRange(spawnPoint, spawn.m_spawnDistance))
-        {
-            return false;
         }
         Character ch = spawn.m_prefab != null ? spawn.m_prefab.GetComponent<Character>() : null;
         bool monster = ch != null && ch.m_faction != Character.Faction.AnimalsVeg;
-        if (monster && (EffectArea.IsPointInsideNoMonsterArea(spawnPoint) != null || EffectArea.IsPointCloseToNoMonsterArea(spawnPoint) != null))
-        {
-            return false;
-        }
-        if (!spawn.m_insidePlayerBase && EffectArea.IsPointInsideArea(spawnPoint, EffectArea.Type.PlayerBase) != null)
-        {
-            return false;
-        }
-        return true;
+        return -depth >= spawn.m_minAltitude && -depth <= spawn.m_maxAltitude && !Player.IsPlayerInRange(spawnPoint, spawn.m_spawnDistance) &&
+            !(monster && (EffectArea.IsPointInsideNoMonsterArea(spawnPoint) != null || EffectArea.IsPointCloseToNoMonsterArea(spawnPoint) != null)) &&
+            (spawn.m_insidePlayerBase || EffectArea.IsPointInsideArea(spawnPoint, EffectArea.Type.PlayerBase) == null);
     }
 }

@@ -18,7 +18,6 @@ public static class StandInGame
 
     public static bool Running { get; private set; }
 
-    // Empties the engine and points the loader at the game's folder.
     public static void Boot(string gameDir)
     {
         s_gameDir = Path.GetFullPath(gameDir);
@@ -33,7 +32,6 @@ public static class StandInGame
         s_readIndex = Terminal.s_lines.Count;
     }
 
-    // Hosts the world (loading its save if there is one) and spawns the local player.
     public static void StartWorld(string worldName, int seed, string playerName = "Player")
     {
         ZNet.StartServer(s_gameDir, worldName, seed, playerName);
@@ -57,7 +55,6 @@ public static class StandInGame
         }
     }
 
-    // Lets seconds of game time pass, a frame every FrameTime.
     public static void Step(float seconds)
     {
         int frames = Mathf.RoundToInt(seconds / FrameTime);
@@ -67,7 +64,6 @@ public static class StandInGame
         }
     }
 
-    // Runs frames until done holds or maxSeconds have passed; true when done.
     public static bool StepUntil(Func<bool> done, float maxSeconds)
     {
         for (float t = 0f; t < maxSeconds && Running; t += FrameTime)
@@ -99,8 +95,7 @@ public static class StandInGame
         }
     }
 
-    // One console line, then a second of play; returns what the console printed meanwhile
-    // (and anything printed since the last call).
+    // One console line, then a second of play; returns what the console printed since last time.
     public static List<string> Run(string line)
     {
         if (Running)
@@ -115,7 +110,6 @@ public static class StandInGame
         return TakeOutput();
     }
 
-    // The console lines not handed out yet.
     public static List<string> TakeOutput()
     {
         List<string> lines = Terminal.s_lines.GetRange(s_readIndex, Terminal.s_lines.Count - s_readIndex);
@@ -123,14 +117,12 @@ public static class StandInGame
         return lines;
     }
 
-    // Saves the world and the character.
     public static void Save()
     {
         Game.instance.GetPlayerProfile().Save();
         ZNet.GetServer().SaveWorld();
     }
 
-    // Sets the logout point where the player stands, saves and ends.
     public static void Quit()
     {
         if (!Running)
@@ -145,7 +137,6 @@ public static class StandInGame
         Running = false;
     }
 
-    // A second player joins this world at pos.
     public static string Connect(string name, Vector3 pos, bool admin)
     {
         if (s_guests.ContainsKey(name))
@@ -159,7 +150,7 @@ public static class StandInGame
 
     public static ZNet GetGuest(string name) => s_guests.TryGetValue(name, out ZNet net) ? net : null;
 
-    // Runs a console line with that player's side as ZNet.instance; false if no such player.
+    // With that player's side as ZNet.instance.
     public static bool RunAs(string name, string line)
     {
         if (!s_guests.TryGetValue(name, out ZNet net))

@@ -49,19 +49,15 @@ public partial class Terminal : MonoBehaviour
     private static bool s_cheat;
     private static bool s_gameCommandsAdded;
 
-    // Every line printed, in order.
     internal static readonly List<string> s_lines = new List<string>();
 
     internal static bool IsCheatsEnabled() => s_cheat;
 
     internal static void SetCheats(bool on) => s_cheat = on;
 
-    private void Awake()
-    {
-        instance = this;
-    }
+    private void Awake() => instance = this;
 
-    // Registers the game's own commands (once per process); mods hook in here.
+    // Once per process; mods add theirs here.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static void InitTerminal()
     {
@@ -76,7 +72,6 @@ public partial class Terminal : MonoBehaviour
 
     internal static void Print(string text) => s_lines.AddRange(text.Split('\n'));
 
-    // Runs one console line.
     public void TryRunCommand(string line)
     {
         ConsoleEventArgs args = new ConsoleEventArgs(line, this);

@@ -30,7 +30,7 @@ public partial class Heightmap : MonoBehaviour
         Median = 2
     }
 
-    // Cells per side (the grid has (m_width + 1)^2 points, index z * (m_width + 1) + x) and their size.
+    // (m_width + 1)^2 heights, index z * (m_width + 1) + x, cells of m_scale
     public int m_width = 32;
     public float m_scale = 1f;
     public Material m_material;
@@ -38,17 +38,11 @@ public partial class Heightmap : MonoBehaviour
 
     private static readonly List<Heightmap> s_heightmaps = new List<Heightmap>();
 
-    private void Awake()
-    {
-        s_heightmaps.Add(this);
-    }
+    private void Awake() => s_heightmaps.Add(this);
 
-    private void OnDestroy()
-    {
-        s_heightmaps.Remove(this);
-    }
+    private void OnDestroy() => s_heightmaps.Remove(this);
 
-    // The ground height at a world point, bilinear in the transform's frame; false off the grid.
+    // Bilinear in the transform's frame; false off the grid.
     public bool GetHeight(Vector3 worldPos, out float height)
     {
         height = 0f;
@@ -68,7 +62,7 @@ public partial class Heightmap : MonoBehaviour
         return true;
     }
 
-    // An enabled, active heightmap whose grid covers the point (the last made wins).
+    // The last made enabled, active heightmap whose grid covers the point.
     public static Heightmap FindHeightmap(Vector3 point)
     {
         s_heightmaps.RemoveAll(hm => hm == null);
@@ -77,7 +71,6 @@ public partial class Heightmap : MonoBehaviour
 
     public Biome GetBiome(Vector3 point) => WorldGenerator.instance.GetBiome(point.x, point.z);
 
-    // The terrain material of the zone prefab: textures and values a terrain shader reads.
     internal static Material MakeTerrainMaterial()
     {
         string[] textures = { "_DiffuseArrayTex", "_NormalArrayTex", "_ColorVarietyNoise", "_SnowNormal",

@@ -28,7 +28,6 @@ public partial class ZRpc
     private bool m_closed;
     private readonly Dictionary<string, Action<ZRpc, object[]>> m_handlers = new Dictionary<string, Action<ZRpc, object[]>>();
 
-    // (receiving end, method, parameters) in send order.
     private static readonly List<(ZRpc to, string method, object[] args)> s_queue = new List<(ZRpc, string, object[])>();
 
     public ZRpc(ZNet net, ISocket socket)
@@ -43,11 +42,12 @@ public partial class ZRpc
     public void Register<T>(string method, Action<ZRpc, T> handler) =>
         m_handlers[method] = (rpc, args) => handler(rpc, (T)args[0]);
 
-    // Queues the call for the other end; it runs there on a later delivery.
     public void Invoke(string method, params object[] parameters)
     {
-        if (m_closed || m_remote == null || m_remote.m_closed) return;
-        s_queue.Add((m_remote, method, parameters ?? Array.Empty<object>()));
+        if (!m_closed && !m_remote.m_closed)
+        {
+            s_queue.Add((m_remote, method, parameters));
+        }
     }
 
     internal void Close()
@@ -56,8 +56,7 @@ public partial class ZRpc
         s_queue.RemoveAll(q => q.to == this);
     }
 
-    // Delivers queued calls, including calls made while delivering, until none are left (at most
-    // 16 rounds).
+    // Runs queued calls, and calls they make, in up to 16 rounds.
     internal static void Deliver()
     {
         for (int round = 0; round < 16 && s_queue.Count > 0; round++)
@@ -66,7 +65,10 @@ public partial class ZRpc
             s_queue.Clear();
             foreach (var (to, method, args) in batch)
             {
-                if (to.m_closed || !to.m_handlers.TryGetValue(method, out Action<ZRpc, object[]> handler)) continue;
+                if (to.m_closed || !to.m_handlers.TryGetValue(method, out Action<ZRpc, object[]> handler))
+                {
+                    continue;
+                }
                 ZNet before = ZNet.instance;
                 ZNet.instance = to.m_net;
                 try
@@ -109,14 +111,12 @@ public partial class ZNet : MonoBehaviour
 
     private bool m_isServer;
     private long m_uid;
-    private string m_playerName = "";
     private string m_worldName = "";
     private string m_gameDir = "";
     private long m_worldUID;
     // Net time = m_timeBase + (Time.time - m_timeStart).
     private double m_timeBase;
     private float m_timeStart;
-    private Vector3 m_referencePosition;
     private readonly List<ZNetPeer> m_peers = new List<ZNetPeer>();
     // Client: its server. Server: the peer standing for the host's own player.
     private ZNet m_server;
@@ -124,10 +124,8 @@ public partial class ZNet : MonoBehaviour
     // Host names made admins by Connect(..., admin: true).
     private readonly HashSet<string> m_addedAdmins = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
-    // Starts a world server: a fresh ZDOMan and WorldGenerator, this ZNet as ZNet.instance, and
-    // the world save <gameDir>/worlds/<worldName>.* loaded if there is one (its seed, uid, time,
-    // keys and objects win over the given seed).
-    public static ZNet StartServer(string gameDir, string worldName, int seed, string playerName = "Player")
+    // A world server with a fresh ZDOMan, loading the world save if there is one.
+    public static ZNet StartServer(string gameDir, string worldName, int seed, string playerName)
     {
         long uid = NewUID();
         ZDOMan.instance = new ZDOMan(uid);
@@ -136,27 +134,27 @@ public partial class ZNet : MonoBehaviour
         ZNet net = new GameObject("_ZNet").AddComponent<ZNet>();
         net.m_isServer = true;
         net.m_uid = uid;
-        net.m_playerName = playerName;
         net.m_gameDir = gameDir;
         net.m_worldName = worldName;
         net.m_timeStart = Time.time;
         net.m_selfPeer = new ZNetPeer { m_uid = uid, m_playerName = playerName, m_server = true, m_ready = true };
         instance = net;
         s_server = net;
-        if (!WorldSave.Load(gameDir, worldName)) net.m_worldUID = NewUID();
+        if (!WorldSave.Load(gameDir, worldName))
+        {
+            net.m_worldUID = NewUID();
+        }
         return net;
     }
 
-    private static long NewUID()
-    {
-        long v;
-        do v = Math.Abs(BitConverter.ToInt64(Guid.NewGuid().ToByteArray(), 0) >> 16); while (v == 0L);
-        return v;
-    }
+    private static long NewUID() => Math.Abs(BitConverter.ToInt64(Guid.NewGuid().ToByteArray(), 0) >> 16) + 1;
 
     private void Update()
     {
-        if (m_isServer && s_server == this) ZDOMan.instance?.Update(Time.deltaTime);
+        if (s_server == this)
+        {
+            ZDOMan.instance.Update(Time.deltaTime);
+        }
     }
 
     private void OnDestroy()
@@ -165,69 +163,19 @@ public partial class ZNet : MonoBehaviour
         {
             foreach (ZNetPeer p in m_peers.ToArray())
             {
-                p.m_rpc.m_remote?.GetNet()?.Disconnect();
-            }
-            if (s_server == this)
-            {
-                s_server = null;
-                ZDOMan.instance = null;
+                p.m_rpc.m_remote.GetNet().Disconnect();
             }
         }
-        else Disconnect();
-        if (instance == this) instance = null;
-    }
-
-    // Joins a new client (a player named playerName at refPos) to this server. Both sides get a
-    // peer, OnNewConnection runs on each side, and the peers become ready when their handshakes
-    // are delivered.
-    public ZNet Connect(string playerName, Vector3 refPos, bool admin = false)
-    {
-        ZNet client = new GameObject("_ZNet client " + playerName).AddComponent<ZNet>();
-        client.m_uid = NewUID();
-        client.m_playerName = playerName;
-        client.m_server = this;
-        client.m_referencePosition = refPos;
-
-        ZRpc atServer = new ZRpc(this, new InProcessSocket(playerName));
-        ZRpc atClient = new ZRpc(client, new InProcessSocket(m_playerName));
-        atServer.m_remote = atClient;
-        atClient.m_remote = atServer;
-        ZNetPeer clientPeer = new ZNetPeer { m_uid = client.m_uid, m_playerName = playerName, m_rpc = atServer, m_refPos = refPos };
-        ZNetPeer serverPeer = new ZNetPeer { m_uid = m_uid, m_playerName = m_playerName, m_rpc = atClient, m_refPos = m_referencePosition, m_server = true };
-        m_peers.Add(clientPeer);
-        client.m_peers.Add(serverPeer);
-        if (admin) m_addedAdmins.Add(playerName);
-
-        ZNet before = instance;
-        try
+        Disconnect();
+        if (s_server == this)
         {
-            instance = this;
-            OnNewConnection(clientPeer);
-            instance = client;
-            client.OnNewConnection(serverPeer);
+            s_server = null;
+            ZDOMan.instance = null;
         }
-        finally
+        if (instance == this)
         {
-            instance = before;
+            instance = m_server;
         }
-        atServer.Invoke(HandshakeRpc, m_playerName);
-        atClient.Invoke(HandshakeRpc, playerName);
-        return client;
-    }
-
-    // Called on each side for every peer that connects: registers the handshake.
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    private void OnNewConnection(ZNetPeer peer)
-    {
-        peer.m_rpc.Register<string>(HandshakeRpc, RPC_PeerInfo);
-    }
-
-    private void RPC_PeerInfo(ZRpc rpc, string otherName)
-    {
-        ZNetPeer peer = m_peers.Find(p => p.m_rpc == rpc);
-        if (peer == null) return;
-        if (!string.IsNullOrEmpty(otherName)) peer.m_playerName = otherName;
-        peer.m_ready = true;
     }
 
     // A client leaves: both peers go, pending calls to either end are dropped.
@@ -242,7 +190,55 @@ public partial class ZNet : MonoBehaviour
             p.m_ready = false;
         }
         m_peers.Clear();
-        if (instance == this) instance = m_server;
+    }
+
+    // The peers become ready when their handshakes are delivered.
+    public ZNet Connect(string playerName, Vector3 refPos, bool admin = false)
+    {
+        ZNet client = new GameObject("_ZNet client " + playerName).AddComponent<ZNet>();
+        client.m_uid = NewUID();
+        client.m_server = this;
+        ZRpc atServer = new ZRpc(this, new InProcessSocket(playerName));
+        ZRpc atClient = new ZRpc(client, new InProcessSocket(m_selfPeer.m_playerName));
+        atServer.m_remote = atClient;
+        atClient.m_remote = atServer;
+        ZNetPeer clientPeer = new ZNetPeer { m_uid = client.m_uid, m_playerName = playerName, m_rpc = atServer, m_refPos = refPos };
+        ZNetPeer serverPeer = new ZNetPeer { m_uid = m_uid, m_playerName = m_selfPeer.m_playerName, m_rpc = atClient, m_refPos = m_selfPeer.m_refPos, m_server = true };
+        m_peers.Add(clientPeer);
+        client.m_peers.Add(serverPeer);
+        if (admin)
+        {
+            m_addedAdmins.Add(playerName);
+        }
+
+        ZNet before = instance;
+        try
+        {
+            instance = this;
+            OnNewConnection(clientPeer);
+            instance = client;
+            client.OnNewConnection(serverPeer);
+        }
+        finally
+        {
+            instance = before;
+        }
+        atServer.Invoke(HandshakeRpc, m_selfPeer.m_playerName);
+        atClient.Invoke(HandshakeRpc, playerName);
+        return client;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void OnNewConnection(ZNetPeer peer) => peer.m_rpc.Register<string>(HandshakeRpc, RPC_PeerInfo);
+
+    private void RPC_PeerInfo(ZRpc rpc, string otherName)
+    {
+        ZNetPeer peer = m_peers.Find(p => p.m_rpc == rpc);
+        if (peer != null)
+        {
+            peer.m_playerName = otherName;
+            peer.m_ready = true;
+        }
     }
 
     public static ZNet GetServer() => s_server;
@@ -254,60 +250,47 @@ public partial class ZNet : MonoBehaviour
 
     public ZNetPeer GetPeer(long uid) => m_peers.Find(p => p.m_uid == uid);
 
-    public ZNetPeer GetServerPeer() => m_isServer ? null : m_peers.Find(p => p.m_server);
+    public ZNetPeer GetServerPeer() => m_peers.Find(p => p.m_server);
 
     // The server's peer for the host's own player (not in GetPeers).
     internal ZNetPeer GetSelfPeer() => m_selfPeer;
 
-    public double GetTimeSeconds() =>
-        m_server != null ? m_server.GetTimeSeconds() : m_timeBase + (Time.time - m_timeStart);
+    public double GetTimeSeconds() => m_server != null ? m_server.GetTimeSeconds() : m_timeBase + (Time.time - m_timeStart);
 
     public long GetWorldUID() => m_server != null ? m_server.GetWorldUID() : m_worldUID;
 
-    // Players in the world: the local one plus every ready peer on the server.
     public int GetNrOfPlayers() => m_server != null ? m_server.GetNrOfPlayers() : 1 + m_peers.Count(p => p.IsReady());
 
-    // Whether a host name is a server admin: listed in <gameDir>/adminlist.txt (one per line) or
-    // made admin by Connect.
+    // Listed in <gameDir>/adminlist.txt or made admin by Connect.
     public bool IsAdmin(string hostName)
     {
-        if (m_server != null) return m_server.IsAdmin(hostName);
-        if (string.IsNullOrWhiteSpace(hostName)) return false;
-        string name = hostName.Trim();
+        if (m_server != null)
+        {
+            return m_server.IsAdmin(hostName);
+        }
+        string name = hostName?.Trim() ?? "";
         string path = Path.Combine(m_gameDir, "adminlist.txt");
-        return m_addedAdmins.Contains(name) ||
-            File.Exists(path) && File.ReadAllLines(path).Any(l => string.Equals(l.Trim(), name, StringComparison.OrdinalIgnoreCase));
+        return name != "" && (m_addedAdmins.Contains(name) ||
+            File.Exists(path) && File.ReadAllLines(path).Any(l => string.Equals(l.Trim(), name, StringComparison.OrdinalIgnoreCase)));
     }
 
-    // The host player's position: decides what the server keeps loaded and owns; its clients'
-    // peers for the server follow it.
+    // The host player's position, also on its clients' peers for the server.
     public void SetReferencePosition(Vector3 pos)
     {
-        m_referencePosition = pos;
-        if (m_selfPeer != null) m_selfPeer.m_refPos = pos;
+        m_selfPeer.m_refPos = pos;
         foreach (ZNetPeer p in m_peers)
         {
-            ZNetPeer mirror = p.m_rpc.m_remote.GetNet().GetServerPeer();
-            if (mirror != null) mirror.m_refPos = pos;
+            p.m_rpc.m_remote.GetNet().GetServerPeer().m_refPos = pos;
         }
     }
 
-    // The self peer or a ready peer owning uid, as the ZDO hand-out sees owners.
-    internal ZNetPeer GetPlayerPeer(long uid)
-    {
-        if (m_selfPeer != null && m_selfPeer.m_uid == uid) return m_selfPeer;
-        ZNetPeer p = GetPeer(uid);
-        return p != null && p.IsReady() ? p : null;
-    }
+    internal ZNetPeer GetPlayerPeer(long uid) =>
+        m_selfPeer.m_uid == uid ? m_selfPeer : m_peers.Find(p => p.m_uid == uid && p.IsReady());
 
     // The first player (host first, then ready peers) other than exceptUid with pos in range.
-    internal ZNetPeer FindPeerInRange(Vector3 pos, long exceptUid)
-    {
-        if (m_selfPeer != null && m_selfPeer.m_uid != exceptUid && ZNetScene.InActiveArea(pos, m_selfPeer.GetRefPos())) return m_selfPeer;
-        return m_peers.Find(p => p.m_uid != exceptUid && p.IsReady() && ZNetScene.InActiveArea(pos, p.GetRefPos()));
-    }
+    internal ZNetPeer FindPeerInRange(Vector3 pos, long exceptUid) =>
+        new[] { m_selfPeer }.Concat(m_peers).FirstOrDefault(p => p.m_uid != exceptUid && p.IsReady() && ZNetScene.InActiveArea(pos, p.GetRefPos()));
 
-    // Sets the world uid and the net time (from a save).
     internal void SetWorldData(long worldUID, double netTime)
     {
         m_worldUID = worldUID;

@@ -4,10 +4,9 @@ using UnityEngine;
 
 public static partial class Utils
 {
-    // The prefab name of an instance: its name without "(Clone)" marks.
     public static string GetPrefabName(GameObject gameObject) => gameObject.name.Replace("(Clone)", "").Trim();
 
-    // A hash of the string's characters that is the same in every run and process (FNV-1a).
+    // The same in every run and process (FNV-1a).
     public static int GetStableHashCode(this string s)
     {
         unchecked

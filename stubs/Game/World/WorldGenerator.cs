@@ -2,7 +2,6 @@
 // 10 km disc, computed from the seed with Perlin noise: a landmass at the centre, scattered
 // islands, three wide wedges of deep open sea between about 2 and 8.5 km out, the Ashlands in
 // the far south and the Deep North in the far north.
-using System;
 using UnityEngine;
 
 public partial class WorldGenerator
@@ -28,11 +27,7 @@ public partial class WorldGenerator
         for (int i = 0; i < m_seaDirs.Length; i++) m_seaDirs[i] = first + i * 120f + ((float)rng.NextDouble() * 30f - 15f);
     }
 
-    public static WorldGenerator Initialize(int seed)
-    {
-        instance = new WorldGenerator(seed);
-        return instance;
-    }
+    public static void Initialize(int seed) => instance = new WorldGenerator(seed);
 
     public int GetSeed() => m_seed;
 

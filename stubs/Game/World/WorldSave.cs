@@ -25,8 +25,6 @@ public static partial class WorldSave
 
     private static string GetPath(string gameDir, string worldName) => Path.Combine(gameDir, "worlds", worldName + ".db");
 
-    // Writes the world: world uid and net time of the server, seed, global keys, and the chunks
-    // to save.
     public static void Save(string gameDir, string worldName)
     {
         ZNet net = ZNet.GetServer();
@@ -68,9 +66,7 @@ public static partial class WorldSave
         File.Move(path + ".new", path, true);
     }
 
-    // Loads the world into the starting server: seed (re-making the WorldGenerator), world uid and
-    // net time, global keys, every stored ZDO (unowned), and the per-chunk counts into the chunk
-    // mapping. False when there is no save.
+    // Into the starting server; false when there is no save.
     public static bool Load(string gameDir, string worldName)
     {
         Stored s = Read(GetPath(gameDir, worldName));
@@ -129,14 +125,13 @@ public static partial class WorldSave
                 w.Write(z.m_uid.ID);
                 w.Write(z.GetPrefab());
                 WriteVec3(w, z.GetPosition());
-                Quaternion q = z.GetRotation();
-                WriteVec3(w, new Vector3(q.x, q.y, q.z));
-                w.Write(q.w);
+                WriteQuat(w, z.GetRotation());
                 WriteMap(w, z.m_ints, w.Write);
                 WriteMap(w, z.m_floats, w.Write);
                 WriteMap(w, z.m_longs, w.Write);
                 WriteMap(w, z.m_strings, w.Write);
                 WriteMap(w, z.m_vec3s, v => WriteVec3(w, v));
+                WriteMap(w, z.m_quats, q => WriteQuat(w, q));
                 w.Write(z.m_connections.TryGetValue(ZDOExtraData.ConnectionType.Portal, out ZDOID to));
                 w.Write(to.UserID);
                 w.Write(to.ID);
@@ -154,13 +149,13 @@ public static partial class WorldSave
             ZDO z = new ZDO(new ZDOID(r.ReadInt64(), r.ReadUInt32()), Vector3.zero);
             z.SetPrefab(r.ReadInt32());
             z.SetPosition(ReadVec3(r));
-            Vector3 q = ReadVec3(r);
-            z.SetRotation(new Quaternion(q.x, q.y, q.z, r.ReadSingle()));
+            z.SetRotation(ReadQuat(r));
             ReadMap(r, z.m_ints, r.ReadInt32);
             ReadMap(r, z.m_floats, r.ReadSingle);
             ReadMap(r, z.m_longs, r.ReadInt64);
             ReadMap(r, z.m_strings, r.ReadString);
             ReadMap(r, z.m_vec3s, () => ReadVec3(r));
+            ReadMap(r, z.m_quats, () => ReadQuat(r));
             bool linked = r.ReadBoolean();
             ZDOID to = new ZDOID(r.ReadInt64(), r.ReadUInt32());
             if (linked) z.SetConnection(ZDOExtraData.ConnectionType.Portal, to);
@@ -191,5 +186,13 @@ public static partial class WorldSave
         w.Write(v.z);
     }
 
+    private static void WriteQuat(BinaryWriter w, Quaternion q)
+    {
+        WriteVec3(w, new Vector3(q.x, q.y, q.z));
+        w.Write(q.w);
+    }
+
     private static Vector3 ReadVec3(BinaryReader r) => new Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
+
+    private static Quaternion ReadQuat(BinaryReader r) => new Quaternion(r.ReadSingle(), r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
 }

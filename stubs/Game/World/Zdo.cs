@@ -36,8 +36,7 @@ public partial class ZDO
     private Quaternion m_rotation = Quaternion.identity;
     private long m_owner;
 
-    // The manager holding this ZDO (null before it is filed and after DestroyZDO) and the slot of
-    // m_objectsBySector it is filed in.
+    // The manager filing this ZDO, and its slot in m_objectsBySector.
     internal ZDOMan m_man;
     internal int m_sectorSlot = -1;
 
@@ -46,9 +45,9 @@ public partial class ZDO
     internal readonly Dictionary<int, long> m_longs = new Dictionary<int, long>();
     internal readonly Dictionary<int, string> m_strings = new Dictionary<int, string>();
     internal readonly Dictionary<int, Vector3> m_vec3s = new Dictionary<int, Vector3>();
+    internal readonly Dictionary<int, Quaternion> m_quats = new Dictionary<int, Quaternion>();
     internal readonly Dictionary<ZDOExtraData.ConnectionType, ZDOID> m_connections = new Dictionary<ZDOExtraData.ConnectionType, ZDOID>();
 
-    // Saved with the world when true.
     public bool Persistent { get; set; } = true;
 
     public ZDO(ZDOID uid, Vector3 position)
@@ -108,6 +107,7 @@ public partial class ZDO
     public string GetString(int hash, string defaultValue = "") => m_strings.TryGetValue(hash, out string v) ? v : defaultValue;
     public bool GetBool(int hash, bool defaultValue = false) => m_ints.TryGetValue(hash, out int v) ? v != 0 : defaultValue;
     public Vector3 GetVec3(int hash, Vector3 defaultValue) => m_vec3s.TryGetValue(hash, out Vector3 v) ? v : defaultValue;
+    public Quaternion GetQuaternion(int hash, Quaternion defaultValue) => m_quats.TryGetValue(hash, out Quaternion v) ? v : defaultValue;
 
     public void Set(int hash, int value) { m_ints[hash] = value; }
     public void Set(int hash, float value) { m_floats[hash] = value; }
@@ -115,6 +115,7 @@ public partial class ZDO
     public void Set(int hash, string value) { m_strings[hash] = value ?? ""; }
     public void Set(int hash, bool value) { m_ints[hash] = value ? 1 : 0; }
     public void Set(int hash, Vector3 value) { m_vec3s[hash] = value; }
+    public void Set(int hash, Quaternion value) { m_quats[hash] = value; }
 
     public int GetInt(string name, int defaultValue = 0) => GetInt(name.GetStableHashCode(), defaultValue);
     public float GetFloat(string name, float defaultValue = 0f) => GetFloat(name.GetStableHashCode(), defaultValue);
@@ -122,6 +123,7 @@ public partial class ZDO
     public string GetString(string name, string defaultValue = "") => GetString(name.GetStableHashCode(), defaultValue);
     public bool GetBool(string name, bool defaultValue = false) => GetBool(name.GetStableHashCode(), defaultValue);
     public Vector3 GetVec3(string name, Vector3 defaultValue) => GetVec3(name.GetStableHashCode(), defaultValue);
+    public Quaternion GetQuaternion(string name, Quaternion defaultValue) => GetQuaternion(name.GetStableHashCode(), defaultValue);
 
     public void Set(string name, int value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, float value) => Set(name.GetStableHashCode(), value);
@@ -129,4 +131,5 @@ public partial class ZDO
     public void Set(string name, string value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, bool value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, Vector3 value) => Set(name.GetStableHashCode(), value);
+    public void Set(string name, Quaternion value) => Set(name.GetStableHashCode(), value);
 }

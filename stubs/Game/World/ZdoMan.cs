@@ -4,14 +4,15 @@
 // share it.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public partial class ChunkSaveMapping
 {
+    // The world save holds an entry for the chunk, with this many ZDOs when last loaded or saved.
     public class ChunkInfo
     {
-        // The world save holds an entry for this chunk, with this many ZDOs when last loaded or saved.
         public bool SaveChunk;
         public int m_numZDOs;
     }
@@ -35,7 +36,6 @@ public partial class ZDOMan
 
     // Sectors walked per GetAllZDOsWithPrefabIterative call: 16 calls walk the world.
     private const int SectorsPerStep = ZoneSystem.SectorGrid * 32;
-    private const float ReleaseInterval = 2f;
 
     private readonly long m_sessionID;
     private uint m_nextUid = 1;
@@ -46,8 +46,6 @@ public partial class ZDOMan
     private List<ZDO>[] m_objectsBySector = new List<ZDO>[ZoneSystem.SectorGrid * ZoneSystem.SectorGrid];
     private Dictionary<ZoneSystem.SectorIndex, List<ZDO>> m_portalObjects = new Dictionary<ZoneSystem.SectorIndex, List<ZDO>>();
     private ChunkSaveMapping m_chunkSaveMapping = new ChunkSaveMapping();
-    private readonly List<ZDO> m_tempNearby = new List<ZDO>();
-    private readonly HashSet<ZDO> m_tempSeen = new HashSet<ZDO>();
 
     // Set whenever the portal index changes.
     public bool DirtyPortalObjects { get; set; }
@@ -57,13 +55,8 @@ public partial class ZDOMan
         m_sessionID = sessionID;
     }
 
-    // This session's id: the uid of the ZNet currently acting (server or a client), else the
-    // manager's own.
-    public static long GetSessionID()
-    {
-        if (ZNet.instance != null) return ZNet.instance.GetUID();
-        return instance != null ? instance.m_sessionID : 0L;
-    }
+    // The uid of the ZNet acting now (server or a client).
+    public static long GetSessionID() => ZNet.instance != null ? ZNet.instance.GetUID() : instance?.m_sessionID ?? 0L;
 
     internal ChunkSaveMapping GetChunkSaveMapping() => m_chunkSaveMapping;
 
@@ -77,18 +70,15 @@ public partial class ZDOMan
         return zdo;
     }
 
-    // Files a ZDO (new or loaded) in every table.
     internal void AddZDO(ZDO zdo)
     {
         if (m_objectsByID.TryGetValue(zdo.m_uid, out ZDO old)) DestroyZDO(old);
         m_objectsByID[zdo.m_uid] = zdo;
         zdo.m_man = this;
-        zdo.m_sectorSlot = -1;
         Refile(zdo);
         RefilePortal(zdo);
     }
 
-    // An id of userID that no ZDO holds.
     internal ZDOID FreeID(long userID)
     {
         ZDOID id;
@@ -96,11 +86,7 @@ public partial class ZDOMan
         return id;
     }
 
-    public ZDO GetZDO(ZDOID id)
-    {
-        if (id.IsNone()) return null;
-        return m_objectsByID.TryGetValue(id, out ZDO zdo) ? zdo : null;
-    }
+    public ZDO GetZDO(ZDOID id) => m_objectsByID.GetValueOrDefault(id);
 
     public void DestroyZDO(ZDO zdo)
     {
@@ -112,7 +98,7 @@ public partial class ZDOMan
         zdo.m_man = null;
     }
 
-    // Every side of this process reads the one shared manager: a ZDO is always sent already.
+    // Every side of this process reads the one shared manager: nothing to send.
     public void ForceSendZDO(ZDOID id)
     {
     }
@@ -126,16 +112,12 @@ public partial class ZDOMan
         zdo.m_sectorSlot = slot;
     }
 
-    // Files a portal under its current sector, or drops a ZDO that is no longer a portal. A portal
-    // already filed stays where it was filed (moving does not refile it).
+    // Files a portal under its current sector (moving does not refile it), or drops a ZDO that is
+    // no longer a portal.
     internal void RefilePortal(ZDO zdo)
     {
         bool isPortal = PortalPrefabs.Contains(zdo.GetPrefab());
-        bool filed = false;
-        foreach (List<ZDO> list in m_portalObjects.Values)
-        {
-            filed |= list.Contains(zdo);
-        }
+        bool filed = m_portalObjects.Values.Any(list => list.Contains(zdo));
         if (isPortal && !filed)
         {
             ZoneSystem.SectorIndex s = zdo.GetSectorIndex();
@@ -158,16 +140,8 @@ public partial class ZDOMan
         foreach (ZoneSystem.SectorIndex k in emptied) m_portalObjects.Remove(k);
     }
 
-    // Every portal in the index (each once).
-    internal List<ZDO> GetPortals()
-    {
-        List<ZDO> all = new List<ZDO>();
-        foreach (List<ZDO> list in m_portalObjects.Values)
-            foreach (ZDO z in list) if (!all.Contains(z)) all.Add(z);
-        return all;
-    }
+    internal List<ZDO> GetPortals() => m_portalObjects.Values.SelectMany(list => list).Distinct().ToList();
 
-    // The ZDOs filed in the square of sectors sector-area .. sector+area.
     public void FindSectorObjects(Vector2i sector, int area, List<ZDO> objects)
     {
         for (int z = sector.y - area; z <= sector.y + area; z++)
@@ -180,8 +154,7 @@ public partial class ZDOMan
         }
     }
 
-    // Walks SectorsPerStep sector lists from index, adding ZDOs of the prefab; true when all
-    // sectors have been walked.
+    // True when all sectors have been walked.
     public bool GetAllZDOsWithPrefabIterative(string prefab, List<ZDO> zdos, ref int index)
     {
         int hash = prefab.GetStableHashCode();
@@ -193,8 +166,7 @@ public partial class ZDOMan
         return index >= m_objectsBySector.Length;
     }
 
-    // Runs on the server each frame: files portals whose prefab was registered late, and every 2 s
-    // hands ZDOs out to the host itself and each ready peer.
+    // On the server: files portals of prefabs registered late, and every 2 s hands ZDOs out.
     public void Update(float dt)
     {
         if (PortalPrefabs.Count != m_portalPrefabCount)
@@ -203,38 +175,27 @@ public partial class ZDOMan
             foreach (ZDO zdo in m_objectsByID.Values) RefilePortal(zdo);
         }
         m_releaseTimer += dt;
-        if (m_releaseTimer < ReleaseInterval) return;
+        if (m_releaseTimer < 2f) return;
         m_releaseTimer = 0f;
-        ZNet net = ZNet.GetServer();
-        if (net == null) return;
-        ReleaseNearbyZDOS(net.GetSelfPeer());
-        foreach (ZNetPeer peer in net.GetPeers().ToArray())
+        ReleaseNearbyZDOS(ZNet.GetServer().GetSelfPeer());
+        foreach (ZNetPeer peer in ZNet.GetServer().GetPeers().Where(p => p.IsReady()).ToArray())
         {
-            if (peer.IsReady()) ReleaseNearbyZDOS(peer);
+            ReleaseNearbyZDOS(peer);
         }
     }
 
-    // For every ZDO near the peer or owned by it, judged by where the ZDO is: an unowned one in the
-    // peer's range, or one whose owner no longer has it in range, goes to this peer; one the peer
-    // owns but no longer has in range goes to another player that has it in range, or to no one.
+    // Judged by where each ZDO is: one in the peer's range that no one else has in range goes to
+    // it; one it owns out of its range goes to another player that has it in range, or no one.
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void ReleaseNearbyZDOS(ZNetPeer peer)
     {
         ZNet net = ZNet.GetServer();
-        if (peer == null || net == null) return;
         Vector3 refPos = peer.GetRefPos();
-        int area = ZoneSystem.instance != null ? ZoneSystem.instance.m_activeArea : 2;
-        m_tempNearby.Clear();
-        m_tempSeen.Clear();
+        List<ZDO> nearby = new List<ZDO>();
         // One sector of margin: a ZDO's real spot may lie a little off its stored one.
-        FindSectorObjects(ZoneSystem.GetZone(refPos), area + 1, m_tempNearby);
-        m_tempSeen.UnionWith(m_tempNearby);
-        foreach (ZDO zdo in m_objectsByID.Values)
-        {
-            if (zdo.GetOwner() == peer.m_uid && m_tempSeen.Add(zdo)) m_tempNearby.Add(zdo);
-        }
-
-        foreach (ZDO zdo in m_tempNearby)
+        FindSectorObjects(ZoneSystem.GetZone(refPos), ZNetScene.ActiveArea + 1, nearby);
+        nearby = nearby.Union(m_objectsByID.Values.Where(zdo => zdo.GetOwner() == peer.m_uid)).ToList();
+        foreach (ZDO zdo in nearby)
         {
             if (zdo.m_man != this) continue;
             Vector3 pos = zdo.GetPosition();
@@ -251,13 +212,10 @@ public partial class ZDOMan
             ZNetPeer held = owner == 0L ? null : net.GetPlayerPeer(owner);
             if (held == null || !ZNetScene.InActiveArea(pos, held.GetRefPos())) zdo.SetOwner(peer.m_uid);
         }
-        m_tempNearby.Clear();
-        m_tempSeen.Clear();
     }
 
-    // The chunks holding persistent ZDOs, each with its persistent ZDOs. Portals go to
-    // ZoneSystem.ChunkPortal, which is also returned (maybe empty) once the save held portals.
-    // Records each returned chunk's count in the mapping.
+    // The chunks holding persistent ZDOs; portals go to ChunkPortal, returned (maybe empty) once the
+    // save held portals.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public List<Tuple<ZoneSystem.ChunkIndex, List<ZDO>>> GetSaveClonePerChunk()
     {

@@ -39,15 +39,12 @@ public partial class ZoneSystem : MonoBehaviour
     }
 
     public float m_waterLevel = 30f;
-    // Zones around the player that are kept loaded.
     public int m_activeArea = 2;
-    // Holds the SpawnSystem and its spawn lists (filled by the prefab catalogue).
     public GameObject m_zoneCtrlPrefab;
-    // Inactive prefab with a child Heightmap carrying the terrain material.
     public GameObject m_zonePrefab;
     public List<ZoneVegetation> m_vegetation = new List<ZoneVegetation>();
 
-    // The keys of the world being run: cleared when a server starts, then filled from its save.
+    // The world's keys: cleared when a server starts, then filled from its save.
     internal static readonly HashSet<string> GlobalKeys = new HashSet<string>();
 
     private void Awake()
@@ -68,7 +65,6 @@ public partial class ZoneSystem : MonoBehaviour
     public static Vector2i GetZone(Vector3 p) =>
         new Vector2i(Mathf.FloorToInt((p.x + ZoneSize / 2f) / ZoneSize), Mathf.FloorToInt((p.z + ZoneSize / 2f) / ZoneSize));
 
-    // The centre of a zone, at height 0.
     public static Vector3 GetZonePos(Vector2i zone) => new Vector3(zone.x * ZoneSize, 0f, zone.y * ZoneSize);
 
     public static Vector2i ClampToGrid(Vector2i zone) =>
@@ -83,7 +79,6 @@ public partial class ZoneSystem : MonoBehaviour
 
     public static SectorIndex SectorToIndex(Vector2i zone) => SectorToIndex(zone.x, zone.y);
 
-    // The chunk (m_chunkSize 0) holding a sector.
     public static ChunkIndex GetChunk(SectorIndex sector)
     {
         int x = (int)(sector.Sector % SectorGrid) - HalfGrid, z = (int)(sector.Sector / SectorGrid) - HalfGrid;
@@ -97,8 +92,7 @@ public partial class ZoneSystem : MonoBehaviour
         return (chunk.m_x * side, chunk.m_z * side);
     }
 
-    // Sets p.y to the ground under p and reports the ground's normal, biome and heightmap: the
-    // loaded Heightmap under the point if any, else the world generator's ground (hmap null).
+    // The ground under p: a loaded Heightmap if any, else the world generator's (hmap null).
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void GetGroundData(ref Vector3 p, out Vector3 normal, out Heightmap.Biome biome, out Heightmap.BiomeArea biomeArea, out Heightmap hmap)
     {
@@ -123,14 +117,13 @@ public partial class ZoneSystem : MonoBehaviour
         biomeArea = gen.GetBiomeArea(p);
     }
 
-    // The ground height at a point (heightmap or generator).
     public float GetGroundHeight(Vector3 p)
     {
         GetGroundData(ref p, out _, out _, out _, out _);
         return p.y;
     }
 
-    // The zone prefab: an inactive object with a child Heightmap using the terrain material.
+    // An inactive object with a child Heightmap using the terrain material.
     private static GameObject MakeZonePrefab()
     {
         GameObject root = new GameObject("_ZoneCtrl_Zone");
