@@ -112,12 +112,28 @@ namespace Lyngbakr
             Heightmap vanilla = ZoneSystem.instance != null && ZoneSystem.instance.m_zonePrefab != null
                 ? ZoneSystem.instance.m_zonePrefab.GetComponentInChildren<Heightmap>(true) : null;
             Hmap.m_material = DeckLook.MakeMaterial(vanilla != null ? vanilla.m_material : null);
-            // his body's collider over the deck, ground for ray tests, hits and support
-            float low = land.Count > 0 ? land.Min(i => CellHeight(i % Width, i / Width)) : 0f;
-            float high = land.Count > 0 ? land.Max(i => CellHeight(i % Width, i / Width)) : 1f;
-            BoxCollider box = gameObject.AddComponent<BoxCollider>();
-            box.center = new Vector3(0f, (low + high) / 2f, 0f);
-            box.size = new Vector3(2f * LyngbakrBody.HalfWidth, high - low, 2f * LyngbakrBody.HalfLength);
+            // his body's collider follows the deck's ground: ground for ray tests, hits and support
+            var vertices = new Vector3[n * n];
+            var triangles = new int[Width * Width * 6];
+            for (int z = 0; z < n; z++)
+            {
+                for (int x = 0; x < n; x++)
+                {
+                    Vector2 l = Local(x, z);
+                    vertices[z * n + x] = new Vector3(l.x, _heights[z * n + x], l.y);
+                    if (x < Width && z < Width)
+                    {
+                        int t = (z * Width + x) * 6, v = z * n + x;
+                        triangles[t] = v;
+                        triangles[t + 1] = v + n;
+                        triangles[t + 2] = v + 1;
+                        triangles[t + 3] = v + 1;
+                        triangles[t + 4] = v + n;
+                        triangles[t + 5] = v + n + 1;
+                    }
+                }
+            }
+            gameObject.AddComponent<MeshCollider>().sharedMesh = new Mesh { vertices = vertices, triangles = triangles };
         }
 
         private void Update()

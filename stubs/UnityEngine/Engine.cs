@@ -156,20 +156,20 @@ namespace UnityEngine
             }
         }
 
-        // Destroys every object (OnDestroy runs for awoken behaviours) and sets the clock back to 0.
+        // Destroys every object but the assets (OnDestroy runs for awoken behaviours) and sets the clock back to 0.
         public static void Reset()
         {
             if (s_inFrame) throw new InvalidOperationException("Engine.Reset called from inside a frame");
             foreach (GameObject g in s_gameObjects.ToArray())
-                if (!g.m_destroyed && (object)g.m_transform.m_parent == null) DestroyGameObject(g);
-            foreach (GameObject g in s_gameObjects.ToArray())
-                if (!g.m_destroyed) DestroyGameObject(g);
+                if (!g.m_destroyed && (object)g.m_transform.m_parent == null && !s_assets.Contains(g)) DestroyGameObject(g);
             Flush();
-            s_gameObjects.Clear();
-            s_behaviours.Clear();
-            s_pendingRemoval.Clear();
             Time.ResetClock();
         }
+
+        // Loaded assets (the game's prefabs, under this root) last the whole run, through Reset.
+        private static readonly HashSet<GameObject> s_assets = new HashSet<GameObject>();
+
+        internal static void KeepAsAsset(GameObject root) => s_assets.Add(root);
 
         private static bool Runnable(MonoBehaviour b) =>
             !b.m_destroyed && b.m_enabled && b.m_awoken && b.m_gameObject.activeInHierarchy;

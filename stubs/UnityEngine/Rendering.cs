@@ -206,6 +206,21 @@ namespace UnityEngine
     public sealed class Mesh : Object
     {
         public Bounds bounds { get; set; }
+        public Vector3[] vertices { get; set; } = Array.Empty<Vector3>();
+
+        // Setting the triangles sets the bounds to those of the vertices they use.
+        public int[] triangles
+        {
+            get => m_triangles;
+            set
+            {
+                m_triangles = value;
+                Bounds b = value.Length > 0 ? new Bounds(vertices[value[0]], Vector3.zero) : default;
+                foreach (int i in value) b.Encapsulate(vertices[i]);
+                bounds = b;
+            }
+        }
+        private int[] m_triangles = Array.Empty<int>();
     }
 
     // Nothing renders here: a renderer only holds its materials.

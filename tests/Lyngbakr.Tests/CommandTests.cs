@@ -28,7 +28,6 @@ namespace Lyngbakr.Tests
         {
             StandInGame.Quit();
             new Harmony(LyngbakrPlugin.Guid).UnpatchAll(LyngbakrPlugin.Guid);
-            AccessTools.Field(typeof(DeckAnimals), "_peaceful").SetValue(null, null);
             StandInGame.Boot(World.Dir);
             BepInEx.Bootstrap.Chainloader.LoadPlugins(typeof(LyngbakrPlugin).Assembly);
             StandInGame.StartWorld("Other", 7);

@@ -107,10 +107,15 @@ namespace Lyngbakr.Tests
         [Fact]
         public void PeacefulAnimalsWanderOntoHisBackAndStraysAreRemoved()
         {
-            World.Start();
-            LyngbakrBody body = World.OnHisBack();
-            Assert.True(StandInGame.StepUntil(() => World.Logged("wandered onto his back"), 300f), "no animal came");
-            Assert.Contains(World.Log, l => l.EndsWith("Peaceful animals for his back: Boar (Meadows), Deer (Meadows, BlackForest), " +
+            // a second world in the same run still finds the game's animals
+            LyngbakrBody body = null;
+            for (int world = 0; world < 2; world++)
+            {
+                World.Start();
+                body = World.OnHisBack();
+                Assert.True(StandInGame.StepUntil(() => World.Logged("wandered onto his back"), 300f), "no animal came");
+            }
+            Assert.Contains(World.Seen, l => l.EndsWith("Peaceful animals for his back: Boar (Meadows), Deer (Meadows, BlackForest), " +
                 "Neck (Meadows, Swamp), Hare (Plains, Mistlands), Lox (Plains)"));
             string[] peaceful = { "Boar", "Deer", "Neck", "Hare", "Lox" };
             Assert.All(World.Zdos(z => z.GetBool(DeckAnimals.KeyDeckAnimal, false)), z => Assert.Contains(ZNetScene.instance.GetPrefab(z.GetPrefab()).name, peaceful));

@@ -17,11 +17,13 @@ namespace Lyngbakr.Tests
     internal static class World
     {
         internal static readonly List<string> Log = new List<string>();
+        /// <summary>Every line of the run, over all worlds.</summary>
+        internal static readonly List<string> Seen = new List<string>();
         internal static string Dir;
 
         static World()
         {
-            BepInEx.Logging.Logger.Listeners.Add(new CallbackLogListener(line => Log.Add(line)));
+            BepInEx.Logging.Logger.Listeners.Add(new CallbackLogListener(line => { Log.Add(line); Seen.Add(line); }));
         }
 
         /// <summary>A new world in a new folder, the mod loaded, cheats on unless asked not to.</summary>
@@ -46,8 +48,6 @@ namespace Lyngbakr.Tests
         {
             // each load applies the plugin's patches again, as a fresh game would once
             new Harmony(LyngbakrPlugin.Guid).UnpatchAll(LyngbakrPlugin.Guid);
-            // the game's prefabs are made anew with each stand-in session
-            AccessTools.Field(typeof(DeckAnimals), "_peaceful").SetValue(null, null);
             Log.Clear();
             StandInGame.Boot(Dir);
             BepInEx.Bootstrap.Chainloader.LoadPlugins(typeof(LyngbakrPlugin).Assembly);

@@ -1,7 +1,8 @@
 // Stand-in for the game: the prefab catalogue ZNetScene builds when it wakes. Plain prefabs (no
 // art) under an inactive holder: trees and rocks per biome, wood pieces, a workbench, a fire, a
 // guard stone, a portal, a bed, a boat, a fish, a raven, animals and one monster, and the player.
-// It also fills the zone system's vegetation table and the zone controller's spawn lists.
+// It also fills the zone system's vegetation table and the zone controller's spawn lists. The
+// prefabs are made once a run and kept across worlds, as the game's assets are.
 using System.Collections.Generic;
 using UnityEngine;
 using Biome = Heightmap.Biome;
@@ -13,22 +14,35 @@ internal static class PrefabCatalogue
     internal const string PortalName = "portal_wood";
 
     private static readonly List<string> s_pieces = new List<string>();
+    // Made once a run and kept through Engine.Reset, as the game keeps its assets.
+    private static readonly List<GameObject> s_prefabs = new List<GameObject>();
+    private static readonly List<ZoneSystem.ZoneVegetation> s_vegetation = new List<ZoneSystem.ZoneVegetation>();
+    private static GameObject s_zoneCtrl;
 
     internal static IEnumerable<string> Pieces() => s_pieces;
 
     internal static void Build(ZNetScene scene)
     {
-        s_pieces.Clear();
+        if (s_zoneCtrl == null)
+        {
+            MakeAll();
+        }
+        scene.m_prefabs.AddRange(s_prefabs);
+        ZoneSystem.instance.m_vegetation = new List<ZoneSystem.ZoneVegetation>(s_vegetation);
+        ZoneSystem.instance.m_zoneCtrlPrefab = s_zoneCtrl;
+    }
+
+    private static void MakeAll()
+    {
         GameObject holder = new GameObject("_Prefabs");
         holder.SetActive(false);
-        ZoneSystem zs = ZoneSystem.instance;
-        zs.m_vegetation.Clear();
+        Engine.KeepAsAsset(holder);
 
         GameObject Make(string name, bool persistent = true)
         {
             GameObject go = Child(holder, name, Vector3.zero);
             go.AddComponent<ZNetView>().m_persistent = persistent;
-            scene.m_prefabs.Add(go);
+            s_prefabs.Add(go);
             return go;
         }
 
@@ -36,7 +50,7 @@ internal static class PrefabCatalogue
         GameObject Scenery(string name, Biome biome, float min, float max)
         {
             GameObject go = Make(name);
-            zs.m_vegetation.Add(new ZoneSystem.ZoneVegetation { m_prefab = go, m_biome = biome, m_min = min, m_max = max });
+            s_vegetation.Add(new ZoneSystem.ZoneVegetation { m_prefab = go, m_biome = biome, m_min = min, m_max = max });
             return go;
         }
         void Tree(string name, Biome biome, float min, float max, float radius = 0.4f, float height = 12f) =>
@@ -125,7 +139,7 @@ internal static class PrefabCatalogue
         // the raven: local, not networked
         GameObject raven = Child(holder, "Raven", Vector3.zero);
         raven.AddComponent<Raven>();
-        scene.m_prefabs.Add(raven);
+        s_prefabs.Add(raven);
 
         // the player: a temporary networked object
         GameObject player = Make(PlayerName, false);
@@ -133,9 +147,9 @@ internal static class PrefabCatalogue
         player.AddComponent<Player>();
 
         // the zone controller and its spawn lists
-        zs.m_zoneCtrlPrefab = Child(holder, "_ZoneCtrl", Vector3.zero);
-        SpawnSystem spawner = zs.m_zoneCtrlPrefab.AddComponent<SpawnSystem>();
-        SpawnSystemList animals = zs.m_zoneCtrlPrefab.AddComponent<SpawnSystemList>();
+        s_zoneCtrl = Child(holder, "_ZoneCtrl", Vector3.zero);
+        SpawnSystem spawner = s_zoneCtrl.AddComponent<SpawnSystem>();
+        SpawnSystemList animals = s_zoneCtrl.AddComponent<SpawnSystemList>();
         animals.m_spawners.Add(Spawn(boar, Biome.Meadows, 3, 1, 3));
         animals.m_spawners.Add(Spawn(deer, Biome.Meadows | Biome.BlackForest, 2, 1, 2, night: false));
         SpawnSystem.SpawnData necks = Spawn(neck, Biome.Meadows | Biome.Swamp, 2, 1, 2);
@@ -152,7 +166,7 @@ internal static class PrefabCatalogue
         SpawnSystem.SpawnData gulls = Spawn(seagal, Biome.Ocean | Biome.Meadows, 2, 1, 2);
         gulls.m_requiredEnvironments.Add("Clear");
         animals.m_spawners.Add(gulls);
-        SpawnSystemList monsters = zs.m_zoneCtrlPrefab.AddComponent<SpawnSystemList>();
+        SpawnSystemList monsters = s_zoneCtrl.AddComponent<SpawnSystemList>();
         SpawnSystem.SpawnData dwarves = Spawn(greydwarf, Biome.BlackForest | Biome.Meadows, 3, 1, 3, day: false);
         dwarves.m_huntPlayer = true;
         monsters.m_spawners.Add(dwarves);
