@@ -1,7 +1,8 @@
 /*
  * Lyngbakr's body, the component on his prefab: loaded near a player, it follows the pose his ZDO's
- * clock gives, carries all that is on his back under PieceRoot, builds his deck from the seed on his
- * ZDO, attaches pieces the local player places on him, and moors boats left alongside.
+ * clock gives (and advances that clock on a client that owns his ZDO), carries all that is on his
+ * back under PieceRoot, builds his deck from the seed on his ZDO, attaches pieces the local player
+ * places on him, and moors boats left alongside.
  */
 using System.Collections.Generic;
 using HarmonyLib;
@@ -27,6 +28,9 @@ namespace Lyngbakr
         private ZNetView _nview;
         private int _deckSeed;
         private float _second;
+        // a client's own pace and clock reading for the writer's part of WorldRunner.ServerSync
+        private float _sync;
+        private float _lastClock = -1f;
         // loaded objects already looked at, so each is judged once for attaching
         private readonly HashSet<ZNetView> _seen = new HashSet<ZNetView>();
 
@@ -60,6 +64,22 @@ namespace Lyngbakr
             if (zdo == null)
             {
                 return;
+            }
+            // while a client owns his ZDO the server may not write it, so that client writes it
+            if (!ZNet.instance.IsServer() && (_sync -= Time.deltaTime) <= 0f)
+            {
+                _sync = 2f;
+                if (Motion.MayWrite(zdo))
+                {
+                    WorldSettings.Publish(zdo);
+                }
+                Motion.Tick(zdo, ref _lastClock);
+                Motion.Pose(zdo, out Vector3 pos, out Quaternion rot);
+                if (Motion.MayWrite(zdo, pos) && (zdo.GetPosition() - pos).sqrMagnitude > 1f)
+                {
+                    zdo.SetPosition(pos);
+                    zdo.SetRotation(rot);
+                }
             }
             Follow();
             // lyng_seed from another machine; a scout run shows its own seeds meanwhile

@@ -97,6 +97,14 @@ namespace UnityEngine
         }
     }
 
+    // Another player's machine run in this process (stand-in only): while its objects' code runs,
+    // Enter has made the game's singletons its own, and Leave puts them back.
+    internal interface IMachine
+    {
+        void Enter();
+        void Leave();
+    }
+
     public static class Engine
     {
         private sealed class Life
@@ -142,7 +150,7 @@ namespace UnityEngine
                     {
                         if (b.m_destroyed) break;
                         if (!c.Ready) continue;
-                        c.Advance();
+                        RunIn(b.m_gameObject.m_machine, c.Advance);
                         if (c.m_done) b.m_coroutines?.Remove(c);
                     }
                 }
@@ -232,16 +240,49 @@ namespace UnityEngine
         }
 
         // Exceptions from game code are logged and swallowed, as the engine does.
-        private static object Call(object target, MethodInfo m)
+        private static object Call(MonoBehaviour target, MethodInfo m)
         {
+            object r = null;
+            RunIn(target.m_gameObject.m_machine, () =>
+            {
+                try
+                {
+                    r = m.Invoke(target, null);
+                }
+                catch (TargetInvocationException e)
+                {
+                    Debug.LogException(e.InnerException ?? e);
+                }
+            });
+            return r;
+        }
+
+        // ---- machines ----
+
+        // The machine whose code runs now: null for this one, the host's.
+        internal static IMachine s_machine;
+
+        // Runs a on machine m; objects made meanwhile are m's.
+        internal static void RunIn(IMachine m, Action a)
+        {
+            IMachine was = s_machine;
+            if (m == was)
+            {
+                a();
+                return;
+            }
+            was?.Leave();
+            s_machine = m;
+            m?.Enter();
             try
             {
-                return m.Invoke(target, null);
+                a();
             }
-            catch (TargetInvocationException e)
+            finally
             {
-                Debug.LogException(e.InnerException ?? e);
-                return null;
+                m?.Leave();
+                s_machine = was;
+                was?.Enter();
             }
         }
 

@@ -73,6 +73,8 @@ namespace UnityEngine
         internal readonly Transform m_transform;
         internal bool m_activeSelf = true;
         internal bool m_destroying;
+        // The machine that runs this object's code.
+        internal readonly IMachine m_machine = Engine.s_machine;
 
         public GameObject(string name)
         {

@@ -101,6 +101,21 @@ namespace Lyngbakr.Tests
         }
 
         [Fact]
+        public void AClientThatOwnsHimKeepsHisClockGoing()
+        {
+            World.Start();
+            ZDO him = World.Him();
+            Vector3 p = World.Pose(him);
+            StandInGame.Connect("guest", p, false);
+            long guest = StandInGame.GetGuest("guest").GetUID();
+            Assert.True(StandInGame.StepUntil(() => him.GetOwner() == guest, 10f), "the guest never owned him");
+            double clock = Motion.Distance(him);
+            World.Wait(60);
+            Assert.Equal(guest, him.GetOwner());
+            Assert.InRange(Motion.Distance(him) - clock, 100.0, 140.0);
+        }
+
+        [Fact]
         public void AGoalReachedOrOutOfReachIsReplacedByANewOne()
         {
             ZDO him = HimAtSea();

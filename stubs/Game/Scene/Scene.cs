@@ -1,7 +1,8 @@
 // Stand-in for the game: the networked scene (ZNetScene, ZNetView, ZSyncTransform). ZNetScene holds
 // the prefab tables and the scene object of each loaded ZDO; each frame the session calls
 // UpdateScene, which makes objects for the ZDOs in the local player's active area and unloads the
-// rest. ZNetView binds a new ZDO, or the loaded one the scene hands it, when it wakes.
+// rest; a guest's machine has a scene of its own for its area. ZNetView binds a new ZDO, or the
+// loaded one the scene hands it, when it wakes.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -104,15 +105,17 @@ public partial class ZNetScene : MonoBehaviour
         return near.All(zdo => FindInstance(zdo) != null || GetPrefab(zdo.GetPrefab()) == null);
     }
 
-    internal void UpdateScene()
+    // A guest's scene loads around its own spot, and leaves what the host's scene holds to it.
+    internal void UpdateScene(Vector3? guestAt = null, Vector3? hostAt = null)
     {
         if (ZDOMan.instance == null)
         {
             return;
         }
-        Vector3 refPos = ReferencePosition();
+        Vector3 refPos = guestAt ?? ReferencePosition();
+        bool Here(Vector3 p) => InActiveArea(p, refPos) && (hostAt == null || !InActiveArea(p, hostAt.Value));
         List<ZDO> gone = m_instances.Where(e => e.Value == null || ZDOMan.instance.GetZDO(e.Key.m_uid) != e.Key ||
-            !InActiveArea(e.Key.GetPosition(), refPos)).Select(e => e.Key).ToList();
+            !Here(e.Key.GetPosition())).Select(e => e.Key).ToList();
         foreach (ZDO zdo in gone)
         {
             // unloading a parent may already have taken its children along
@@ -135,7 +138,7 @@ public partial class ZNetScene : MonoBehaviour
         int made = 0;
         foreach (ZDO zdo in near)
         {
-            if (made < m_createPerFrame && !m_instances.ContainsKey(zdo) && InActiveArea(zdo.GetPosition(), refPos) && CreateObject(zdo))
+            if (made < m_createPerFrame && !m_instances.ContainsKey(zdo) && Here(zdo.GetPosition()) && CreateObject(zdo))
             {
                 made++;
             }

@@ -2,7 +2,8 @@
 // no such class in the game). Boot resets the engine and sets the game's folder; the host then
 // loads its plugins; StartWorld hosts a world on this machine (server, scene, local player, map,
 // console) and waits until the player has spawned. Each frame runs the engine's frame loop, the
-// scene's loading around the local player and the network's deliveries.
+// scene's loading around the local player and the network's deliveries. A guest's machine runs the
+// objects in its area that the host's scene doesn't hold, one copy of each in this process.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -12,7 +13,7 @@ public static class StandInGame
 {
     public const float FrameTime = 0.05f;
 
-    private static readonly Dictionary<string, ZNet> s_guests = new Dictionary<string, ZNet>(StringComparer.OrdinalIgnoreCase);
+    private static readonly Dictionary<string, GuestMachine> s_guests = new Dictionary<string, GuestMachine>(StringComparer.OrdinalIgnoreCase);
     private static int s_readIndex;
     private static string s_gameDir;
 
@@ -86,6 +87,15 @@ public static class StandInGame
         {
             server?.SetReferencePosition(ZNetScene.ReferencePosition());
             Engine.RunFrame(FrameTime);
+            Vector3 hostAt = ZNetScene.ReferencePosition();
+            foreach (GuestMachine guest in s_guests.Values)
+            {
+                ZNetPeer peer = server?.GetPeer(guest.Net.GetUID());
+                if (peer != null)
+                {
+                    Engine.RunIn(guest, () => guest.Scene.UpdateScene(peer.GetRefPos(), hostAt));
+                }
+            }
             ZNetScene.instance?.UpdateScene();
             ZRpc.Deliver();
         }
@@ -144,21 +154,23 @@ public static class StandInGame
             return $"{name} is already connected.";
         }
         pos.y = Mathf.Max(WorldGenerator.instance.GetHeight(pos.x, pos.z), ZoneSystem.instance.m_waterLevel);
-        s_guests[name] = ZNet.GetServer().Connect(name, pos, admin);
+        GuestMachine guest = new GuestMachine { Net = ZNet.GetServer().Connect(name, pos, admin) };
+        Engine.RunIn(guest, () => guest.Scene = new GameObject("_NetScene " + name).AddComponent<ZNetScene>());
+        s_guests[name] = guest;
         return $"{name} joined at ({pos.x:F0}, {pos.z:F0}){(admin ? " as a server admin" : "")}.";
     }
 
-    public static ZNet GetGuest(string name) => s_guests.TryGetValue(name, out ZNet net) ? net : null;
+    public static ZNet GetGuest(string name) => s_guests.TryGetValue(name, out GuestMachine guest) ? guest.Net : null;
 
     // With that player's side as ZNet.instance.
     public static bool RunAs(string name, string line)
     {
-        if (!s_guests.TryGetValue(name, out ZNet net))
+        if (!s_guests.TryGetValue(name, out GuestMachine guest))
         {
             return false;
         }
         ZNet before = ZNet.instance;
-        ZNet.instance = net;
+        ZNet.instance = guest.Net;
         try
         {
             Terminal.instance.TryRunCommand(line);
@@ -168,5 +180,33 @@ public static class StandInGame
             ZNet.instance = before;
         }
         return true;
+    }
+}
+
+// A guest's machine: its network side and its scene. While its objects run, ZNet.instance and
+// ZNetScene.instance are its own and it has no local player here.
+internal sealed class GuestMachine : IMachine
+{
+    internal ZNet Net;
+    internal ZNetScene Scene;
+    private ZNet m_net;
+    private ZNetScene m_scene;
+    private Player m_player;
+
+    public void Enter()
+    {
+        m_net = ZNet.instance;
+        m_scene = ZNetScene.instance;
+        m_player = Player.m_localPlayer;
+        ZNet.instance = Net;
+        ZNetScene.instance = Scene;
+        Player.m_localPlayer = null;
+    }
+
+    public void Leave()
+    {
+        ZNet.instance = m_net;
+        ZNetScene.instance = m_scene;
+        Player.m_localPlayer = m_player;
     }
 }
