@@ -1,5 +1,5 @@
 // Stand-in for the engine (UnityEngine): the frame loop the host drives (Engine.RunFrame / Engine.Reset),
-// Time, coroutines, Instantiate's cloning and Destroy.
+// Time, coroutines, Instantiate's cloning and Destroy, and which machine's code runs (a guest's, in this process).
 using System;
 using System.Collections;
 using System.Collections.Generic;
