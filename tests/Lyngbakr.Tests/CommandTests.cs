@@ -27,10 +27,7 @@ namespace Lyngbakr.Tests
         private static void OtherWorld()
         {
             StandInGame.Quit();
-            new Harmony(LyngbakrPlugin.Guid).UnpatchAll(LyngbakrPlugin.Guid);
-            StandInGame.Boot(World.Dir);
-            BepInEx.Bootstrap.Chainloader.LoadPlugins(typeof(LyngbakrPlugin).Assembly);
-            StandInGame.StartWorld("Other", 7);
+            World.Load(7, "Other");
         }
 
         // Waits until he swims on (he may first turn on the spot for a while).

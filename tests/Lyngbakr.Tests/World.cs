@@ -44,14 +44,15 @@ namespace Lyngbakr.Tests
             Load(0);
         }
 
-        private static void Load(int seed)
+        /// <summary>Boots the game in this folder and starts that world, the mod loaded again.</summary>
+        internal static void Load(int seed, string world = "Test")
         {
             // each load applies the plugin's patches again, as a fresh game would once
             new Harmony(LyngbakrPlugin.Guid).UnpatchAll(LyngbakrPlugin.Guid);
             Log.Clear();
             StandInGame.Boot(Dir);
             BepInEx.Bootstrap.Chainloader.LoadPlugins(typeof(LyngbakrPlugin).Assembly);
-            StandInGame.StartWorld("Test", seed);
+            StandInGame.StartWorld(world, seed);
         }
 
         internal static List<string> Run(string line) => StandInGame.Run(line);
