@@ -55,6 +55,9 @@ namespace Lyngbakr
             if (Instance == this)
             {
                 Instance = null;
+                // A scout run started on this body ends with it, without its finally block.
+                WorldSettings.ScoutSeed = null;
+                DeckTerrain.Scouting = false;
             }
         }
 

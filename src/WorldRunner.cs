@@ -554,14 +554,15 @@ namespace Lyngbakr
             var hits = new List<(int seed, float plains, float mist, int roots, string line)>();
             ctx.AddString($"Trying deck seeds {from}-{to}; his back will flicker while it runs...");
             // The flag stays set for the whole run, and lyng_scout refuses a second run while it
-            // is; the finally block clears it on both normal and early exit.
+            // is; the finally block clears it on both normal and early exit, and the body's
+            // OnDestroy when the run ends with the body.
             DeckTerrain.Scouting = true;
             try
             {
                 for (int seed = from; seed <= to; seed++)
                 {
-                    // If his body has been replaced or unloaded, the run stops; the finally block
-                    // still restores state, but no summary is written.
+                    // If his body has been replaced, the run stops; the finally block still
+                    // restores state, but no summary is written.
                     if (body != LyngbakrBody.Instance)
                     {
                         yield break; // they walked off his back
@@ -905,8 +906,9 @@ namespace Lyngbakr
                     int to = args.Length > 2 && int.TryParse(args[2], out int t) ? t : from + 199;
                     float minPlains = args.Length > 3 && float.TryParse(args[3], out float p) ? p : 20f;
                     float minMist = args.Length > 4 && float.TryParse(args[4], out float m) ? m : 20f;
-                    // Started on the body, not the runner, so the coroutine ends with the body and
-                    // RemoveFromWorld's StopAllCoroutines doesn't touch it.
+                    // Started on the body, not the runner, so the coroutine ends with the body (whose
+                    // OnDestroy clears the scout state) and RemoveFromWorld's StopAllCoroutines doesn't
+                    // touch it.
                     body.StartCoroutine(Scout(args.Context, body, from, Math.Max(from, to), minPlains, minMist));
                 });
 

@@ -64,6 +64,15 @@ namespace Lyngbakr.Tests
             Assert.False(DeckTerrain.Scouting);
             Assert.Equal("deck 1", DeckTerrain.Instance.Signature);
             Assert.Equal(share, DeckTerrain.Instance.BiomeShare);
+
+            // a run cut short by leaving his back ends too: another may start, on the world's seed
+            World.Run("lyng_scout 1 200");
+            Vector3 away = World.Pose(World.Him()) + new Vector3(3000f, 0f, 0f);
+            World.Run($"goto {away.x} {away.z}");
+            World.Wait(5);
+            World.OnHisBack();
+            Assert.Equal("deck 1", DeckTerrain.Instance.Signature);
+            Assert.DoesNotContain("Already scouting.", World.Run("lyng_scout 1 1"));
         }
 
         [Fact]
