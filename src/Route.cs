@@ -129,7 +129,7 @@ namespace Lyngbakr
 
         // Destination-aware route (v7 and up): the steering scores headings toward a waypoint on an
         // ocean path from the start to the goal, on top of the usual scoring for open water.
-        private readonly System.Nullable<Vector2> _goal;
+        private readonly Vector2? _goal;
         /// <summary>
         /// Built on first use, from the route start to the goal, and shared by NextWaypoint and
         /// RouteRemaining. An empty list means no path was found, and it turns both off.
@@ -144,7 +144,7 @@ namespace Lyngbakr
         // ordinary scoring carries on alone.
         public const float ArriveDist = 400f;
 
-        public Route(int seed, Vector3 start, float headingDeg, float y, int version, System.Nullable<Vector2> goal)
+        public Route(int seed, Vector3 start, float headingDeg, float y, int version, Vector2? goal)
             : this(seed, start, headingDeg, y, version)
         {
             _goal = goal;
@@ -244,7 +244,7 @@ namespace Lyngbakr
             // the point count, offset by the seed, minus 0.5, times 60.
             float drift = (Mathf.PerlinNoise(n * 0.013f, (_seed % 10007) * 0.01f) - 0.5f) * 60f;
             // In very shallow water (v4 and up) she may turn twice as far per point.
-            float maxTurn = _version >= 4 && Depth(p) < 2f ? 6f : 3f;
+            float maxTurn = _version >= 4 && Depth(p) < 2f ? 6f : MaxTurnDeg;
             float best, hd;
             if (_version >= 4)
             {
@@ -270,7 +270,7 @@ namespace Lyngbakr
                         // The goal term, from +20 straight at the waypoint to -20 directly away on
                         // v8, can therefore outweigh a moderately more open heading. Turning costs
                         // are small by comparison: a 180 degree turn costs 0.72.
-                        if (!float.IsNaN(wantH)) score += (_version >= 8 ? 20f : 8f) * Mathf.Cos(Mathf.DeltaAngle(cand, wantH) * Mathf.Deg2Rad);
+                        if (!float.IsNaN(wantH)) score += (_version >= 8 ? GoalPullV8 : GoalPull) * Mathf.Cos(Mathf.DeltaAngle(cand, wantH) * Mathf.Deg2Rad);
                         if (score > bestScore) { bestScore = score; bestH = h + turn; }
                     }
                 }
