@@ -76,14 +76,14 @@ namespace Lyngbakr
             int version = zdo.GetInt(KeyRouteVersion, 1);
             if (!HasRoute(zdo) || version < 7) return;
 
-            Motion.Pose(zdo, out Vector3 pos, out Quaternion rot);
+            Pose(zdo, out Vector3 pos, out Quaternion rot);
             var here = new Vector2(pos.x, pos.z);
 
             var goal3 = zdo.GetVec3(KeyGoal, Vector3.zero);
             // A zero vector means no goal, so a goal exactly at the world origin would read as
             // none.
             bool hasGoal = goal3 != Vector3.zero;
-            string give_up = null;
+            string giveUp = null;
 
             if (hasGoal)
             {
@@ -97,7 +97,7 @@ namespace Lyngbakr
                     // value is taken to mean it is unreachable.
                     float left = RouteFor(zdo).RouteRemaining(here);
                     if (left < 0f)             // across sea and off a shore -- the way back never
-                        give_up = "it can't be reached by open sea";
+                        giveUp = "it can't be reached by open sea";
                     else if (left < zdo.GetFloat(KeyGoalBest, float.MaxValue) - Progress)
                     {
                         zdo.Set(KeyGoalBest, left);
@@ -113,7 +113,7 @@ namespace Lyngbakr
                             + (float)Math.Max(0, Math.Min(100, travelled));
                         zdo.Set(KeyGoalStall, stalled);
                         if (stalled < GiveUpAfter) return;
-                        give_up = $"no closer after swimming {stalled:F0} m ({left:F0} m of route left)";
+                        giveUp = $"no closer after swimming {stalled:F0} m ({left:F0} m of route left)";
                     }
                 }
             }
@@ -122,8 +122,8 @@ namespace Lyngbakr
             var rng   = new System.Random(zdo.GetInt(KeySeed, 1) * 7919 + count * 104729);
             // The give-up log below reports the old goal from goal3, not the new pick.
             bool found = OceanMap.PickGoal(here, rng, out Vector2 goal);
-            if (give_up != null)
-                LyngbakrPlugin.Log.LogInfo($"Lyngbakr gives up on ({goal3.x:F0}, {goal3.z:F0}): {give_up}");
+            if (giveUp != null)
+                LyngbakrPlugin.Log.LogInfo($"Lyngbakr gives up on ({goal3.x:F0}, {goal3.z:F0}): {giveUp}");
 
             // A held goal is cleared and the route re-planted from the pose read before clearing,
             // so the route built without a goal starts where he was.
@@ -170,7 +170,7 @@ namespace Lyngbakr
             zdo.Set(KeyStart,   zdo.GetPosition());
             zdo.Set(KeyHeading, UnityEngine.Random.Range(0f, 360f));
             zdo.Set(KeyEpochMs, (long)(ZNet.instance.GetTimeSeconds() * 1000.0));
-            zdo.Set(KeyRouteVersion, 9);
+            zdo.Set(KeyRouteVersion, Route.CurrentVersion);
 
             LyngbakrPlugin.Log.LogInfo($"Lyngbakr starts roaming from {zdo.GetPosition()} (seed {seed})");
         }
@@ -180,8 +180,8 @@ namespace Lyngbakr
         {
             // Routes already at version 9 are untouched. Older ones are re-planted from their
             // current computed pose with the goal cleared, which also stamps version 9.
-            if (!HasRoute(zdo) || zdo.GetInt(KeyRouteVersion, 1) >= 9) return;
-            Motion.Pose(zdo, out Vector3 pos, out Quaternion rot);
+            if (!HasRoute(zdo) || zdo.GetInt(KeyRouteVersion, 1) >= Route.CurrentVersion) return;
+            Pose(zdo, out Vector3 pos, out Quaternion rot);
             zdo.Set(KeyGoal, Vector3.zero);   // any goal was chosen by the old rules
             Reanchor(zdo, pos, rot,
                 "renewed (rules v9: only heads for places he can reach, keeps out of the Ashlands' burning sea)");
@@ -220,7 +220,7 @@ namespace Lyngbakr
             // zero rather than the epoch clock.
             zdo.Set(KeyDistMm,  0L);
             zdo.Set(KeyDistAtMs, (long)(now * 1000.0));
-            zdo.Set(KeyRouteVersion, 9);
+            zdo.Set(KeyRouteVersion, Route.CurrentVersion);
             if (why != null)
                 LyngbakrPlugin.Log.LogInfo($"Lyngbakr's route {why}, from {pos}");
         }
@@ -290,7 +290,7 @@ namespace Lyngbakr
             int version = zdo.GetInt(KeyRouteVersion, 1);
             var goalRaw = zdo.GetVec3(KeyGoal, Vector3.zero);
             Vector2? goal = goalRaw == Vector3.zero
-                ? (Vector2?)null : new Vector2(goalRaw.x, goalRaw.z);
+                ? null : new Vector2(goalRaw.x, goalRaw.z);
 
             if (_route == null || seed != _routeSeed || version != _routeVersion
                 || (start - _routeStart).sqrMagnitude > 0.01f
@@ -356,8 +356,8 @@ namespace Lyngbakr
             float now = Time.time;
             // The interval is capped at 10 s: a tick arriving 25 s after the last one counts as 10
             // s of swimming.
-            double travelled = AdvanceClock(zdo, lastClock < 0f ? (double?)null
-                : (double?)Mathf.Min(10f, now - lastClock));
+            double travelled = AdvanceClock(zdo, lastClock < 0f ? null
+                : Mathf.Min(10f, now - lastClock));
             lastClock = now;
 
             // once he's swum far on this route, re-plant it from where he stands
