@@ -12,7 +12,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using BepInEx;
 using HarmonyLib;
 using UnityEngine;
@@ -1095,8 +1094,6 @@ namespace Lyngbakr
 
         private IEnumerator ServerSync(ZDO lyng)
         {
-            // Same private dictionary as ObjectsById, used only by the fallback scan.
-            var by = AccessTools.FieldRefAccess<ZDOMan, Dictionary<ZDOID, ZDO>>("m_objectsByID");
             while (ZDOMan.instance != null && ZNet.instance != null)
             {
                 // Once his ZDO is gone the loop ends for good; only a new session's spawn check
@@ -1118,7 +1115,7 @@ namespace Lyngbakr
                     // The fast path walks the per-sector lists and the portal lists; both must be
                     // readable, otherwise the full dictionary is scanned instead.
                     var sectors = BySector != null ? (BySector.GetValue(ZDOMan.instance) as List<ZDO>[]) : null;
-                    var portalLists = PortalObjects != null ? (PortalObjects.GetValue(ZDOMan.instance) as System.Collections.IDictionary) : null;
+                    var portalLists = PortalObjects != null ? (PortalObjects.GetValue(ZDOMan.instance) as IDictionary) : null;
                     if (sectors != null && portalLists != null)
                     {
                         for (int s = 0; s < sectors.Length; s++)
@@ -1164,7 +1161,7 @@ namespace Lyngbakr
                     else
                     {
                         // Field isn't where expected: fall back to the full scan.
-                        var all = by.Invoke(ZDOMan.instance).Values.ToList();
+                        var all = ObjectsById.Invoke(ZDOMan.instance).Values.ToList();
                         for (int i = 0; i < all.Count; i++)
                         {
                             Classify(all[i]);
