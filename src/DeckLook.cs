@@ -9,9 +9,7 @@
 using System;
 using System.IO;
 using System.Linq;
-using HarmonyLib;
 using UnityEngine;
-using Logger = BepInEx.Logging.Logger;
 
 namespace Lyngbakr;
 
@@ -171,8 +169,8 @@ internal static class DeckLook
             // either shader are skipped silently.
             if (vanilla.HasProperty(p) && m.HasProperty(p)) m.SetTexture(p, vanilla.GetTexture(p));
         }
-        string[] cloat = { "_UVScale", "_RockGloss", "_SnowGloss", "_Glossiness", "_Metallic", "_BumpScale" };
-        foreach (string p in cloat)
+        string[] floats = { "_UVScale", "_RockGloss", "_SnowGloss", "_Glossiness", "_Metallic", "_BumpScale" };
+        foreach (string p in floats)
         {
             if (vanilla.HasProperty(p) && m.HasProperty(p)) m.SetFloat(p, vanilla.GetFloat(p));
         }
