@@ -8,7 +8,6 @@
  */
 using System;
 using HarmonyLib;
-using UnityEngine;
 
 namespace Lyngbakr
 {
@@ -68,12 +67,12 @@ namespace Lyngbakr
                 // Registered on both sides of every connection; Handle returns at once when this
                 // instance isn't the server.
                 peer.m_rpc.Register<string>(RequestRpc, Handle);
-                peer.m_rpc.Register<string>(ResultRpc, (_, message) =>
+                peer.m_rpc.Register<string>(ResultRpc, (rpc, message) =>
                 {
                     ZNet net = ZNet.instance;
                     // The message is logged only on a client, and only when it arrived over the
                     // server's own connection.
-                    if (net != null && !net.IsServer() && net.GetServerPeer()?.m_rpc == _) LyngbakrPlugin.Log.LogInfo(message);
+                    if (net != null && !net.IsServer() && net.GetServerPeer()?.m_rpc == rpc) LyngbakrPlugin.Log.LogInfo(message);
                 });
             }
         }
