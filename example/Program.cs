@@ -1,7 +1,6 @@
 // The example host: does BepInEx's and the game's part and no more. It boots the stand-in game,
 // loads the mod's plugins as BepInEx's chainloader would, hosts a single-player world, and sends
 // each line of standard input to the game's console; the end of input quits (and saves).
-using System;
 using System.Globalization;
 using System.IO;
 using System.Reflection;

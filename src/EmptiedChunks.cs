@@ -8,8 +8,6 @@
 using System;
 using System.Collections.Generic;
 using HarmonyLib;
-using UnityEngine;
-using Logger = BepInEx.Logging.Logger;
 
 namespace Lyngbakr;
 

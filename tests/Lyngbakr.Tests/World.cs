@@ -6,7 +6,6 @@ using System.IO;
 using System.Linq;
 using BepInEx.Logging;
 using HarmonyLib;
-using Lyngbakr;
 using UnityEngine;
 using Xunit;
 
