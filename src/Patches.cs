@@ -35,7 +35,7 @@ namespace Lyngbakr
         /// a call can be swapped one for one without touching the evaluation stack.
         /// </summary>
         static readonly MethodInfo GetAttachedRigidbody = AccessTools.PropertyGetter(typeof(Collider), "attachedRigidbody");
-        static readonly MethodInfo Helper =
+        static readonly MethodInfo ExceptLyngbakr =
             AccessTools.Method(typeof(Patches), nameof(AttachedRigidbodyExceptLyngbakr));
 
         // Lyngbakr's own rigidbody is hidden from the game, so what stands on him counts as standing on ground
@@ -59,7 +59,7 @@ namespace Lyngbakr
             {
                 if ((c.opcode == OpCodes.Call || c.opcode == OpCodes.Callvirt) && c.operand as MethodInfo == GetAttachedRigidbody)
                 {
-                    yield return new CodeInstruction(OpCodes.Call, Helper).WithLabels(c.labels).WithBlocks(c.blocks);
+                    yield return new CodeInstruction(OpCodes.Call, ExceptLyngbakr).WithLabels(c.labels).WithBlocks(c.blocks);
                 }
                 else yield return c;
             }
