@@ -206,6 +206,8 @@ namespace Lyngbakr.Tests
             Assert.True(StandInGame.StepUntil(() => World.Zdos(z => z.GetInt("lyng_attached") == 1).Count > 0, 60f), "no scenery");
             World.Run("save");
             World.Run("goto 0 0");
+            // animals that wandered onto his back aren't his, and would keep his chunk in the save
+            World.Zdos(z => z.GetBool(DeckAnimals.KeyDeckAnimal)).ForEach(ZDOMan.instance.DestroyZDO);
             World.Run("lyng_remove confirm");
             World.Run("save");
             // the stand-in's save keeps a chunk's old contents unless the chunk is returned

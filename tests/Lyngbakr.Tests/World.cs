@@ -49,6 +49,8 @@ namespace Lyngbakr.Tests
             // each load applies the plugin's patches again, as a fresh game would once
             new Harmony(LyngbakrPlugin.Guid).UnpatchAll(LyngbakrPlugin.Guid);
             Log.Clear();
+            // the engine's random is seeded from the clock; each world runs the same way every time
+            UnityEngine.Random.InitState(seed);
             StandInGame.Boot(Dir);
             BepInEx.Bootstrap.Chainloader.LoadPlugins(typeof(LyngbakrPlugin).Assembly);
             StandInGame.StartWorld(world, seed);
