@@ -22,9 +22,6 @@ namespace Lyngbakr
         private const float Scale = 3f;     // metres a cell
         private const float ZoneArea = 64f * 64f;
 
-        private static readonly HarmonyLib.AccessTools.FieldRef<ZDOMan, Dictionary<ZDOID, ZDO>> ObjectsById =
-            HarmonyLib.AccessTools.FieldRefAccess<ZDOMan, Dictionary<ZDOID, ZDO>>("m_objectsByID");
-
         internal Heightmap Hmap;
         /// <summary>Each biome's share of the deck, in percent.</summary>
         internal readonly Dictionary<Heightmap.Biome, float> BiomeShare = new Dictionary<Heightmap.Biome, float>();
@@ -52,6 +49,7 @@ namespace Lyngbakr
             // landforms: a dome along his back with hills drawn from the seed, under water off it
             int n = Width + 1;
             _heights = new float[n * n];
+            var vertices = new Vector3[n * n];
             for (int z = 0; z < n; z++)
             {
                 for (int x = 0; x < n; x++)
@@ -62,6 +60,7 @@ namespace Lyngbakr
                         ? -6f - 10f * (Mathf.Sqrt(r2) - 1f)
                         : Mathf.Lerp(-1f, 8f, Mathf.Sqrt(1f - r2))
                           + (Mathf.PerlinNoise(hx + l.x * 0.03f, hz + l.y * 0.03f) - 0.3f) * hills * (1f - r2);
+                    vertices[z * n + x] = new Vector3(l.x, _heights[z * n + x], l.y);
                 }
             }
 
@@ -113,24 +112,18 @@ namespace Lyngbakr
                 ? ZoneSystem.instance.m_zonePrefab.GetComponentInChildren<Heightmap>(true) : null;
             Hmap.m_material = DeckLook.MakeMaterial(vanilla != null ? vanilla.m_material : null);
             // his body's collider follows the deck's ground: ground for ray tests, hits and support
-            var vertices = new Vector3[n * n];
             var triangles = new int[Width * Width * 6];
-            for (int z = 0; z < n; z++)
+            for (int z = 0; z < Width; z++)
             {
-                for (int x = 0; x < n; x++)
+                for (int x = 0; x < Width; x++)
                 {
-                    Vector2 l = Local(x, z);
-                    vertices[z * n + x] = new Vector3(l.x, _heights[z * n + x], l.y);
-                    if (x < Width && z < Width)
-                    {
-                        int t = (z * Width + x) * 6, v = z * n + x;
-                        triangles[t] = v;
-                        triangles[t + 1] = v + n;
-                        triangles[t + 2] = v + 1;
-                        triangles[t + 3] = v + 1;
-                        triangles[t + 4] = v + n;
-                        triangles[t + 5] = v + n + 1;
-                    }
+                    int t = (z * Width + x) * 6, v = z * n + x;
+                    triangles[t] = v;
+                    triangles[t + 1] = v + n;
+                    triangles[t + 2] = v + 1;
+                    triangles[t + 3] = v + 1;
+                    triangles[t + 4] = v + n;
+                    triangles[t + 5] = v + n + 1;
                 }
             }
             gameObject.AddComponent<MeshCollider>().sharedMesh = new Mesh { vertices = vertices, triangles = triangles };
@@ -231,7 +224,7 @@ namespace Lyngbakr
             StopAllCoroutines();
             _populating = false;
             int removed = 0;
-            foreach (ZDO z in ObjectsById(ZDOMan.instance).Values.Where(z => z.GetInt("lyng_scenery_obj", 0) == 1).ToList())
+            foreach (ZDO z in WorldRunner.ObjectsById(ZDOMan.instance).Values.Where(z => z.GetInt("lyng_scenery_obj", 0) == 1).ToList())
             {
                 ZNetView view = ZNetScene.instance != null ? ZNetScene.instance.FindInstance(z) : null;
                 z.SetOwner(ZDOMan.GetSessionID());

@@ -5,7 +5,6 @@
  * places on him, and moors boats left alongside.
  */
 using System.Collections.Generic;
-using HarmonyLib;
 using UnityEngine;
 
 namespace Lyngbakr
@@ -21,9 +20,6 @@ namespace Lyngbakr
 
         internal Rigidbody Body;
         internal Transform PieceRoot;
-
-        private static readonly AccessTools.FieldRef<ZNetScene, Dictionary<ZDO, ZNetView>> SceneInstances =
-            AccessTools.FieldRefAccess<ZNetScene, Dictionary<ZDO, ZNetView>>("m_instances");
 
         private ZNetView _nview;
         private int _deckSeed;
@@ -175,7 +171,7 @@ namespace Lyngbakr
                 return;
             }
             _seen.RemoveWhere(v => v == null);
-            foreach (ZNetView view in SceneInstances(scene).Values)
+            foreach (ZNetView view in WorldRunner.SceneInstances(scene).Values)
             {
                 if (view == null || view.GetZDO() == null || view.transform.parent == PieceRoot)
                 {
@@ -235,7 +231,7 @@ namespace Lyngbakr
             {
                 return;
             }
-            foreach (ZNetView view in SceneInstances(ZNetScene.instance).Values)
+            foreach (ZNetView view in WorldRunner.SceneInstances(ZNetScene.instance).Values)
             {
                 Ship ship = view != null ? view.GetComponent<Ship>() : null;
                 ZDO z = ship != null ? view.GetZDO() : null;

@@ -180,9 +180,9 @@ namespace Lyngbakr
         /// </summary>
         private static readonly FieldInfo BySector = AccessTools.Field(typeof(ZDOMan), "m_objectsBySector");
         private static readonly FieldInfo PortalObjects = AccessTools.Field(typeof(ZDOMan), "m_portalObjects");
-        private static readonly AccessTools.FieldRef<ZDOMan, Dictionary<ZDOID, ZDO>> ObjectsById =
+        internal static readonly AccessTools.FieldRef<ZDOMan, Dictionary<ZDOID, ZDO>> ObjectsById =
             AccessTools.FieldRefAccess<ZDOMan, Dictionary<ZDOID, ZDO>>("m_objectsByID");
-        private static readonly AccessTools.FieldRef<ZNetScene, Dictionary<ZDO, ZNetView>> SceneInstances =
+        internal static readonly AccessTools.FieldRef<ZNetScene, Dictionary<ZDO, ZNetView>> SceneInstances =
             AccessTools.FieldRefAccess<ZNetScene, Dictionary<ZDO, ZNetView>>("m_instances");
 
         // Finds Lyngbakr's ZDO, or spawns him if the world has none, then starts the server sync.
