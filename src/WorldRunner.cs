@@ -176,7 +176,7 @@ namespace Lyngbakr
         /// <summary>
         /// Reflection handles into private fields of the game's managers. The two FieldInfos may
         /// come back null, and ServerSync checks for that before using the fast scan. The two
-        /// FieldRefs are used directly by the commands and removal code.
+        /// FieldRefs are used directly by the commands, the removal code, the deck and the body.
         /// </summary>
         private static readonly FieldInfo BySector = AccessTools.Field(typeof(ZDOMan), "m_objectsBySector");
         private static readonly FieldInfo PortalObjects = AccessTools.Field(typeof(ZDOMan), "m_portalObjects");
